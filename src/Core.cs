@@ -217,6 +217,10 @@ namespace KerbalAutoPilot
         double revertAskedAt = -10;
         string warpMsg = "";
         string reportMsg = "";
+        string cheatMsg = "";
+        double cheatFunds = 100000;
+        double cheatSci = 100;
+        double cheatRep = 10;
         string lrText = "";
         double lrCacheAt;
         string winInfo = "";

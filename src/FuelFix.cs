@@ -139,8 +139,8 @@ namespace KerbalAutoPilot
                 e.part.GetConnectedResourceTotals(
                     pr.id,
                     pr.GetFlowMode(),
-                    ref amt,
-                    ref cap,
+                    out amt,
+                    out cap,
                     true); // fuelCrossFeed
             }
             catch (Exception)
