@@ -51,6 +51,7 @@ public partial class Orbit
 
 public partial class PatchedConicSolver
 {
+    public Vessel vessel;
     public List<ManeuverNode> maneuverNodes = new List<ManeuverNode>();
     public int maxTotalPatches = 3;
     public ManeuverNode AddManeuverNode(double ut) { var n = new ManeuverNode { UT = ut, solver = this }; maneuverNodes.Add(n); return n; }
@@ -71,7 +72,7 @@ public partial class Planetarium
 {
     public static Planetarium fetch = new Planetarium();
     public CelestialBody Sun;
-    internal static double UT;
+    public static double UT;
     public static double GetUniversalTime() { return UT; }
 }
 

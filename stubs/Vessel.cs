@@ -74,7 +74,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
     public Part rootPart;
     public CelestialBody mainBody;
     public Orbit orbit = new Orbit();
-    public PatchedConicSolver patchedConicSolver = new PatchedConicSolver();
+    public PatchedConicSolver patchedConicSolver;
+    public Vessel() { patchedConicSolver = new PatchedConicSolver { vessel = this }; }
     public Situations situation;
     public State state;
     public bool LandedOrSplashed, packed, loaded = true, IsControllable = true;
