@@ -385,6 +385,7 @@ namespace KerbalAutoPilot
                     Row(l.what, l.dv.ToString("#,0") + " m/s");
                 GUILayout.Label("Rough estimate from typical flight paths. A lander's own "
                     + "fuel is counted in the ship's total even though only the lander uses it.", th.muted);
+                EndFold();
             }
             List<Budget.StageRow> rows = dvRows;
             // rows[0] is read as the first stage to burn, and a sea-level TWR under 1.15 on the

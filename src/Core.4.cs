@@ -202,13 +202,13 @@ namespace KerbalAutoPilot {
             var wp = NavWaypoint.fetch;
             bool wpOk = wp != null && wp.IsActive && wp.Body == b;
             GUI.enabled = wpOk;
-            if (GUILayout.Toggle(landSpot && landName == "the waypoint", "Waypoint", th.toggleButton) && wpOk && landName != "the waypoint") SetLandSpot(b, wp.Latitude, wp.Longitude, "the waypoint");
+            if (GUILayout.Toggle(landSpot && landName == "the waypoint", "Waypoint", th.toggleButton) && wpOk && (!landSpot || landName != "the waypoint")) SetLandSpot(b, wp.Latitude, wp.Longitude, "the waypoint");
             bool atHome = b == FlightGlobals.GetHomeBody();
             GUI.enabled = atHome;
             // Fixed coordinates named "KSC", offered only on the home body.
-            if (GUILayout.Toggle(landSpot && landName == "KSC", "KSC", th.toggleButton) && atHome && landName != "KSC") SetLandSpot(b, -0.0972, -74.5577, "KSC");
+            if (GUILayout.Toggle(landSpot && landName == "KSC", "KSC", th.toggleButton) && atHome && (!landSpot || landName != "KSC")) SetLandSpot(b, -0.0972, -74.5577, "KSC");
             GUI.enabled = true;
-            if (GUILayout.Toggle(landSpot && landName == "the coordinates", "Coordinates", th.toggleButton) && landName != "the coordinates") SetLandSpot(b, spotLatIn, spotLonIn, "the coordinates");
+            if (GUILayout.Toggle(landSpot && landName == "the coordinates", "Coordinates", th.toggleButton) && (!landSpot || landName != "the coordinates")) SetLandSpot(b, spotLatIn, spotLonIn, "the coordinates");
             GUILayout.EndHorizontal();
             if (landSpot && landName == "the coordinates") {
                 // The old values are kept so the spot is re-aimed only when an edit actually

@@ -4,8 +4,8 @@
  * routed: /ping and /pair need no token, and every other path needs the token that a correct
  * pairing code hands out. Read endpoints return strings that Update republishes every 0.4 s
  * through volatile fields. /cmd queues a Cmd and waits on its event until Update runs it and
- * signals the result. Port, enabled flag, token and code persist in remote.cfg, read once in
- * Awake.
+ * signals the result. Port, enabled flag, token, code and probe address persist in remote.cfg,
+ * read once in Awake.
  */
 using System;
 using System.Collections.Generic;
@@ -32,8 +32,10 @@ namespace KerbalAutoPilot
 
         public const int DefaultPort = 8778;
 
-        // Saved in PluginData/remote.cfg: enabled, port, phone token and pairing code.
+        // Saved in PluginData/remote.cfg: enabled, port, phone token, pairing code and the probe
+        // address that LocalAddress routes towards.
         public static int port = DefaultPort;
+        public static string probeAddress = "192.168.255.255";
         /// <summary>
         /// The wanted state, saved to disk; whether a listener is actually open is given by
         /// Running.
@@ -152,6 +154,7 @@ namespace KerbalAutoPilot
                             port = p;
                         token = n.GetValue("token") ?? string.Empty;
                         pairCode = n.GetValue("code") ?? string.Empty;
+                        probeAddress = n.GetValue("probe") ?? probeAddress;
                     }
                 }
             }
@@ -173,6 +176,7 @@ namespace KerbalAutoPilot
                 n.AddValue("port", port);
                 n.AddValue("token", token);
                 n.AddValue("code", pairCode);
+                n.AddValue("probe", probeAddress);
                 n.Save(CfgPath);
             }
             catch (Exception e) { Debug.LogException(e); }
@@ -230,7 +234,7 @@ namespace KerbalAutoPilot
             {
                 using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
-                    s.Connect("192.168.255.255", 9);
+                    s.Connect(probeAddress, 9);
                     IPEndPoint ep = s.LocalEndPoint as IPEndPoint;
                     if (ep != null && !IPAddress.IsLoopback(ep.Address))
                         return ep.Address.ToString();
