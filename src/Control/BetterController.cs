@@ -1,10 +1,12 @@
 /*
  * Turns a wanted rotation into pitch, roll and yaw commands, one call per physics frame. An outer
  * loop maps the angle left on each axis to a wanted turn rate, capped so the turn can still be
- * stopped in time, and an inner loop pushes the measured rate toward it as a fraction of the
- * available authority. Rates come from a DirectionTracker and pass through a low-pass "flex"
- * filter. The wobble damper lowers an axis's authority while its command keeps reversing quickly,
- * and lets it climb back by itself once that axis has been calm for two seconds.
+ * stopped in time, and an inner loop pushes the estimated rate toward it as a fraction of the
+ * available authority. The rate estimate follows the commands sent and is corrected toward the
+ * DirectionTracker's measurement through the "flex" filter; a slowly learnt drift term takes up
+ * outside torque, which the commands then cancel. The wobble damper lowers an axis's authority
+ * while its command keeps reversing quickly, and lets it climb back by itself once that axis has
+ * been calm for two seconds.
  */
 using System;
 using UnityEngine;
@@ -21,13 +23,13 @@ namespace KerbalAutoPilot.Control
         public double MaxStoppingTime = 2.0;
         /// <summary>Outer gain: wanted rate (rad/s) per radian of error.</summary>
         public double PosKp = 2.03;
-        /// <summary>Inner gain: fraction of full authority per rad/s of rate error, times α.</summary>
+        /// <summary>Inner gain: wanted angular acceleration (rad/s²) per rad/s of rate error.</summary>
         public double VelKp = 7.98;
         /// <summary>Half-width of the zone where the outer gain eases off, as a fraction of its corner.</summary>
         public double Soften = 0.5;
         /// <summary>Roll is steered only while the nose is within this many degrees of the aim.</summary>
         public double RollControlRange = 5.0;
-        /// <summary>Time constant (s) of the low-pass filter on the measured rates.</summary>
+        /// <summary>Time constant (s) over which the rate estimate is pulled toward the measurement.</summary>
         public double FlexFilter = 0.3;
         public bool WobbleDamp = true;
         /// <summary>Actuator response delay (s), written by the caller before each Drive.</summary>
@@ -74,8 +76,11 @@ namespace KerbalAutoPilot.Control
             trk.Reset(axis);
             prevTracked[axis] = 0;
             rate[axis] = 0;
+            // The caller writes pitch and yaw only together, so holding either leaves both
+            // unwritten: neither may learn from commands that were never applied.
             push[axis] = 0;
             drift[axis] = 0;
+            if (axis != 1) { push[2 - axis] = 0; drift[2 - axis] = 0; }
             lastSign[axis] = 0;
             lastFlip[axis] = double.NegativeInfinity;
         }
@@ -130,7 +135,7 @@ namespace KerbalAutoPilot.Control
             prevTracked = tracked;
 
             Vector3d moi = v.MOI;
-            double k = dt / (FlexFilter + dt), kd = k * k / (Dbg.KD * dt);
+            double k = dt / (FlexFilter + dt), kd = k / 4;       // drift learns over about 4 s
             double gain = ActuatorLag > 0 ? Math.Min(VelKp, 1 / (2 * ActuatorLag)) : VelKp;
             double soft = Math.Max(0.05, Math.Min(1, Soften));
             double flipWindow = Math.Max(0.5, 6 * (ActuatorLag + FlexFilter) + 4 * dt);
@@ -152,7 +157,7 @@ namespace KerbalAutoPilot.Control
                 double want = i == 1 && !steerRoll ? 0 : Math.Sign(e) * WantedRate(Math.Abs(e), accel, soft);
                 double r = gain * (want - rate[i]) / accel;
                 if (WobbleDamp) Watch(i, r, now, flipWindow);
-                u[i] = Math.Max(-1, Math.Min(1, strength * (WobbleDamp ? DampOf(i, now) : 1) * r));
+                u[i] = Math.Max(-1, Math.Min(1, strength * (WobbleDamp ? DampOf(i, now) : 1) * r - drift[i] / accel));
                 push[i] += (u[i] - push[i]) * dt / (ActuatorLag + dt);
             }
             return u;
