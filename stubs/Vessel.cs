@@ -274,7 +274,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
         };
         parts.RemoveAll(moved.Contains);
         foreach (Part p in moved) p.vessel = nv;
-        if (refPart != null && refPart.vessel == nv) nv.refPart = refPart;
+        bool follow = refPart != null && refPart.vessel == nv;
+        if (follow) nv.refPart = refPart;
         Vector3d c0 = com;
         com = Com();
         nv.com = nv.Com();
@@ -285,7 +286,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
         pos += r1; vel += Vector3d.Cross(omega, r1) - dir * (impulse / m1);
         Rebuild(); nv.Rebuild();
         Register(nv);
-        if (FlightGlobals.ActiveVessel == this && nv.refPart != null) FlightGlobals.ForceSetActiveVessel(nv);
+        if (FlightGlobals.ActiveVessel == this && follow) FlightGlobals.ForceSetActiveVessel(nv);
         foreach (Vessel v in new[] { this, nv })
         {
             if (v.LandedOrSplashed) FlightModel.SetDown(v, false);
