@@ -20,11 +20,23 @@ public static class FlightModel
 {
     const double G0 = 9.80665;
 
+    // Floating origin: where the Sun-centred frame's zero sits in world coordinates. Kept so
+    // that the active vessel is at the world origin at the start of each step, as the game keeps
+    // it near, so that float Transform positions stay precise.
+    internal static Vector3d origin;
+
+    static void Recentre()
+    {
+        Vessel a = FlightGlobals.ActiveVessel;
+        if (a != null && a.mainBody != null) origin -= a.mainBody.position + a.pos;
+    }
+
     // ---- one physics step ----
 
     public static void Tick(double dt)
     {
         double ut = Planetarium.GetUniversalTime();
+        Recentre();
         foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
             if (v.state != Vessel.State.DEAD && v.parts.Count > 0) Step(v, dt, ut);
         Docking();
@@ -431,6 +443,7 @@ public static class FlightModel
 
     public static void Rails(double ut)
     {
+        Recentre();
         foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
         {
             if (v.state == Vessel.State.DEAD || v.parts.Count == 0) continue;
