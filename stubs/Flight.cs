@@ -189,13 +189,13 @@ public static class FlightModel
         return !b.atmosphere || h >= b.atmosphereDepth ? 0 : b.atmospherePressureSeaLevel * Math.Exp(-Math.Max(h, 0) * 12.5 / b.atmosphereDepth);
     }
 
-    // Drag on the air speed; chutes open in air once armed and fully low down.
+    // Drag on the air speed; armed chutes open partly in air below 300 m/s, fully low down.
     static Vector3d Drag(Vessel v, double dt)
     {
         double p = Pressure(v), area = 0.6 + 0.05 * v.parts.Count;
         foreach (var c in v.FindPartModulesImplementing<ModuleParachute>())
         {
-            if (c.deploymentState == ModuleParachute.deploymentStates.ACTIVE && p > 0.04 * 101.325) c.deploymentState = ModuleParachute.deploymentStates.SEMIDEPLOYED;
+            if (c.deploymentState == ModuleParachute.deploymentStates.ACTIVE && p > 0.04 * 101.325 && v.srfSpeed < 300) c.deploymentState = ModuleParachute.deploymentStates.SEMIDEPLOYED;
             if (c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED && v.radarAltitude < c.deployAltitude) c.deploymentState = ModuleParachute.deploymentStates.DEPLOYED;
             if (c.deploymentState == ModuleParachute.deploymentStates.SEMIDEPLOYED) area += c.area * 0.1;
             if (c.deploymentState == ModuleParachute.deploymentStates.DEPLOYED) area += c.area;
