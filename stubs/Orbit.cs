@@ -64,21 +64,22 @@ public partial class Orbit
         double nu = Math.Atan2(Vector3d.Dot(r, q), Vector3d.Dot(r, p));
         LAN = (lan / D + 360) % 360;
         argumentOfPeriapsis = (w / D + 360) % 360;
-        if (e < 1)
-        {
-            double E = Math.Atan2(Math.Sqrt(1 - e * e) * Math.Sin(nu), e + Math.Cos(nu));
-            meanAnomalyAtEpoch = E - e * Math.Sin(E);
-        }
-        else
-        {
-            double H = 2 * Atanh(Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2));
-            meanAnomalyAtEpoch = e * Math.Sinh(H) - H;
-        }
+        meanAnomalyAtEpoch = MeanFromTrue(nu);
         epoch = StartUT = ut;
         Init();
     }
 
-    static double Atanh(double x) { return 0.5 * Math.Log((1 + x) / (1 - x)); }
+    double MeanFromTrue(double nu)
+    {
+        double e = eccentricity;
+        if (e < 1)
+        {
+            double E = Math.Atan2(Math.Sqrt(1 - e * e) * Math.Sin(nu), e + Math.Cos(nu));
+            return E - e * Math.Sin(E);
+        }
+        double x = Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2), H = Math.Log((1 + x) / (1 - x));
+        return e * Math.Sinh(H) - H;
+    }
     static double Mod(double x, double m) { x %= m; return x < 0 ? x + m : x; }
 
     double MeanAt(double ut) { return meanAnomalyAtEpoch + mm * (ut - epoch); }
@@ -147,19 +148,7 @@ public partial class Orbit
         double nu = Math.Acos(c), best = double.NaN;
         for (int k = 0; k < 2; k++, nu = -nu)
         {
-            double M, t;
-            if (e < 1)
-            {
-                double E = Math.Atan2(Math.Sqrt(1 - e * e) * Math.Sin(nu), e + Math.Cos(nu));
-                M = E - e * Math.Sin(E);
-                t = ut + Mod(M - MeanAt(ut), TwoPi) / mm;
-            }
-            else
-            {
-                double H = 2 * Atanh(Math.Sqrt((e - 1) / (e + 1)) * Math.Tan(nu / 2));
-                M = e * Math.Sinh(H) - H;
-                t = epoch + (M - meanAnomalyAtEpoch) / mm;
-            }
+            double M = MeanFromTrue(nu), t = e < 1 ? ut + Mod(M - MeanAt(ut), TwoPi) / mm : epoch + (M - meanAnomalyAtEpoch) / mm;
             if (t > ut && !(t >= best)) best = t;
         }
         return best;
@@ -230,25 +219,14 @@ public partial class PatchedConicSolver
             if (te < end) { end = te; hit = c; }
         }
         p.EndUT = end;
-        Orbit q = new Orbit();
-        if (hit != null)
-        {
-            p.patchEndTransition = Orbit.PatchTransitionType.ENCOUNTER;
-            q.UpdateFromStateVectors(p.getRelativePositionAtUT(end) - hit.orbit.getRelativePositionAtUT(end),
-                p.getOrbitalVelocityAtUT(end) - hit.orbit.getOrbitalVelocityAtUT(end), hit, end);
-        }
-        else if (!double.IsNaN(tEsc))
-        {
-            p.patchEndTransition = Orbit.PatchTransitionType.ESCAPE;
-            q.UpdateFromStateVectors(p.getRelativePositionAtUT(end) + b.orbit.getRelativePositionAtUT(end),
-                p.getOrbitalVelocityAtUT(end) + b.orbit.getOrbitalVelocityAtUT(end), b.referenceBody, end);
-        }
-        else
-        {
-            p.patchEndTransition = Orbit.PatchTransitionType.FINAL;
-            return;
-        }
-        if (left <= 1) return;
+        p.patchEndTransition = hit != null ? Orbit.PatchTransitionType.ENCOUNTER
+            : !double.IsNaN(tEsc) ? Orbit.PatchTransitionType.ESCAPE : Orbit.PatchTransitionType.FINAL;
+        if (p.patchEndTransition == Orbit.PatchTransitionType.FINAL || left <= 1) return;
+        // The state carried into the next body's frame: minus the child's, or plus our body's.
+        Orbit q = new Orbit(), shift = hit != null ? hit.orbit : b.orbit;
+        double sign = hit != null ? -1 : 1;
+        q.UpdateFromStateVectors(p.getRelativePositionAtUT(end) + shift.getRelativePositionAtUT(end) * sign,
+            p.getOrbitalVelocityAtUT(end) + shift.getOrbitalVelocityAtUT(end) * sign, hit ?? b.referenceBody, end);
         p.nextPatch = q;
         Follow(q, hit == null ? b : null, left - 1);
     }
@@ -264,16 +242,17 @@ public partial class PatchedConicSolver
         double soi = c.sphereOfInfluence;
         if (p.PeR > co.ApR + soi || (p.eccentricity < 1 && p.ApR < co.PeR - soi)) return double.PositiveInfinity;
         double vmax = p.getOrbitalSpeedAtDistance(p.PeR) + co.getOrbitalSpeedAtDistance(co.PeR), minStep = (t1 - t0) / 400;
+        Func<double, double> gap = t => (p.getRelativePositionAtUT(t) - co.getRelativePositionAtUT(t)).magnitude - soi;
         for (double t = t0, prev = t0; ;)
         {
-            double d = (p.getRelativePositionAtUT(t) - co.getRelativePositionAtUT(t)).magnitude - soi;
+            double d = gap(t);
             if (d <= 0)
             {
                 double lo = prev, hi = t;
                 while (hi - lo > 0.01)
                 {
                     double m = (lo + hi) / 2;
-                    if ((p.getRelativePositionAtUT(m) - co.getRelativePositionAtUT(m)).magnitude <= soi) hi = m; else lo = m;
+                    if (gap(m) <= 0) hi = m; else lo = m;
                 }
                 return hi;
             }
