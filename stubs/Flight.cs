@@ -92,7 +92,12 @@ public static class FlightModel
             v.situation = v.mainBody.ocean && v.terrainAltitude < 0 ? Vessel.Situations.SPLASHED : Vessel.Situations.LANDED;
             Refresh(v);
         }
-        if (ut - v.dvAt > 1) v.dvDirty = true;
+        // once a second: the delta-v readout, and the active ship's patches ahead
+        if (ut - v.dvAt > 1)
+        {
+            v.dvDirty = true;
+            if (v == FlightGlobals.ActiveVessel) v.patchedConicSolver.UpdateFlightPlan();
+        }
     }
 
     static Vector3d Gravity(Vessel v) { return v.pos * (-v.mainBody.gravParameter / Math.Pow(v.pos.sqrMagnitude, 1.5)); }
@@ -117,26 +122,22 @@ public static class FlightModel
 
     // ---- resources ----
 
-    // Takes units of a resource from the parts, each in proportion to what it holds; returns the
-    // units there were.
-    static double Draw(IEnumerable<Part> set, int id, double units)
+    // Takes units of a resource from the parts, each in proportion to what it holds.
+    static void Draw(IEnumerable<Part> set, int id, double units)
     {
         var rs = new List<PartResource>();
         double have = 0;
         foreach (Part p in set) { var r = p.Resources.Get(id); if (r != null && r.flowState && r.amount > 0) { rs.Add(r); have += r.amount; } }
-        if (units > 0 && have > 0 && !CheatOptions.InfinitePropellant)
-        {
-            double f = Math.Min(1, units / have);
-            foreach (var r in rs) r.amount -= r.amount * f;
-        }
-        return have;
+        if (units <= 0 || have <= 0) return;
+        double f = Math.Min(1, units / have);
+        foreach (var r in rs) r.amount -= r.amount * f;
     }
 
     // Burns mass t of the propellant mix for an engine on part p; returns the share it got (0..1).
     static double Burn(Part p, List<Propellant> props, double mass)
     {
         double perUnit = 0, share = 1;
-        foreach (var pr in props) perUnit += pr.ratio * Res(pr.name).Density;
+        foreach (var pr in props) perUnit += pr.ratio * PartResource.DensityOf(pr.name);
         double k = perUnit > 0 ? mass / perUnit : 0;
         foreach (var pr in props)
         {
@@ -145,11 +146,9 @@ public static class FlightModel
             if (CheatOptions.InfinitePropellant && max > 0) have = double.MaxValue;
             share = Math.Min(share, have <= 1e-9 ? 0 : k > 0 ? have / (pr.ratio * k) : 1);
         }
-        if (share > 0) foreach (var pr in props) Draw(p.FlowSet(pr.GetFlowMode()), pr.id, pr.ratio * k * share);
+        if (share > 0 && !CheatOptions.InfinitePropellant) foreach (var pr in props) Draw(p.FlowSet(pr.GetFlowMode()), pr.id, pr.ratio * k * share);
         return share;
     }
-
-    static PartResource Res(string name) { return new PartResource { resourceName = name }; }
 
     // ---- forces (world axes, kN) ----
 
@@ -324,17 +323,15 @@ public static class FlightModel
 
     // ---- the ground ----
 
-    // Rotation rate vector of a body (rad/s, eastward).
-    static readonly Dictionary<CelestialBody, Vector3d> axes = new Dictionary<CelestialBody, Vector3d>();
+    // The body's rotation axis, signed so that axis x r points east.
     static Vector3d Axis(CelestialBody b)
     {
-        Vector3d a;
-        if (axes.TryGetValue(b, out a)) return a;
-        a = (b.GetWorldSurfacePosition(90, 0, 0) - b.position).normalized;
+        Vector3d a = (b.GetWorldSurfacePosition(90, 0, 0) - b.position).normalized;
         Vector3d p0 = b.GetWorldSurfacePosition(0, 0, 0), p1 = b.GetWorldSurfacePosition(0, 1, 0);
-        if (Vector3d.Dot(Vector3d.Cross(a, p0 - b.position), p1 - p0) < 0) a = -a;   // so that a x r points east
-        return axes[b] = a;
+        return Vector3d.Dot(Vector3d.Cross(a, p0 - b.position), p1 - p0) < 0 ? -a : a;
     }
+
+    // Rotation rate vector of a body (rad/s).
     static Vector3d Spin(CelestialBody b) { return b.rotates && b.rotationPeriod > 0 ? Axis(b) * (2 * Math.PI / b.rotationPeriod) : Vector3d.zero; }
 
     static QuaternionD SurfaceFrame(CelestialBody b, Vector3d up)
@@ -565,7 +562,7 @@ public static class FlightModel
             {
                 double ispV = Math.Max(e.atmosphereCurve.Evaluate(0), 1), t = e.maxThrust * e.thrustPercentage / 100, md = t / (ispV * G0), per = 0;
                 fv += t; fa += md * e.atmosphereCurve.Evaluate(1) * G0; fn += md * e.atmosphereCurve.Evaluate((float)atm) * G0; mdot += md;
-                foreach (var pr in e.propellants) per += pr.ratio * Res(pr.name).Density;
+                foreach (var pr in e.propellants) per += pr.ratio * PartResource.DensityOf(pr.name);
                 foreach (var pr in e.propellants)
                 {
                     double u; rate.TryGetValue(pr.name, out u); rate[pr.name] = u + md * pr.ratio / per;

@@ -23,20 +23,19 @@ public partial class PartResource
     public PartResourceDefinition info = new PartResourceDefinition();
     public bool flowState = true;
 
+    internal double Density { get { return DensityOf(resourceName); } }
+
     // tonnes per unit
-    internal double Density
+    internal static double DensityOf(string name)
     {
-        get
+        switch (name)
         {
-            switch (resourceName)
-            {
-                case "LiquidFuel": case "Oxidizer": return 0.005;
-                case "MonoPropellant": return 0.004;
-                case "SolidFuel": return 0.0075;
-                case "XenonGas": return 0.0001;
-                case "Ablator": return 0.001;
-                default: return 0;
-            }
+            case "LiquidFuel": case "Oxidizer": return 0.005;
+            case "MonoPropellant": return 0.004;
+            case "SolidFuel": return 0.0075;
+            case "XenonGas": return 0.0001;
+            case "Ablator": return 0.001;
+            default: return 0;
         }
     }
 }
@@ -218,7 +217,15 @@ public partial class ModuleRCS : PartModule, ITorqueProvider
     public List<Transform> thrusterTransforms = new List<Transform>();
     public List<Propellant> propellants = new List<Propellant>();
     internal float isp = 240;
-    internal double Force { get { return isEnabled ? thrusterPower * Math.Max(1, thrusterTransforms.Count) / 4.0 : 0; } }
+    internal double Force
+    {
+        get
+        {
+            double have = 0, max;
+            if (isEnabled && propellants.Count > 0) part.GetConnectedResourceTotals(propellants[0].id, propellants[0].GetFlowMode(), out have, out max, true);
+            return have > 0 ? thrusterPower * Math.Max(1, thrusterTransforms.Count) / 4.0 : 0;
+        }
+    }
     public void GetPotentialTorque(out Vector3 pos, out Vector3 neg)
     {
         double f = Force, a = FlightModel.Arm(part);
