@@ -45,6 +45,12 @@ public static class FlightModel
     static void Step(Vessel v, double dt, double ut)
     {
         v.packed = false;
+        // once a second: the delta-v readout, and the active ship's patches ahead
+        if (ut - v.dvAt > 1)
+        {
+            v.dvDirty = true;
+            if (v == FlightGlobals.ActiveVessel) v.patchedConicSolver.UpdateFlightPlan();
+        }
         Feedback(v);
         v.UpdateResourceSetsIfDirty();
         FlightCtrlState s = new FlightCtrlState();
@@ -91,12 +97,6 @@ public static class FlightModel
             SetDown(v, false);
             v.situation = v.mainBody.ocean && v.terrainAltitude < 0 ? Vessel.Situations.SPLASHED : Vessel.Situations.LANDED;
             Refresh(v);
-        }
-        // once a second: the delta-v readout, and the active ship's patches ahead
-        if (ut - v.dvAt > 1)
-        {
-            v.dvDirty = true;
-            if (v == FlightGlobals.ActiveVessel) v.patchedConicSolver.UpdateFlightPlan();
         }
     }
 
