@@ -333,8 +333,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
 
     internal Vector3d WorldPos(Part p) { return mainBody.position + pos + rot * (p.localPos - com); }
 
-    // Turns the tree so that p is its root.
-    void Reroot(Part p)
+    // Turns p's tree so that p is its root.
+    static void Reroot(Part p)
     {
         var chain = new List<Part>();
         for (Part c = p; c != null; c = c.parent) chain.Add(c);
@@ -345,7 +345,6 @@ public partial class Vessel : MonoBehaviour, ITargetable
             chain[i + 1].parent = chain[i];
         }
         p.parent = null;
-        rootPart = p;
     }
 
     // ---- save file ----
