@@ -368,6 +368,19 @@ public static class FlightModel
         Hold(v);
     }
 
+    // After a split on the ground: a piece left standing stays down, one above it flies (falls).
+    internal static void Settle(Vessel v)
+    {
+        bool down = v.LandedOrSplashed;
+        var sit = v.situation;
+        v.LandedOrSplashed = false;
+        Refresh(v);
+        if (!down) return;
+        double surf = v.mainBody.ocean ? Math.Max(v.terrainAltitude, 0) : v.terrainAltitude;
+        if (v.altitude - surf - Bottom(v) < 0.3) { SetDown(v, false); v.situation = sit; Refresh(v); }
+        else v.situation = Vessel.Situations.FLYING;
+    }
+
     static void Hold(Vessel v)
     {
         var b = v.mainBody;

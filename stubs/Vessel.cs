@@ -287,11 +287,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
         Rebuild(); nv.Rebuild();
         Register(nv);
         if (FlightGlobals.ActiveVessel == this && follow) FlightGlobals.ForceSetActiveVessel(nv);
-        foreach (Vessel v in new[] { this, nv })
-        {
-            if (v.LandedOrSplashed) FlightModel.SetDown(v, false);
-            FlightModel.Refresh(v);
-        }
+        FlightModel.Settle(this);
+        FlightModel.Settle(nv);
         return nv;
     }
 
