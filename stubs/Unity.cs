@@ -1,6 +1,7 @@
 /*
  * Stand-in for Unity's engine objects, written for this add-on: objects, components, transforms,
- * logging, time, screen, input and textures. It is not Unity.
+ * logging, time, screen, input, cameras and textures. It is not Unity. The game host (Host.cs)
+ * advances the clocks, feeds the keys and destroys objects as Unity's player loop would.
  */
 using System;
 using System.Collections.Generic;
@@ -9,11 +10,12 @@ namespace UnityEngine
 {
     public partial class Object
     {
-        internal bool destroyed;
+        internal bool dead, kept;
         public HideFlags hideFlags;
         public string name;
-        public static void Destroy(Object o) { if (o != null) o.destroyed = true; }
-        public static void DontDestroyOnLoad(Object o) { }
+        internal virtual bool destroyed { get { return dead; } }
+        public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) o.dead = true; }
+        public static void DontDestroyOnLoad(Object o) { if (!ReferenceEquals(o, null)) o.kept = true; }
         public static bool operator ==(Object a, Object b)
         {
             bool an = ReferenceEquals(a, null) || a.destroyed, bn = ReferenceEquals(b, null) || b.destroyed;
@@ -38,6 +40,8 @@ namespace UnityEngine
     {
         public GameObject gameObject;
         public Transform transform;
+        // A component dies with its game object.
+        internal override bool destroyed { get { return dead || (!ReferenceEquals(gameObject, null) && gameObject.dead); } }
     }
 
     public partial class Behaviour : Component { public bool enabled = true; }
@@ -67,7 +71,13 @@ namespace UnityEngine
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
-        internal static void Deliver(string text, string trace, LogType type) { var h = logMessageReceived; if (h != null) h(text, trace, type); }
+        internal static int mainThread = -1;
+        // Unity delivers only the main thread's log lines to this event.
+        internal static void Deliver(string text, string trace, LogType type)
+        {
+            var h = logMessageReceived;
+            if (h != null && System.Threading.Thread.CurrentThread.ManagedThreadId == mainThread) h(text, trace, type);
+        }
     }
 
     public static partial class Debug
@@ -76,7 +86,7 @@ namespace UnityEngine
         public static void Log(object m) { Printer(m + ""); Application.Deliver(m + "", "", LogType.Log); }
         public static void LogWarning(object m) { Printer(m + ""); Application.Deliver(m + "", "", LogType.Warning); }
         public static void LogError(object m) { Printer(m + ""); Application.Deliver(m + "", "", LogType.Error); }
-        public static void LogException(Exception e) { Printer(e + ""); Application.Deliver(e.Message, e.StackTrace, LogType.Exception); }
+        public static void LogException(Exception e) { Printer(e + ""); Application.Deliver(e.GetType().Name + ": " + e.Message, e.StackTrace, LogType.Exception); }
     }
 
     public static partial class Time
@@ -95,6 +105,19 @@ namespace UnityEngine
         public static Vector3 mousePosition;
         public static bool GetKey(KeyCode k) { return held.Contains(k); }
         public static bool GetKeyDown(KeyCode k) { return pressed.Contains(k); }
+    }
+
+    public partial class Camera : Behaviour
+    {
+        public float fieldOfView = 60;
+        // A pinhole projection: screen pixels from the bottom left, z = depth along the view.
+        public Vector3 WorldToScreenPoint(Vector3 p)
+        {
+            Vector3 d = Quaternion.Inverse(transform.rotation) * (p - transform.position);
+            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
+            if (d.z <= 0) return new Vector3(0, 0, d.z);
+            return new Vector3(Screen.width / 2f + d.x / d.z * f, Screen.height / 2f + d.y / d.z * f, d.z);
+        }
     }
 
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4 }
