@@ -428,6 +428,8 @@ public partial class Host
         lock (ScreenMessages.shown)
             foreach (var m in ScreenMessages.shown)
                 if (m.Value > Time.realtimeSinceStartup) sb.AppendLine("» " + m.Key);
+        var b = ApplicationLauncher.Instance != null ? ApplicationLauncher.Instance.buttons.FirstOrDefault() : null;
+        if (b != null) sb.AppendLine("(toolbar button " + (b.on ? "lit" : "dark") + ")");
         var lines = Imgui.lastScreen != null ? Imgui.lastScreen.Lines() : new List<string>();
         if (lines.Count == 0) sb.AppendLine("(no window open)");
         foreach (var l in lines) sb.AppendLine(l);
