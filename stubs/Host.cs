@@ -232,6 +232,7 @@ public partial class Host
             revertPending = false;
             EndFlight();
             StartFlight();
+            Frame();
         }
     }
 
