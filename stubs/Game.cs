@@ -203,7 +203,11 @@ public static partial class ScreenMessages
     public static void PostScreenMessage(string msg, float seconds, ScreenMessageStyle style = ScreenMessageStyle.UPPER_CENTER)
     {
         Debug.Printer("[screen] " + msg);
-        lock (shown) shown.Add(new KeyValuePair<string, float>(msg, Time.realtimeSinceStartup + seconds));
+        lock (shown)
+        {
+            shown.RemoveAll(m => m.Value < Time.realtimeSinceStartup);
+            shown.Add(new KeyValuePair<string, float>(msg, Time.realtimeSinceStartup + seconds));
+        }
     }
 }
 
