@@ -56,6 +56,22 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("+"));
             Assert.Contains("[Copy debug report]", h.Screen());
             Assert.StartsWith("No button", h.Click("No such thing"));
+            Assert.True(InputLockManager.lockStack.ContainsKey("KerbalAutoPilot_lock"));   // the pointer was on the window
+            h.Run(0.5);
+            Assert.False(InputLockManager.lockStack.ContainsKey("KerbalAutoPilot_lock"));
+        }
+
+        [Fact]
+        public void TheMapShowsTheLandingTarget()
+        {
+            var h = Start();
+            h.Click("Land");
+            h.Click("KSC");
+            Assert.DoesNotContain("Landing target: KSC", h.Screen());
+            h.ToggleMap();
+            Assert.Contains("Landing target: KSC", h.Screen());
+            h.Click("Show the landing target on the map");
+            Assert.DoesNotContain("Landing target: KSC", h.Screen());
         }
 
         [Fact]
@@ -104,6 +120,26 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(105000, Funding.Instance.Funds);
             Assert.Equal(112, ResearchAndDevelopment.Instance.Science);
             Assert.Equal(13, Reputation.CurrentRep);
+        }
+
+        [Fact]
+        public void QuicksaveHoldsTheRunningMissionAndReloadingResumesIt()
+        {
+            var h = Start();
+            h.Click("Mun");
+            Assert.Null(h.Click("GO TO MUN"));
+            h.Run(5);
+            h.Click("Warp");
+            Assert.Null(h.Click("Quicksave"));
+            var game = ConfigNode.Load(KSPUtil.ApplicationRootPath + "quicksave.sfs").GetNode("GAME");
+            var scen = Array.Find(game.GetNodes("SCENARIO"), n => n.GetValue("name") == "KapScenario");
+            Assert.Equal("Mun", scen.GetNode("MISSION").GetValue("dest"));
+            h.Run(5);
+            var back = Host.Load(KSPUtil.ApplicationRootPath + "quicksave.sfs");
+            Assert.False(back.Busy);
+            back.Run(3);
+            Assert.Equal("MISSION", Core.Instance.ActiveName);
+            Assert.Contains("carrying on the mission to Mun", back.Screen());
         }
 
         [Fact]
