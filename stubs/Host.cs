@@ -111,7 +111,6 @@ public partial class Host
         var vessels = nodes.Select(Vessel.Load).ToList();
         int a = Math.Max(0, Math.Min((int)Num(game, "ACTIVE"), nodes.Length - 1));
         FlightGlobals.ActiveVessel = vessels.Count > 0 ? vessels[a] : null;
-        if (nodes.Length > 0 && nodes[a].HasValue("stage")) StageManager.CurrentStage = (int)Num(nodes[a], "stage");
         FlightInputHandler.state = new FlightCtrlState();
         TimeWarp.fetch = new TimeWarp();
         TimeWarp.WarpMode = TimeWarp.Modes.HIGH;
@@ -286,12 +285,7 @@ public partial class Host
             var n = g.AddNode("WAYPOINT");
             n.AddValue("body", w.Body.bodyName); n.AddValue("lat", w.Latitude); n.AddValue("lon", w.Longitude);
         }
-        foreach (var v in vessels)
-        {
-            var n = g.AddNode("VESSEL");
-            v.Save(n);
-            if (v == FlightGlobals.ActiveVessel && !n.HasValue("stage")) n.AddValue("stage", StageManager.CurrentStage);
-        }
+        foreach (var v in vessels) v.Save(g.AddNode("VESSEL"));
         foreach (var s in scenarios)
         {
             var n = g.AddNode("SCENARIO");
