@@ -103,7 +103,6 @@ public partial class Host
         HighLogic.CurrentGame = new Game();
         HighLogic.LoadedScene = GameScenes.FLIGHT;
         Planetarium.UT = Num(game, "UT");
-        FlightGlobals.Bodies.Clear();
         SolarSystem.Build();
         FlightGlobals.Vessels.Clear();
         FlightGlobals.VesselsLoaded.Clear();
