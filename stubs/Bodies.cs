@@ -30,15 +30,20 @@ public partial class CelestialBody : MonoBehaviour, ITargetable
     public List<CelestialBody> orbitingBodies = new List<CelestialBody>();
     internal double relief, seed;
     double posUT = double.NaN;
-    Vector3d pos;
+    Vector3d pos, posOrigin;
 
-    /// <summary>World position at Planetarium.UT: the parent's position plus the orbit's.</summary>
+    /// <summary>World position at Planetarium.UT: the parent's position plus the orbit's; the
+    /// root sits at the flight model's floating origin.</summary>
     public Vector3d position
     {
         get
         {
-            if (orbit == null) return Vector3d.zero;
-            if (posUT != Planetarium.UT) { posUT = Planetarium.UT; pos = referenceBody.position + orbit.getRelativePositionAtUT(posUT); }
+            if (orbit == null) return FlightModel.origin;
+            if (posUT != Planetarium.UT || posOrigin != FlightModel.origin)
+            {
+                posUT = Planetarium.UT; posOrigin = FlightModel.origin;
+                pos = referenceBody.position + orbit.getRelativePositionAtUT(posUT);
+            }
             return pos;
         }
     }

@@ -116,5 +116,19 @@ namespace KerbalAutoPilot.Tests
             Assert.InRange((pod.vessel.CoMD - lander.vessel.CoMD).magnitude, 10, 40);
             Assert.InRange((pod.vessel.obt_velocity - lander.vessel.obt_velocity).magnitude, 1.5, 2.5);   // the lander's RCS backs it off at 2 m/s
         }
+        [Fact]
+        public void DockerFliesOurPortOntoTheTargetsSideAndTheShipsBecomeOne()
+        {
+            var h = Fly(Game(Ship("Chaser", "Kerbin", 700000, 0, 0, Pod("crew = Val;") + P("Port", 0, 0.05, 0.9, Port) + P("Rcs", 0, 0.05, -0.5, Rcs)),
+                Ship("Station", "Kerbin", 700000, 0, 40 / 700000.0, Pod("") + "PART {;name = Port;title = Port;parent = 0;mass = 0.05;pos = 0.9,0,0;rot = 0,0,-0.7071068,0.7071068;" + Port + "};")));
+            var chaser = FlightGlobals.ActiveVessel;
+            var theirs = FlightGlobals.Vessels.Find(v => v.vesselName == "Station").FindPartModulesImplementing<ModuleDockingNode>()[0];
+            var ours = chaser.FindPartModulesImplementing<ModuleDockingNode>()[0];
+            Assert.Null(h.Target("Station")); Assert.Null(h.Click("Docking")); Assert.Null(h.Click("DOCK"));
+            Assert.True(h.Idle(900));
+            Assert.Contains("Docked!", h.Status());
+            Assert.Same(chaser, theirs.vessel); Assert.Same(theirs, ours.otherNode); Assert.Same(ours, theirs.otherNode);
+            Assert.Null(FlightGlobals.Vessels.Find(v => v.vesselName == "Station")); Assert.Equal(5, chaser.parts.Count);
+        }
     }
 }
