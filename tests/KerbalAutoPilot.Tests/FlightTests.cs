@@ -116,6 +116,7 @@ namespace KerbalAutoPilot.Tests
             Assert.InRange((pod.vessel.CoMD - lander.vessel.CoMD).magnitude, 10, 40);
             Assert.InRange((pod.vessel.obt_velocity - lander.vessel.obt_velocity).magnitude, 1.5, 2.5);   // the lander's RCS backs it off at 2 m/s
         }
+
         [Fact]
         public void DockerFliesOurPortOntoTheTargetsSideAndTheShipsBecomeOne()
         {
