@@ -9,46 +9,34 @@ namespace KerbalAutoPilot.Tests
     // Flying jobs on ships in the stand-in's flight model, started from the window as the player would.
     public class FlightTests
     {
-        static Host Fly(string game)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "kap-fly-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "s.sfs"), game.Replace(";", "\n"));
-            return Host.Load(Path.Combine(dir, "s.sfs"));
-        }
+        internal static Host Fly(string game) { return TestGame.Load(game.Replace(";", "\n")); }
 
         // Save text: a PART, a MODULE, a full RESOURCE, a ship in a circular orbit, a game.
-        static string P(string title, int parent, double mass, double y, string more = "", int istg = 0)
+        internal static string P(string title, int parent, double mass, double y, string more = "", int istg = 0)
         {
             return "PART {;name = " + title + ";title = " + title + ";parent = " + parent + ";istg = " + istg + ";mass = " + mass + ";pos = 0," + y + ",0;" + more + "};";
         }
-        static string M(string name, string fields = "") { return "MODULE {;name = " + name + ";" + fields + "};"; }
-        static string R(string name, double n) { return "RESOURCE {;name = " + name + ";amount = " + n + ";maxAmount = " + n + ";};"; }
-        static string Pod(string crew, double mass = 0.84)
+        internal static string M(string name, string fields = "") { return "MODULE {;name = " + name + ";" + fields + "};"; }
+        internal static string R(string name, double n) { return "RESOURCE {;name = " + name + ";amount = " + n + ";maxAmount = " + n + ";};"; }
+        internal static string Pod(string crew, double mass = 0.84)
         {
             return P("Pod", -1, mass, 0, "capacity = 3;" + crew + M("ModuleCommand") + M("ModuleReactionWheel", "PitchTorque = 10;YawTorque = 10;RollTorque = 10;")
                 + R("ElectricCharge", 300) + R("MonoPropellant", 60));
         }
-        static readonly string Fuel = R("LiquidFuel", 180) + R("Oxidizer", 220), Port = M("ModuleDockingNode"), Rcs = M("ModuleRCS", "thrusters = 16;");
-        static readonly string Engine = M("ModuleEngines", "maxThrust = 60;isp = 345;");
-        static string Ship(string name, string body, double sma, double ecc, double mna, string parts, int stage = 0)
+        internal static readonly string Fuel = R("LiquidFuel", 180) + R("Oxidizer", 220), Port = M("ModuleDockingNode"), Rcs = M("ModuleRCS", "thrusters = 16;");
+        internal static readonly string Engine = M("ModuleEngines", "maxThrust = 60;isp = 345;");
+        internal static string Ship(string name, string body, double sma, double ecc, double mna, string parts, int stage = 0)
         {
             return "VESSEL {;name = " + name + ";sit = ORBITING;body = " + body + ";stage = " + stage + ";ORBIT {;SMA = " + sma + ";ECC = " + ecc
                 + ";MNA = " + mna + ";EPH = 0;body = " + body + ";};" + parts + "};";
         }
-        static string Game(params string[] ships) { return "GAME {;UT = 0;ACTIVE = 0;" + string.Concat(ships) + "}"; }
+        internal static string Game(params string[] ships) { return "GAME {;UT = 0;ACTIVE = 0;" + string.Concat(ships) + "}"; }
 
-        static string Pad()
-        {
-            string d = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(d, "example/pad.sfs"))) d = Path.GetDirectoryName(d);
-            return File.ReadAllText(Path.Combine(d, "example/pad.sfs"));
-        }
 
         [Fact]
         public void AscentStagesTheDryFirstStageOffAndReachesOrbit()
         {
-            var h = Fly(Pad());
+            var h = Fly(TestGame.Pad());
             var rows = Budget.Stages(FlightGlobals.ActiveVessel);
             Assert.Equal(new[] { 2, 1 }, rows.Select(r => r.stage));
             Assert.InRange(rows[0].vac, 1900, 2300);                        // Isp 320 s, 12.3 t -> 6.3 t

@@ -12,13 +12,8 @@ namespace KerbalAutoPilot.Tests
         // The sample save in a fresh game folder of its own (settings and PluginData go beside it).
         internal static Host Start(string extra = "")
         {
-            string dir = Path.Combine(Path.GetTempPath(), "kap-win-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string pad = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(pad, "example/pad.sfs"))) pad = Path.GetDirectoryName(pad);
-            string text = File.ReadAllText(Path.Combine(pad, "example/pad.sfs"));
-            File.WriteAllText(Path.Combine(dir, "pad.sfs"), text.Insert(text.IndexOf('{') + 1, "\n" + extra + "\n"));
-            return Host.Load(Path.Combine(dir, "pad.sfs"));
+            string text = TestGame.Pad();
+            return TestGame.Load(text.Insert(text.IndexOf('{') + 1, "\n" + extra + "\n"));
         }
 
         [Fact]
