@@ -39,8 +39,8 @@ namespace KerbalAutoPilot.Tests
             var h = Fly(TestGame.Pad());
             var rows = Budget.Stages(FlightGlobals.ActiveVessel);
             Assert.Equal(new[] { 2, 1 }, rows.Select(r => r.stage));
-            Assert.InRange(rows[0].vac, 1900, 2300);                        // Isp 320 s, 12.3 t -> 6.3 t
-            Assert.InRange(rows[1].vac, 2100, 2500);
+            Assert.InRange(rows[0].vac, 1900, 2300);                        // Isp 320 s, 16.9 t -> 8.9 t
+            Assert.InRange(rows[1].vac, 3200, 3700);
             Assert.True(rows[0].asl < rows[0].vac);
             Assert.Null(h.Click("Launch"));
             Assert.Null(h.Click("LAUNCH"));
@@ -52,7 +52,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(1, StageManager.CurrentStage);
             Assert.DoesNotContain(v.parts, p => p.partInfo.title == "Lower Engine");
             Assert.Contains(FlightGlobals.Vessels, o => o != v && o.parts.Exists(p => p.partInfo.title == "Lower Engine"));
-            Assert.InRange(Budget.Stages(v)[0].vac, 500, 2000);             // the upper stage has some left
+            Assert.InRange(Budget.Stages(v)[0].vac, 1500, 2600);             // the upper stage has some left
         }
 
         [Fact]
