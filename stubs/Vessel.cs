@@ -410,6 +410,8 @@ public partial class Vessel : MonoBehaviour, ITargetable
         }
         v.lastUT = ut;
         FlightModel.Refresh(v);
+        // SAS saved on holds the attitude the ship loads with.
+        v.Autopilot.SAS.LockRotation(v.ReferenceTransform.rotation);
         Register(v);
         return v;
     }
