@@ -818,12 +818,12 @@ namespace KerbalAutoPilot
                         // ascent finishes here instead.
                         if (!topUp && !c.cfg.circNow && V.orbit.ApA >= targetAlt - Math.Max(1000, targetAlt * 0.015))
                         {
+                            c.EndCoastWarp();
                             if (!autoCirc)
                             {
                                 Finish("Apoapsis set — circularize when ready");
                                 break;
                             }
-                            c.EndCoastWarp();
                             Planner.ClearNodes(V);
                             Planner.CircularizeAtAp(V);
                             c.exec.Start();
