@@ -170,7 +170,7 @@ public partial class Host
     /// <summary>
     /// One frame: Start for new behaviours, one physics tick (FixedUpdate, then the flight model)
     /// or one on-rails step, Update, then the OnGUI passes: Layout, the player's pending input,
-    /// Repaint. A revert asked for during the frame happens at its end.
+    /// Layout, Repaint. A revert asked for during the frame happens at its end.
     /// </summary>
     public void Frame()
     {
@@ -220,6 +220,8 @@ public partial class Host
         Gui(EventType.Layout);
         if (a != null) Gui(a.kind == "click" ? EventType.MouseUp : EventType.KeyDown);
         else if (key != KeyCode.None) Gui(EventType.KeyDown);
+        // As in Unity, every event (the Repaint too) comes with its own Layout pass.
+        if (a != null || key != KeyCode.None) Gui(EventType.Layout);
         Gui(EventType.Repaint);
         Imgui.act = null;
         key = KeyCode.None;
