@@ -48,6 +48,7 @@ bool Do(string line)
         case "click": err = w.Length > 2 && int.TryParse(w[^1], out int n) ? host.Click(head, n) : host.Click(rest); break;
         case "type": err = host.Type(head, w[^1]); break;
         case "slide": err = host.Slide(head, float.Parse(w[^1], CultureInfo.InvariantCulture)); break;
+        case "drag": err = host.Drag(float.Parse(w[1], CultureInfo.InvariantCulture), float.Parse(w[2], CultureInfo.InvariantCulture)); break;
         case "key": err = Enum.TryParse(w[1], true, out KeyCode k) ? host.Key(k, w.Length > 2 && w[2] == "alt") : "Unknown key " + w[1]; break;
         case "toolbar": err = host.Toolbar(); break;
         case "map": err = host.ToggleMap(); break;

@@ -138,6 +138,8 @@ namespace UnityEngine
         internal static readonly Stack<Ctl> open = new Stack<Ctl>();
         internal static GuiAction act;
         internal static Rect windowRect;
+        internal static float windowAlpha;
+        internal static bool dragged;
 
         internal static bool Acting { get { return act != null && !act.done && Event.current.type != EventType.Layout && Event.current.type != EventType.Repaint; } }
 
@@ -145,6 +147,7 @@ namespace UnityEngine
         {
             Event.current = new Event { type = t };
             root = new Ctl { kind = "vertical" };
+            windowRect = new Rect();
             open.Clear();
             open.Push(root);
             GUI.enabled = true;
@@ -225,7 +228,7 @@ namespace UnityEngine
         public static string GetNameOfFocusedControl() { return focused ?? ""; }
         public static void FocusControl(string name) { focused = name; }
         public static void DrawTexture(Rect r, Texture t) { Imgui.Add("image", "image " + r.width + "x" + r.height, null, null).rect = r; }
-        public static void DragWindow(Rect r) { }
+        public static void DragWindow(Rect r) { if (Imgui.Acting && Imgui.act.kind == "drag") Imgui.act.done = Imgui.dragged = true; }
         public static void Label(Rect r, string text, GUIStyle style)
         {
             Imgui.Add("label", text + " @" + r.x.ToString("0") + "," + r.y.ToString("0"), style, null);
@@ -286,16 +289,28 @@ namespace UnityEngine
         public static void Space(float px) { }
         public static void FlexibleSpace() { }
 
-        /// <summary>Runs the window function inside; the window fits its content (never below the height asked).</summary>
+        /// <summary>
+        /// Runs the window function inside; the window fits its content (never below the height
+        /// asked) and moves by a drag (in screen pixels) when the function calls DragWindow.
+        /// </summary>
         public static Rect Window(int id, Rect r, GUI.WindowFunction f, GUIContent c, GUIStyle s, params GUILayoutOption[] o)
         {
+            Imgui.dragged = false;
             Imgui.Begin("vertical", null);
             f(id);
             Imgui.End();
             var content = Imgui.last.rect;
-            r = new Rect(r.x, r.y, r.width > 0 ? r.width : content.width, Math.Max(r.height, content.height + 16));
-            Imgui.last.rect = r;
             float k = GUI.matrix.m00 > 0 ? GUI.matrix.m00 : 1;
+            r = new Rect(r.x, r.y, r.width > 0 ? r.width : content.width, Math.Max(r.height, content.height + 16));
+            if (Imgui.dragged)
+            {
+                var d = Imgui.act.value.Split(',');
+                r.x += float.Parse(d[0], CultureInfo.InvariantCulture) / k;
+                r.y += float.Parse(d[1], CultureInfo.InvariantCulture) / k;
+            }
+            Imgui.last.rect = r;
+            var bg = s != null ? s.normal.background : null;
+            Imgui.windowAlpha = bg != null ? bg.GetPixel(bg.width / 2, bg.height / 2).a : 1;
             Imgui.windowRect = new Rect(r.x * k, r.y * k, r.width * k, r.height * k);
             return r;
         }

@@ -218,7 +218,7 @@ public partial class Host
 
         Imgui.act = a;
         Gui(EventType.Layout);
-        if (a != null) Gui(a.kind == "click" ? EventType.MouseUp : EventType.KeyDown);
+        if (a != null) Gui(a.kind == "click" ? EventType.MouseUp : a.kind == "drag" ? EventType.MouseDrag : EventType.KeyDown);
         else if (key != KeyCode.None) Gui(EventType.KeyDown);
         // As in Unity, every event (the Repaint too) comes with its own Layout pass.
         if (a != null || key != KeyCode.None) Gui(EventType.Layout);
@@ -305,6 +305,7 @@ public partial class Host
         var a = act = new GuiAction { kind = kind, text = text, value = value, n = n };
         Frame();
         if (a.done) return a.error;
+        if (kind == "drag") return "No window to drag";
         return kind == "click" ? "No button or toggle starting with \"" + text + "\"" + (n > 1 ? " (number " + n + ")" : "") + " on the screen"
             : "No " + (kind == "type" ? "text field" : "slider") + " after a label starting with \"" + text + "\" on the screen";
     }
@@ -316,6 +317,9 @@ public partial class Host
     public string Type(string label, string text) { return Act("type", label, text, 1); }
 
     public string Slide(string label, float v) { return Act("slide", label, v.ToString("R", Inv), 1); }
+
+    /// <summary>Drags the window by its title bar, dx/dy screen pixels (y down).</summary>
+    public string Drag(float dx, float dy) { return Act("drag", "", dx.ToString("R", Inv) + "," + dy.ToString("R", Inv), 1); }
 
     /// <summary>Presses a key for one frame (with Alt held if alt): Update and a KeyDown GUI event see it.</summary>
     public string Key(KeyCode k, bool alt = false)
@@ -427,7 +431,10 @@ public partial class Host
         var b = ApplicationLauncher.Instance != null ? ApplicationLauncher.Instance.buttons.FirstOrDefault() : null;
         if (b != null) sb.AppendLine("(toolbar button " + (b.on ? "lit" : "dark") + ")");
         var lines = Imgui.lastScreen != null ? Imgui.lastScreen.Lines() : new List<string>();
+        var r = Imgui.windowRect;
         if (lines.Count == 0) sb.AppendLine("(no window open)");
+        if (r.width > 0) sb.AppendLine("(window at " + r.x.ToString("0", Inv) + "," + r.y.ToString("0", Inv) + ", " + r.width.ToString("0", Inv) + "x" + r.height.ToString("0", Inv)
+            + " px, " + (Imgui.windowAlpha * 100).ToString("0", Inv) + "% opaque)");
         foreach (var l in lines) sb.AppendLine(l);
         return sb.ToString();
     }
