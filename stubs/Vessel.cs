@@ -410,6 +410,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
         }
         v.lastUT = ut;
         FlightModel.Refresh(v);
+        v.patchedConicSolver.UpdateFlightPlan();
         Register(v);
         return v;
     }
