@@ -89,6 +89,8 @@ namespace UnityEngine
         public Rect rect;
         public List<Ctl> kids = new List<Ctl>();
 
+        internal bool Has(string t) { return (kind == "button" || kind == "toggle") && text == t || kids.Any(k => k.Has(t)); }
+
         bool Flat { get { return kids.All(c => c.kind != "horizontal" && (c.kind != "vertical" || c.Flat)); } }
 
         public List<string> Lines()
@@ -127,7 +129,7 @@ namespace UnityEngine
     {
         public string kind, text, value;  // click / type / slide
         public int n = 1, seen;
-        public bool armed, done;
+        public bool armed, done, exact;
         public string error;
     }
 
@@ -193,10 +195,11 @@ namespace UnityEngine
             last = g;
         }
 
-        /// <summary>Counts controls matching the action; true when this one is the Nth.</summary>
+        /// <summary>Counts controls matching the action (by whole text when one on screen has it); true when this one is the Nth.</summary>
         internal static bool Hit(Ctl c)
         {
-            if (!Acting || act.kind != "click" || !(c.text ?? "").StartsWith(act.text, StringComparison.Ordinal) || ++act.seen != act.n) return false;
+            string t = c.text ?? "";
+            if (!Acting || act.kind != "click" || !(act.exact ? t == act.text : t.StartsWith(act.text, StringComparison.Ordinal)) || ++act.seen != act.n) return false;
             act.done = true;
             if (c.off) { act.error = "\"" + c.text + "\" is disabled"; return false; }
             return true;

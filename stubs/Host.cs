@@ -302,7 +302,7 @@ public partial class Host
 
     string Act(string kind, string text, string value, int n)
     {
-        var a = act = new GuiAction { kind = kind, text = text, value = value, n = n };
+        var a = act = new GuiAction { kind = kind, text = text, value = value, n = n, exact = kind == "click" && Imgui.lastScreen != null && Imgui.lastScreen.Has(text) };
         Frame();
         if (a.done) return a.error;
         if (kind == "drag") return "No window to drag";
@@ -310,7 +310,7 @@ public partial class Host
             : "No " + (kind == "type" ? "text field" : "slider") + " after a label starting with \"" + text + "\" on the screen";
     }
 
-    /// <summary>Clicks the Nth button or toggle whose text starts with text; returns an error text, or null.</summary>
+    /// <summary>Clicks the Nth button or toggle whose text is text (or else starts with it); returns an error text, or null.</summary>
     public string Click(string text, int n = 1) { return Act("click", text, null, n); }
 
     /// <summary>Types text into the field after the label starting with label (replacing its text).</summary>
