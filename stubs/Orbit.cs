@@ -209,7 +209,11 @@ public partial class PatchedConicSolver
         CelestialBody b = p.referenceBody;
         double t0 = Math.Max(p.StartUT, Planetarium.UT), soi = b.sphereOfInfluence;
         double tEsc = double.NaN;
-        if (!double.IsInfinity(soi) && (p.eccentricity >= 1 || p.ApR > soi)) tEsc = p.GetNextTimeOfRadius(t0 + 1, soi);
+        if (!double.IsInfinity(soi) && (p.eccentricity >= 1 || p.ApR > soi))
+        {
+            tEsc = p.GetNextTimeOfRadius(t0 + 1, soi);
+            if (double.IsNaN(tEsc)) tEsc = p.GetNextTimeOfRadius(t0, soi);   // leaving within the second
+        }
         double end = !double.IsNaN(tEsc) ? tEsc : p.eccentricity < 1 ? t0 + p.period : t0 + 5e7;
         CelestialBody hit = null;
         foreach (CelestialBody c in b.orbitingBodies)
