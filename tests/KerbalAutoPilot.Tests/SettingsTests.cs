@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using KSP.UI.Screens;
 using KerbalAutoPilot;
 using UnityEngine;
 using Xunit;
@@ -56,6 +58,76 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal("again", f["a"]);
             Assert.Equal("1", f["x=y"]);
             Assert.Equal("", f["flag"]);
+        }
+
+        static string Cfg(string file) { return File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/KerbalAutoPilot/PluginData/" + file); }
+
+        // The sample rocket and a probe in orbit to switch to.
+        static Host PadAndProbe()
+        {
+            string pad = TestGame.Pad();
+            return TestGame.Load(pad.Insert(pad.LastIndexOf("SCENARIO"), FlightTests.Ship("Beta Probe", "Kerbin", 700000, 0, 0, FlightTests.Pod("")).Replace(";", "\n")));
+        }
+
+        [Fact]
+        public void EachRocketKeepsItsOwnSettings()
+        {
+            var h = PadAndProbe();
+            h.Click("Settings");
+            Assert.Null(h.Click("Remember these settings for Kerbal Two"));
+            Assert.Contains("Using the saved settings for Kerbal Two.", h.Screen());
+            h.Type("Delay between stages", "3");
+            h.Click("Save settings");
+            Assert.Contains("stageDelay = 1\n", Cfg("settings.cfg"));            // the normal settings go to disk
+            Assert.Contains("stageDelay = 3\n", Cfg("profiles.cfg"));
+            Assert.Contains("{3.0}", h.Screen());
+            h.Switch("Beta Probe");
+            Assert.Contains("{1.0}", h.Screen());
+            Assert.Contains("[Remember these settings for Beta]", h.Screen());
+            h.Switch("Kerbal Two");
+            Assert.Contains("» AutoPilot: using the saved settings for Kerbal Two", h.Screen());
+            Assert.Contains("{3.0}", h.Screen());
+            h.Click("Switch to a rocket's saved settings automatically");
+            Assert.Contains("{1.0}", h.Screen());
+            Assert.Contains("1 rocket saved.", h.Screen());
+            h.Click("Switch to a rocket's saved settings automatically");
+            h.Switch("Beta Probe");
+            h.Switch("Kerbal Two");
+            Assert.Contains("{3.0}", h.Screen());
+            Assert.Null(h.Click("Forget this rocket's settings"));
+            Assert.Contains("Using your normal settings.", h.Screen());
+            Assert.Contains("{1.0}", h.Screen());
+            Assert.DoesNotContain("PROFILE", Cfg("profiles.cfg"));
+        }
+
+        [Fact]
+        public void SettingsOutliveTheFlightAndResetPutsTheTuningBack()
+        {
+            var h = WindowTests.Start();
+            h.Click("Settings");
+            h.Type("Delay between stages", "2.5");
+            h.Slide("Opacity", 0.5f);
+            h.Revert();
+            Assert.Contains("{2.5}", h.Screen());
+            Assert.Contains("Opacity  <0.5>", h.Screen());
+            Assert.Null(h.Click("Reset all tuning"));
+            Assert.Contains("{1.0}", h.Screen());
+            Assert.Contains("Opacity  <0.92>", h.Screen());
+            Assert.Contains("[Save settings]", h.Screen());                    // still on the Settings tab
+        }
+
+        [Fact]
+        public void AutoStagingStopsAtTheStageLimit()
+        {
+            var h = WindowTests.Start();
+            h.Click("Settings");
+            h.Type("Don't auto-stage past stage", "3.9");
+            Assert.Contains("Don't auto-stage past stage (0 = off)  [-]  {3}", h.Screen());
+            h.Click("Launch");
+            h.Click("LAUNCH");
+            h.Run(5);
+            Assert.Equal(3, StageManager.CurrentStage);
+            Assert.Contains("Awaiting liftoff", h.Status());
         }
     }
 }
