@@ -129,5 +129,112 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(3, StageManager.CurrentStage);
             Assert.Contains("Awaiting liftoff", h.Status());
         }
+
+        // ---- the background jobs ----
+
+        static readonly string Lit = FlightTests.M("ModuleEngines", "maxThrust = 60;isp = 345;EngineIgnited = True;");
+
+        // A crewed pod with an escape tower (its decoupler and motor fire in stage 1) over three
+        // engine stages; the first holds more than the climb needs.
+        static string Tri()
+        {
+            string lf = FlightTests.R("LiquidFuel", 180), ox = FlightTests.R("Oxidizer", 220);
+            Func<string, string> eng = more => FlightTests.M("ModuleEngines", more) + FlightTests.M("ModuleGimbal", "gimbalRange = 3;");
+            return "VESSEL {;name = Tri;sit = PRELAUNCH;body = Kerbin;lat = -0.0972;lon = -74.5577;alt = 70;stage = 4;"
+                + FlightTests.P("Pod", -1, 0.84, 0, "capacity = 1;crew = Jeb;" + FlightTests.M("ModuleCommand") + FlightTests.M("ModuleReactionWheel", "PitchTorque = 15;YawTorque = 15;RollTorque = 15;") + FlightTests.R("ElectricCharge", 200))
+                + FlightTests.P("Parachute", 0, 0.1, 0.7, FlightTests.M("ModuleParachute"))
+                + FlightTests.P("Tower Decoupler", 0, 0.05, 1, FlightTests.M("ModuleDecouple"), 1)
+                + FlightTests.P("Escape Tower", 2, 0.9, 2.5, "sepratron = True;" + FlightTests.M("ModuleEngines", "maxThrust = 200;isp = 160;throttleLocked = True;PROPELLANT {;name = SolidFuel;ratio = 1;};") + FlightTests.R("SolidFuel", 40), 1)
+                + FlightTests.P("Upper Tank", 0, 0.25, -1.9, lf + ox)
+                + FlightTests.P("Upper Engine", 4, 0.5, -3, eng("maxThrust = 60;isp = 345;ispASL = 85;"), 1)
+                + FlightTests.P("Upper Decoupler", 5, 0.05, -3.6, FlightTests.M("ModuleDecouple"), 1)
+                + FlightTests.P("Mid Tank", 6, 0.75, -6.5, FlightTests.R("LiquidFuel", 540) + FlightTests.R("Oxidizer", 660))
+                + FlightTests.P("Mid Engine", 7, 1.5, -10, eng("maxThrust = 215;isp = 320;ispASL = 250;"), 2)
+                + FlightTests.P("Lower Decoupler", 8, 0.05, -10.6, FlightTests.M("ModuleDecouple"), 2)
+                + FlightTests.P("Lower Tank", 9, 2.25, -15, FlightTests.R("LiquidFuel", 2880) + FlightTests.R("Oxidizer", 3520))
+                + FlightTests.P("Lower Engine", 10, 3, -20, eng("maxThrust = 1100;isp = 300;ispASL = 270;"), 3)
+                + "PART {;name = Clamp;title = Launch Clamp;parent = 10;istg = 3;mass = 0.1;pos = 2,-15,0;" + FlightTests.M("LaunchClamp") + "};};";
+        }
+
+        [Fact]
+        public void AscentDropsTheBoosterEarlyAndCastsOffTheEscapeTower()
+        {
+            var h = FlightTests.Fly(FlightTests.Game(Tri()));
+            var v = FlightGlobals.ActiveVessel;
+            h.Click("Launch");
+            h.Click("LAUNCH");
+            Assert.True(h.Idle(900));
+            Assert.Equal(Vessel.Situations.ORBITING, v.situation);
+            Assert.Equal(2, StageManager.CurrentStage);
+            Assert.Equal(new[] { "Mid Engine", "Mid Tank", "Parachute", "Pod", "Upper Decoupler", "Upper Engine", "Upper Tank" }, v.parts.Select(p => p.partInfo.title).OrderBy(t => t));
+            var booster = FlightGlobals.Vessels.Find(o => o.parts.Exists(p => p.partInfo.title == "Lower Tank"));
+            Assert.True(booster.parts.Find(p => p.partInfo.title == "Lower Tank").Resources.Get("LiquidFuel".GetHashCode()).amount > 100);
+            var tower = FlightGlobals.Vessels.Find(o => o.parts.Exists(p => p.partInfo.title == "Escape Tower"));
+            Assert.True(tower.FindPartModulesImplementing<ModuleEngines>()[0].EngineIgnited);
+        }
+
+        [Fact]
+        public void PowerRunningLowIsWrittenInTheMissionLog()
+        {
+            var h = FlightTests.Fly(FlightTests.Game(FlightTests.Ship("Orbiter", "Kerbin", 750000, 0.06, 0,
+                FlightTests.P("Pod", -1, 0.84, 0, "capacity = 1;crew = Val;" + FlightTests.M("ModuleCommand", "INPUT_RESOURCE {;name = ElectricCharge;rate = 0.02;};")
+                    + FlightTests.M("ModuleReactionWheel", "PitchTorque = 10;YawTorque = 10;RollTorque = 10;") + "RESOURCE {;name = ElectricCharge;amount = 5;maxAmount = 200;};")
+                + FlightTests.P("Tank", 0, 0.25, -1.2, FlightTests.Fuel) + FlightTests.P("Engine", 1, 0.5, -2.3, FlightTests.Engine))));
+            h.Click("Mun");
+            h.Click("GO TO MUN");
+            for (int i = 0; i < 60 && !h.Screen().Contains("✗ Power: the night"); i++) h.Run(5);
+            Assert.Contains("✗ Power low: ", h.Screen());
+            Assert.Contains("✗ Power: the night round Kerbin lasts", h.Screen());
+        }
+
+        [Fact]
+        public void TheMapMarksWhereTheLanderWillComeDown()
+        {
+            var h = FlightTests.Fly(FlightTests.Game(FlightTests.Ship("Lander", "Mun", 230000, 0, 0, FlightTests.Pod("crew = Val;")
+                + FlightTests.P("Tank", 0, 0.25, -1.2, FlightTests.Fuel) + FlightTests.P("Engine", 1, 0.5, -2.3, Lit))));
+            h.Click("Land");
+            h.Click("LAND NOW");
+            h.ToggleMap();
+            for (int i = 0; i < 60 && !h.Screen().Contains("Landing site ("); i++) h.Run(1);
+            Assert.Matches(@"◎ @[\d,]+\nLanding site \(\d+° slope, sun \d+° up\)", h.Screen());
+        }
+
+        [Fact]
+        public void SwitchingAwayParksTheMissionAndComingBackCarriesOn()
+        {
+            var h = FlightTests.Fly(FlightTests.Game(FlightTests.Ship("Orbiter", "Kerbin", 750000, 0.06, 0, FlightTests.Pod("crew = Val;") + FlightTests.P("Tank", 0, 0.25, -1.2, FlightTests.Fuel)
+                + FlightTests.P("Engine", 1, 0.5, -2.3, FlightTests.Engine)), FlightTests.Ship("Beta Probe", "Kerbin", 700000, 0, 0, FlightTests.Pod(""))));
+            var orbiter = FlightGlobals.ActiveVessel;
+            h.Click("Mun");
+            h.Click("GO TO MUN");
+            h.Run(6);
+            h.Switch("Beta Probe");
+            Assert.Equal("IDLE", Core.Instance.ActiveName);
+            Assert.True(MissionStore.Has(orbiter.persistentId));
+            h.Switch("Orbiter");
+            h.Click("Warp");
+            h.Click("STOP");
+            h.Run(3);
+            Assert.Equal("MISSION", Core.Instance.ActiveName);
+            Assert.Contains("» AutoPilot: carrying on the mission to Mun", h.Screen());
+            h.Click("Mission");
+            Assert.Contains("Paused: you switched to Beta Probe. It carries on when you come back to Orbiter", h.Screen());
+            h.Click("STOP");
+            Assert.False(MissionStore.Has(orbiter.persistentId));
+        }
+
+        [Fact]
+        public void AnEngineCutOffFromItsTankIsReconnectedForTheBurn()
+        {
+            var h = FlightTests.Fly(FlightTests.Game(FlightTests.Ship("Probe", "Kerbin", 750000, 0.06, 2.9, FlightTests.Pod("crew = Val;") + FlightTests.P("Tank", 0, 0.25, -1.2, FlightTests.Fuel)
+                + FlightTests.P("Adapter", 1, 0.1, -2, "crossfeed = False;") + FlightTests.P("Engine", 2, 0.5, -2.6, Lit))));
+            h.Click("Maneuver");
+            h.Click("Circularize at Ap");
+            h.Click("EXECUTE NODE");
+            Assert.Contains("» AutoPilot: reconnected an engine to its fuel tanks", h.Screen());
+            Assert.True(h.Idle(3000));
+            Assert.Contains("Burn complete", h.Status());
+            Assert.True(FlightGlobals.ActiveVessel.orbit.eccentricity < 0.003);
+        }
     }
 }
