@@ -37,9 +37,10 @@ namespace KerbalAutoPilot.Tests
         public void Dispose() { if (h != null) h.Quit(); }
 
         // A request; the game runs frames until the answer comes.
-        (int code, string body) Get(string path, string tok = null)
+        (int code, string body) Get(string path, string tok = null, string form = null)
         {
-            var q = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + path);
+            var q = new HttpRequestMessage(form != null ? HttpMethod.Post : HttpMethod.Get, "http://127.0.0.1:" + port + path);
+            if (form != null) q.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
             if (tok != null) q.Headers.Add("X-KAP-Token", tok);
             var t = http.SendAsync(q);
             while (!t.IsCompleted) h.Frame();
@@ -135,7 +136,7 @@ namespace KerbalAutoPilot.Tests
             var log = Get("/log", token).body;
             Assert.Equal(Field(st, "missionId"), Field(log, "id"));
             Assert.Contains("Mission: land on Mun", log);
-            Assert.Equal("Will pause before each step", Cmd("a=pausebetween"));
+            Assert.Equal("Will pause before each step", Field(Get("/cmd?a=stop&t=x", null, "a=pausebetween&t=" + token).body, "msg"));   // the body wins
             Assert.Equal("Won't pause between steps", Cmd("a=pausebetween"));
             Assert.Equal("Carrying on", Cmd("a=continue"));
             Assert.Equal("Stopped", Cmd("a=stop"));
