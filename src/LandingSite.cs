@@ -139,14 +139,14 @@ namespace KerbalAutoPilot
                 // ground, about alt/speed/50, so high coasts take big steps and low ones small
                 // steps.
                 double dt = braking ? 0.1 : U.Clamp(alt / Math.Max(speed, 1d) / 50d, 0.2, 5d);
-                // Gravity plus the centrifugal term; during braking the thrust points straight
-                // against the velocity.
+                // Gravity plus the centrifugal and Coriolis terms; during braking the thrust
+                // points straight against the velocity.
                 double aRad = -mu / (r * r) + r * omega * omega;
-                double aTan = 0d;
+                double aTan = -vRad * vTan / r;
                 if (braking && speed > 0d)
                 {
                     aRad += -acc * vRad / speed;
-                    aTan = -acc * vTan / speed;
+                    aTan += -acc * vTan / speed;
                 }
                 vRad += aRad * dt;
                 vTan += aTan * dt;
