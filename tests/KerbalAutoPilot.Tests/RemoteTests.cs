@@ -103,6 +103,12 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("Let the KAP Remote phone app connect"));
             Assert.False(RemoteServer.Running);
             Assert.ThrowsAny<Exception>(() => new TcpClient("127.0.0.1", port));
+            var other = new TcpListener(IPAddress.Any, port);
+            other.Start();
+            h.Click("Let the KAP Remote phone app connect");
+            other.Stop();
+            Assert.False(RemoteServer.Running);
+            Assert.Contains("Couldn't open port " + port + ": ", h.Screen());
         }
 
         [Fact]
