@@ -542,7 +542,7 @@ public static class FlightModel
         if (v.dvDirty) DeltaV(v);
     }
 
-    // ---- delta-v per stage: fire the stages in turn and burn each stage's reachable fuel ----
+    // ---- delta-v per stage: fire the stages in turn and burn each stage's reachable fuel; a row for each stage with engines burning ----
 
     static void DeltaV(Vessel v)
     {
@@ -605,7 +605,7 @@ public static class FlightModel
                 deltaVActual = mdot > 0 ? fn / mdot * ln : 0, TWRVac = m0 > 0 ? fv / (m0 * g) : 0, TWRASL = m0 > 0 ? fa / (m0 * g) : 0
             };
             total += row.deltaVActual;
-            rows.Add(row);
+            if (eng.Count > 0) rows.Add(row);
         }
         v.VesselDeltaV.OperatingStageInfo = rows;
         v.VesselDeltaV.TotalDeltaVActual = total;

@@ -90,6 +90,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(200, sc);
             Assert.Equal("Kerbal Two", Field(status, "vessel"));
             Assert.Equal("PRELAUNCH", Field(status, "situation"));
+            Assert.InRange(double.Parse(Field(status, "dvStage"), System.Globalization.CultureInfo.InvariantCulture), 1500, 2500);   // the first stage's
             Assert.Equal(200, Get("/log?t=" + tok).code);
             Assert.Equal("Unknown request /nope", Field(Get("/nope", tok).body, "msg"));
             var bodies = JsonDocument.Parse(Get("/bodies", tok).body).RootElement.GetProperty("bodies");
