@@ -65,7 +65,6 @@ namespace KerbalAutoPilot.Tests
             Start(on: false);
             h.Click("Settings");
             Assert.Null(h.Click("Let the KAP Remote phone app connect"));
-            h.Frame();
             string code = Regex.Match(h.Screen(), @"Pairing code\s+(\d{6})").Groups[1].Value;
             Assert.Contains(":" + port, h.Screen());
             Assert.Contains("enabled = True", File.ReadAllText(KSPUtil.ApplicationRootPath + "GameData/KerbalAutoPilot/PluginData/remote.cfg"));
