@@ -25,7 +25,6 @@ public class ConfigNode
         public string name;
         public string value;
         public Value(string name, string value) { this.name = name; this.value = value; }
-        public override string ToString() => name + " = " + value;
     }
     public class ValueList : List<Value> { }
     public class ConfigNodeList : List<ConfigNode> { }
@@ -36,10 +35,6 @@ public class ConfigNode
 
     public ConfigNode() : this(string.Empty) { }
     public ConfigNode(string name) { this.name = name ?? string.Empty; }
-
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
-    public bool HasData => values.Count > 0 || nodes.Count > 0;
 
     // ---- values ----------------------------------------------------------
 
@@ -58,37 +53,17 @@ public class ConfigNode
         foreach (Value v in values) if (v.name == name) return v.value;
         return null;
     }
-    /// <summary>The index-th value with this name, or null.</summary>
-    public string GetValue(string name, int index)
-    {
-        foreach (Value v in values) if (v.name == name && index-- == 0) return v.value;
-        return null;
-    }
-    public bool TryGetValue(string name, ref string value)
-    {
-        string v = GetValue(name);
-        if (v == null) return false;
-        value = v; return true;
-    }
     public string[] GetValues(string name)
     {
         List<string> r = new List<string>();
         foreach (Value v in values) if (v.name == name) r.Add(v.value);
         return r.ToArray();
     }
-    public string[] GetValues()
-    {
-        string[] r = new string[values.Count];
-        for (int i = 0; i < r.Length; i++) r[i] = values[i].value;
-        return r;
-    }
-    public List<string> GetValuesList(string name) => new List<string>(GetValues(name));
     public bool HasValue(string name)
     {
         foreach (Value v in values) if (v.name == name) return true;
         return false;
     }
-    public bool HasValue() => values.Count > 0;
 
     /// <summary>Sets the first value with this name; adds it when absent and createIfNotFound. False when nothing was set.</summary>
     public bool SetValue(string name, string value, bool createIfNotFound = false)
@@ -98,24 +73,6 @@ public class ConfigNode
         AddValue(name, value);
         return true;
     }
-    public bool SetValue(string name, object value, bool createIfNotFound = false) => SetValue(name, Str(value), createIfNotFound);
-    /// <summary>Sets the index-th value with this name.</summary>
-    public bool SetValue(string name, string value, int index, bool createIfNotFound = false)
-    {
-        foreach (Value v in values) if (v.name == name && index-- == 0) { v.value = value ?? string.Empty; return true; }
-        if (!createIfNotFound) return false;
-        AddValue(name, value);
-        return true;
-    }
-
-    /// <summary>Removes the first value with this name.</summary>
-    public void RemoveValue(string name)
-    {
-        for (int i = 0; i < values.Count; i++) if (values[i].name == name) { values.RemoveAt(i); return; }
-    }
-    public void RemoveValues(string name) { values.RemoveAll(v => v.name == name); }
-    public void RemoveValues() { values.Clear(); }
-    public void ClearValues() { values.Clear(); }
 
     // ---- nodes -----------------------------------------------------------
 
@@ -132,14 +89,6 @@ public class ConfigNode
         nodes.Add(node);
         return node;
     }
-    /// <summary>Adds a copy of node, renamed, and returns the copy.</summary>
-    public ConfigNode AddNode(string name, ConfigNode node)
-    {
-        ConfigNode c = node.CreateCopy();
-        c.name = name;
-        nodes.Add(c);
-        return c;
-    }
 
     /// <summary>The first child with this name, or null.</summary>
     public ConfigNode GetNode(string name)
@@ -147,52 +96,13 @@ public class ConfigNode
         foreach (ConfigNode n in nodes) if (n.name == name) return n;
         return null;
     }
-    public ConfigNode GetNode(string name, int index)
-    {
-        foreach (ConfigNode n in nodes) if (n.name == name && index-- == 0) return n;
-        return null;
-    }
-    /// <summary>The first child with this name whose value valueName equals value, or null.</summary>
-    public ConfigNode GetNode(string name, string valueName, string value)
-    {
-        foreach (ConfigNode n in nodes) if (n.name == name && n.GetValue(valueName) == value) return n;
-        return null;
-    }
-    public bool TryGetNode(string name, ref ConfigNode node)
-    {
-        ConfigNode n = GetNode(name);
-        if (n == null) return false;
-        node = n; return true;
-    }
     public ConfigNode[] GetNodes(string name)
     {
         List<ConfigNode> r = new List<ConfigNode>();
         foreach (ConfigNode n in nodes) if (n.name == name) r.Add(n);
         return r.ToArray();
     }
-    public ConfigNode[] GetNodes() => nodes.ToArray();
     public bool HasNode(string name) => GetNode(name) != null;
-    public bool HasNode() => nodes.Count > 0;
-
-    /// <summary>Replaces the first child with this name by a copy of node (renamed); adds it when absent and createIfNotFound.</summary>
-    public bool SetNode(string name, ConfigNode node, bool createIfNotFound = false)
-    {
-        for (int i = 0; i < nodes.Count; i++)
-            if (nodes[i].name == name) { ConfigNode c = node.CreateCopy(); c.name = name; nodes[i] = c; return true; }
-        if (!createIfNotFound) return false;
-        AddNode(name, node);
-        return true;
-    }
-
-    /// <summary>Removes the first child with this name.</summary>
-    public void RemoveNode(string name)
-    {
-        for (int i = 0; i < nodes.Count; i++) if (nodes[i].name == name) { nodes.RemoveAt(i); return; }
-    }
-    public void RemoveNode(ConfigNode node) { nodes.Remove(node); }
-    public void RemoveNodes(string name) { nodes.RemoveAll(n => n.name == name); }
-    public void ClearNodes() { nodes.Clear(); }
-    public void ClearData() { values.Clear(); nodes.Clear(); }
 
     // ---- copying ---------------------------------------------------------
 
@@ -231,18 +141,6 @@ public class ConfigNode
         WriteContents(sb, 0);
         File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
         return true;
-    }
-
-    /// <summary>
-    /// The node as text: an unnamed node gives just its contents (what Save writes); a named node
-    /// gives NAME { contents }.
-    /// </summary>
-    public override string ToString()
-    {
-        StringBuilder sb = new StringBuilder();
-        if (string.IsNullOrEmpty(name)) WriteContents(sb, 0);
-        else WriteNode(sb, 0);
-        return sb.ToString();
     }
 
     static string OneLine(string s) => s == null ? string.Empty : s.Replace("\r\n", " ").Replace('\r', ' ').Replace('\n', ' ');
