@@ -37,9 +37,10 @@ namespace KerbalAutoPilot.Tests
         public void Dispose() { if (h != null) h.Quit(); }
 
         // A request; the game runs frames until the answer comes.
-        (int code, string body) Get(string path, string tok = null)
+        (int code, string body) Get(string path, string tok = null, string form = null)
         {
-            var q = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + path);
+            var q = new HttpRequestMessage(form != null ? HttpMethod.Post : HttpMethod.Get, "http://127.0.0.1:" + port + path);
+            if (form != null) q.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
             if (tok != null) q.Headers.Add("X-KAP-Token", tok);
             var t = http.SendAsync(q);
             while (!t.IsCompleted) h.Frame();
@@ -89,6 +90,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(200, sc);
             Assert.Equal("Kerbal Two", Field(status, "vessel"));
             Assert.Equal("PRELAUNCH", Field(status, "situation"));
+            Assert.InRange(double.Parse(Field(status, "dvStage"), System.Globalization.CultureInfo.InvariantCulture), 1500, 2500);   // the first stage's
             Assert.Equal(200, Get("/log?t=" + tok).code);
             Assert.Equal("Unknown request /nope", Field(Get("/nope", tok).body, "msg"));
             var bodies = JsonDocument.Parse(Get("/bodies", tok).body).RootElement.GetProperty("bodies");
@@ -102,6 +104,12 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("Let the KAP Remote phone app connect"));
             Assert.False(RemoteServer.Running);
             Assert.ThrowsAny<Exception>(() => new TcpClient("127.0.0.1", port));
+            var other = new TcpListener(IPAddress.Any, port);
+            other.Start();
+            h.Click("Let the KAP Remote phone app connect");
+            other.Stop();
+            Assert.False(RemoteServer.Running);
+            Assert.Contains("Couldn't open port " + port + ": ", h.Screen());
         }
 
         [Fact]
@@ -135,7 +143,7 @@ namespace KerbalAutoPilot.Tests
             var log = Get("/log", token).body;
             Assert.Equal(Field(st, "missionId"), Field(log, "id"));
             Assert.Contains("Mission: land on Mun", log);
-            Assert.Equal("Will pause before each step", Cmd("a=pausebetween"));
+            Assert.Equal("Will pause before each step", Field(Get("/cmd?a=stop&t=x", null, "a=pausebetween&t=" + token).body, "msg"));   // the body wins
             Assert.Equal("Won't pause between steps", Cmd("a=pausebetween"));
             Assert.Equal("Carrying on", Cmd("a=continue"));
             Assert.Equal("Stopped", Cmd("a=stop"));
