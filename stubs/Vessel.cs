@@ -412,6 +412,7 @@ public partial class Vessel : MonoBehaviour, ITargetable
         FlightModel.Refresh(v);
         // SAS saved on holds the attitude the ship loads with.
         v.Autopilot.SAS.LockRotation(v.ReferenceTransform.rotation);
+        v.patchedConicSolver.UpdateFlightPlan();
         Register(v);
         return v;
     }
