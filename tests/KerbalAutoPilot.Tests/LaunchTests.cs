@@ -81,7 +81,7 @@ namespace KerbalAutoPilot.Tests
             h.Toolbar();
             h.Run(0.5);
             bool you = false;
-            for (int x = 0; x < 360; x++) for (int y = 0; y < 110; y++) you |= Graph().GetPixel(x, y) == Theme.Info;
+            for (int x = 0; x < 360; x++) for (int y = 0; y < 110; y++) you |= Graph().GetPixel(x, y).Equals(Theme.Info);
             Assert.True(you);
         }
 
@@ -111,6 +111,10 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("Right away"));
             Assert.Null(h.Click("LAUNCH"));
             h.Toolbar();
+            while (!h.Status().Contains("Coasting")) h.Run(0.5);
+            h.Run(4);                                                         // lined up level for the burn
+            Assert.InRange(U.CurrentPitch(v, v.ReferenceTransform.up), -2, 2);
+            Assert.True(U.CurrentPitch(v, v.obt_velocity) > 10);
             Assert.True(h.Idle(400));
             Assert.Contains("In orbit", h.Status());
             Assert.InRange(v.orbit.PeA, 8000, 15000);
@@ -340,7 +344,7 @@ namespace KerbalAutoPilot.Tests
         public void DriveTurnsEachAxisTheWayItsErrorSays()
         {
             TimeWarp.fixedDeltaTime = 0.02f;
-            var rt = Quaternion.Euler(20, 130, -40);
+            Quaternion rt = QuaternionD.AngleAxis(130, Vector3d.up) * QuaternionD.AngleAxis(20, Vector3d.right) * QuaternionD.AngleAxis(-40, Vector3d.forward);
             QuaternionD cur = (QuaternionD)rt * CtlMath.Euler(-90, 0, 0);
             var v = Still(rt);
             Vector3d[] axes = { v.ReferenceTransform.right, v.ReferenceTransform.up, v.ReferenceTransform.forward };
@@ -364,7 +368,7 @@ namespace KerbalAutoPilot.Tests
         public void WobbleDamperEasesASeeSawingAxisAndRecoversWhenCalm()
         {
             TimeWarp.fixedDeltaTime = 0.02f;
-            var rt = Quaternion.Euler(10, 0, 0);
+            Quaternion rt = QuaternionD.AngleAxis(10, Vector3d.right);
             QuaternionD cur = (QuaternionD)rt * CtlMath.Euler(-90, 0, 0);
             var v = Still(rt);
             Vector3d torque = new Vector3d(5, 5, 5);
