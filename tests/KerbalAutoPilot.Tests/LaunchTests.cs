@@ -14,8 +14,8 @@ namespace KerbalAutoPilot.Tests
     {
         static readonly string Gimbal = M("ModuleGimbal", "gimbalRange = 4;");
 
-        // A crewed ship with RCS and an engine (lit, or on stage 1 above a spent part) in a 370 km
-        // orbit, nose along world +y.
+        // A crewed ship with RCS and an engine (lit, or on stage 1 above a spent part, apoapsis a
+        // minute ahead) in a 370 km orbit, nose along world +y.
         static Host Orbiter(double ecc = 0, bool staged = false)
         {
             string engine = staged ? P("Engine", 2, 0.5, -2.3, Engine + Gimbal, 1) + P("Decoupler", 3, 0.05, -2.9, M("ModuleDecouple"), 1) + P("Spent", 4, 0.5, -4, "", 1)
