@@ -46,11 +46,11 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(tPe, Node.UT, 0);
             Assert.Equal(105000, Node.nextPatch.ApA, 500.0);
             h.Type("New apoapsis", "500");
-            h.Click("Set", 2);                                          // the Settings tab is the first "Set"
+            h.Click("Set");
             Assert.Contains("Apoapsis change planned", h.Screen());
             Assert.Equal(500000, Node.nextPatch.ApA, 500.0);
             h.Type("New periapsis", "60");
-            h.Click("Set", 3);
+            h.Click("Set", 2);
             Assert.Contains("Periapsis change planned", h.Screen());
             Assert.Equal(60000, Node.nextPatch.PeA, 500.0);
             Assert.Contains("Next node  36.0 m/s in 18m", h.Screen());
