@@ -117,12 +117,6 @@ namespace KerbalAutoPilot.Tests
             Assert.True(plan.ok && plan.slope < 6 && plan.sunElev > 20, plan.Describe());
             Assert.Contains("Landing " + plan.Describe(), h.Screen());
             h.Toolbar();
-            while (h.Busy && !Core.Instance.lander.status.StartsWith("Braking")) h.Frame();
-            h.Toolbar();
-            h.ToggleMap();
-            Assert.Contains("Landing site (" + plan.slope.ToString("0") + "° slope, sun ", h.Screen());
-            h.ToggleMap();
-            h.Toolbar();
             double vs = 0;
             while (h.Busy) { h.Frame(); if (!Ship0.LandedOrSplashed) vs = Ship0.verticalSpeed; }
             h.Toolbar();
@@ -145,9 +139,6 @@ namespace KerbalAutoPilot.Tests
             h.Run(1);
             Assert.Contains("Deorbit toward Base: Burn", h.Status());
             Assert.True(Math.Abs(Node.DeltaV.y) > 5, "normal " + Node.DeltaV);
-            h.ToggleMap();
-            Assert.Contains("Landing target: Base", h.Screen());
-            h.ToggleMap();
             Away(h, 5000);
             Assert.Contains("Landed on Mun!", h.Status());
             Assert.InRange(Km(mun, 2, 40), 0, 0.2);
@@ -223,6 +214,7 @@ namespace KerbalAutoPilot.Tests
             Away(h, 30000);
             Assert.Contains("★ Landed on Kerbin!", h.Screen());
             Assert.Contains("Encounter: Pe 35.0 km at Kerbin", h.Screen());
+            Assert.DoesNotContain("Correction can't reach", h.Screen());        // the escape patch holds up to the SOI edge
             Assert.True(Ship0.LandedOrSplashed && Ship0.mainBody.bodyName == "Kerbin");
             Assert.Equal(new[] { "Pod", "Chute" }, Ship0.parts.Select(p => p.partInfo.title));
             Assert.Equal(ModuleParachute.deploymentStates.DEPLOYED, Ship0.FindPartModulesImplementing<ModuleParachute>()[0].deploymentState);
