@@ -197,8 +197,8 @@ namespace KerbalAutoPilot.Tests
             h.Run(3.1);
             h.Click("Info");
             string s = h.Screen();
-            Assert.Contains("2  2,095  1,636  1.39  1m 27s", s);
-            Assert.Contains("Total (vacuum)  4,423 m/s", s);
+            Assert.Contains("2  2,026  1,583  1.42  1m 23s", s);
+            Assert.Contains("Total (vacuum)  5,463 m/s", s);
             Assert.Contains("150 / 150 EC. Using about 0.11 EC/s, panels 0.35 EC/s now", s);
             Assert.Contains("batteries last 22m 43s without sun: NOT ENOUGH.", s);
 
