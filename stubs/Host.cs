@@ -362,6 +362,9 @@ public partial class Host
         if (v == null) return "No vessel called " + name;
         FlightGlobals.ForceSetActiveVessel(v);
         Frame();
+        // The game loads the other ship at 1x: any time warp ends.
+        TimeWarp.fetch.CancelAutoWarp();
+        TimeWarp.SetRate(0, true, false);
         return null;
     }
 
