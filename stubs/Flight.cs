@@ -37,9 +37,23 @@ public static class FlightModel
     {
         double ut = Planetarium.GetUniversalTime();
         Recentre();
-        foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
+        foreach (Vessel v in FlightGlobals.Vessels.ToArray())
             if (v.state != Vessel.State.DEAD && v.parts.Count > 0) Step(v, dt, ut);
+        Load();
         Docking();
+    }
+
+    // Ships beyond loading range of the active one (2.3 km in, 2.5 km out) are unloaded and
+    // packed, out of VesselsLoaded; they still move.
+    static void Load()
+    {
+        Vessel a = FlightGlobals.ActiveVessel;
+        foreach (Vessel v in FlightGlobals.Vessels)
+        {
+            v.loaded = a == null || v == a || (v.CoMD - a.CoMD).magnitude < (v.loaded ? 2500 : 2300);
+            if (!v.loaded) v.packed = true;
+            if (v.loaded != FlightGlobals.VesselsLoaded.Contains(v)) { if (v.loaded) FlightGlobals.VesselsLoaded.Add(v); else FlightGlobals.VesselsLoaded.Remove(v); }
+        }
     }
 
     static void Step(Vessel v, double dt, double ut)
@@ -454,7 +468,7 @@ public static class FlightModel
     public static void Rails(double ut)
     {
         Recentre();
-        foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
+        foreach (Vessel v in FlightGlobals.Vessels.ToArray())
         {
             if (v.state == Vessel.State.DEAD || v.parts.Count == 0) continue;
             double dt = double.IsNaN(v.lastUT) ? 0 : ut - v.lastUT;
@@ -478,6 +492,7 @@ public static class FlightModel
             Refresh(v, v.LandedOrSplashed);
             if (soi) v.patchedConicSolver.UpdateFlightPlan();
         }
+        Load();
     }
 
     // ---- what the add-on reads ----
