@@ -319,6 +319,9 @@ public partial class Vessel : MonoBehaviour, ITargetable
         mine.otherNode = theirs; theirs.otherNode = mine;
         mine.state = "Docked (docker)"; theirs.state = "Docked (dockee)";
         theirs.dockedName = b.vesselName;
+        // a target now on this ship (or the ship gone) is dropped
+        Vessel tv = targetObject != null ? targetObject.GetVessel() : null;
+        if (tv == this || tv == b) targetObject = null;
         b.parts = new List<Part>();
         b.state = State.DEAD;
         FlightGlobals.Vessels.Remove(b); FlightGlobals.VesselsLoaded.Remove(b);
