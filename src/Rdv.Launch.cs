@@ -228,8 +228,8 @@ namespace KerbalAutoPilot
         public override void Tick()
         {
             if (!running) return;
-            // Losing the target fails the whole sequence in any phase.
-            if (target == null || target.state == Vessel.State.DEAD) { Fail("Lost the target"); return; }
+            // Losing the target fails the sequence in any phase but docking, which merges it away.
+            if (st != St.Dock && (target == null || target.state == Vessel.State.DEAD)) { Fail("Lost the target"); return; }
             switch (st)
             {
                 case St.Wait:
