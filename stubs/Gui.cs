@@ -300,7 +300,15 @@ namespace UnityEngine
         {
             Imgui.dragged = false;
             Imgui.Begin("vertical", null);
+            int depth = Imgui.open.Count;
             f(id);
+            if (Imgui.open.Count != depth)
+            {
+                // Unbalanced Begin/End calls: as in Unity, the window's layout is invalid and nothing in it is drawn.
+                Debug.LogError("GUI Error: Invalid GUILayout state in the window. Verify that all layout Begin/End calls match");
+                while (Imgui.open.Count > depth) Imgui.open.Pop();
+                Imgui.open.Peek().kids.Clear();
+            }
             Imgui.End();
             var content = Imgui.last.rect;
             float k = GUI.matrix.m00 > 0 ? GUI.matrix.m00 : 1;
