@@ -57,6 +57,7 @@ namespace KerbalAutoPilot.Tests
             RunHidden(h);
             var o = FlightGlobals.ActiveVessel.orbit;
             Assert.Equal("Mun", o.referenceBody.bodyName);
+            Assert.False(KerbalAutoPilot.MissionStore.Has(FlightGlobals.ActiveVessel.persistentId));
             Assert.InRange(o.PeA, 72000, 88000);
             Assert.InRange(o.ApA, 72000, 88000);
             InOrder(Log(h), "T+0:00:00  Mission: orbit Mun\n", "Route: Kerbin → Mun", "Launch to 80.0 km orbit", "     Staged - stage 1", "In orbit: ",
