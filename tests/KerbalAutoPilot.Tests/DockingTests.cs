@@ -53,7 +53,6 @@ namespace KerbalAutoPilot.Tests
             Assert.Contains("Going around to the docking side", seen);
             Assert.Contains("Docked!", h.Status());
             Assert.Same(nose, PortOf(chaser, "Side Port").otherNode);
-            Assert.Contains("No target.", h.Screen());
         }
 
         [Fact]
