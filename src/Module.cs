@@ -814,9 +814,9 @@ namespace KerbalAutoPilot
                     else if (!inAtmC || apNowC)   // in atmosphere close to Ap, plan now rather than waiting
                     {
                         // Otherwise a node at apoapsis is planned only with no top-up running,
-                        // circNow off and apoapsis within 1.5% of the target. Without autoCirc the
-                        // ascent finishes here instead.
-                        if (!topUp && !c.cfg.circNow && V.orbit.ApA >= targetAlt - Math.Max(1000, targetAlt * 0.015))
+                        // no right-away circularizing (circNow with autoCirc) and apoapsis within
+                        // 1.5% of the target. Without autoCirc the ascent finishes here instead.
+                        if (!topUp && !(c.cfg.circNow && autoCirc) && V.orbit.ApA >= targetAlt - Math.Max(1000, targetAlt * 0.015))
                         {
                             c.EndCoastWarp();
                             if (!autoCirc)

@@ -91,6 +91,7 @@ namespace KerbalAutoPilot.Tests
             var h = Fly(TestGame.Pad());
             var v = FlightGlobals.ActiveVessel;
             Assert.Null(h.Click("Launch"));
+            Assert.Null(h.Click("Right away"));                               // stays picked, hidden once auto is off
             Assert.Null(h.Click("Circularize automatically"));
             Assert.Null(h.Click("LAUNCH"));
             Assert.Contains("» AutoPilot: stiffened 11 parts (autostrut) to stop wobble", h.Screen());
