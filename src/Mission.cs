@@ -1011,10 +1011,10 @@ namespace KerbalAutoPilot
 
                     // Corrections are kept well away from the change of sphere of influence itself.
                     double toEncounter = V.orbit.EndUT - U.Now;
-                    // A correction needs a bad prediction, fewer than three so far, more than 20 s
-                    // since the last, and either no patch end or more than 600 s until it.
-                    if (bad && corrections < 3 && U.Now - lastCorrectionUT > 20 &&
-                        (double.IsInfinity(toEncounter) || toEncounter > 600))
+                    // A correction is due on a bad prediction, with fewer than three so far and
+                    // either no patch end or more than 600 s until it; it waits 20 s since the last.
+                    bool due = bad && corrections < 3 && (double.IsInfinity(toEncounter) || toEncounter > 600);
+                    if (due && U.Now - lastCorrectionUT > 20)
                     {
                         st = St.PlanCorrection;
                         break;
@@ -1030,9 +1030,9 @@ namespace KerbalAutoPilot
                         SetAlarm(V.vesselName + ": " + (V.orbit.patchEndTransition == Orbit.PatchTransitionType.ESCAPE ? "leaving " + V.mainBody.bodyName : "arriving at " + dest1.bodyName),
                             "change of sphere of influence on the way to " + dest1.bodyName + ".",
                             V.orbit.EndUT - 120);
-                    // Warp stops 5 s short of the change. On a patch that ends in neither an
-                    // encounter nor an escape, the ship holds prograde instead.
-                    if (anyTransition && c.autoWarp && !U.Warping() && toEncounter > 30)
+                    // Warp stops 5 s short of the change, and waits while a correction is due. On a
+                    // patch that ends in neither an encounter nor an escape, the ship holds prograde instead.
+                    if (anyTransition && c.autoWarp && !due && !U.Warping() && toEncounter > 30)
                         U.WarpTo(V.orbit.EndUT - 5);
                     if (!anyTransition) c.Steer(V.obt_velocity.normalized);
                     status = "Coasting to " + dest1.bodyName + (ev.hit ? " (Pe " + U.Dist(ev.pe) + ")" : string.Empty) + ", SOI change in " + U.Time(toEncounter);

@@ -88,7 +88,7 @@ namespace KerbalAutoPilot.Tests
         }
 
         [Fact]
-        public void CoastingAtNormalSpeedCorrectsTheCourseThenFliesBy()
+        public void CoastingCorrectsTheCourseBeforeWarpingThenFliesBy()
         {
             var h = Start(Orbiting("Kerbin", 680000));
             h.Click("Mun");
@@ -96,15 +96,6 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("GO TO MUN"));
             h.Frame();
             Assert.Contains(AlarmClockScenario.alarms.Values, a => a.title == "Kerbal: burn for Mun");
-            FrameUntil(h, () => h.Status().Contains("Coasting to Mun"));
-            // The player turns the autopilot's warp off and stops the warp: corrections are planned at 1x.
-            h.Click("Warp");
-            Assert.Null(h.Click("Let the autopilot warp"));
-            h.Key(KeyCode.X);
-            var log = Core.Instance.mission.log;
-            FrameUntil(h, () => log.Exists(l => l.text == "Course correction #1") && h.Status().Contains("Coasting to Mun (Pe"), 30000);
-            h.Click("Let the autopilot warp");
-            h.Click("Mission");
             RunHidden(h);
             var o = FlightGlobals.ActiveVessel.orbit;
             Assert.Equal("Mun", o.referenceBody.bodyName);
