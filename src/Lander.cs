@@ -123,8 +123,8 @@ namespace KerbalAutoPilot
                 // tick.
                 c.trackPart = capsule; c.SwitchVesselKeepRunning(capsule.vessel); return;
             }
-            // Home world: drop the service module just before entry.
-            if (WillJettison && !jettisoned && V.altitude < body.atmosphereDepth * 1.5 && V.verticalSpeed < 0 && V.orbit.PeA < body.atmosphereDepth)
+            // Home world: drop the service module just before entry, once the deorbit burn is done.
+            if (WillJettison && !jettisoned && st != St.Deorbit && st != St.DeorbitNode && V.altitude < body.atmosphereDepth * 1.5 && V.verticalSpeed < 0 && V.orbit.PeA < body.atmosphereDepth)
             {
                 // The check repeats on every tick until warp has stopped. It fires below 1.5 times
                 // the atmosphere depth (105 km for a 70 km atmosphere), while falling, with the

@@ -328,7 +328,7 @@ namespace KerbalAutoPilot
                     if (b.atmosphere)
                         VacuumImpact(b, r, vr, vt, peH, siteAlt, out angle, out fall);
                     else
-                        Predict(b, r, vr, vt, peH, aT, margin, stopAt, out angle, out fall);
+                        Predict(b, r, vr, vt, peH, aT, margin, stopAt + siteAlt, out angle, out fall);
                     if (b.atmosphere)
                         angle -= airLeadDeg * Math.PI / 180d;
                     lastR = r;
@@ -398,11 +398,13 @@ namespace KerbalAutoPilot
             // follows from h/r² and the radial acceleration from gravity plus h²/r³.
             double hAng = r0 * vt0 * scale;
             // The loop stops at groundAlt above the radius, after 20000 s or at its step cap; a
-            // path that never reaches the ground returns the angle and time at the cut-off.
+            // path that turns upward without reaching the ground stops at its lowest point.
             for (int k = 0; k < 400000 && r > radius + groundAlt && t < 20000d; k++)
             {
-                double dt = 1d;
+                double dt = 1d, before = vRad;
                 vRad += (-mu / (r * r) + hAng * hAng / (r * r * r)) * dt;
+                if (before < 0d && vRad >= 0d)
+                    break;
                 r += vRad * dt;
                 theta += hAng / (r * r) * dt;
                 t += dt;

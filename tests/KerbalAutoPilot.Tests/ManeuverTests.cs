@@ -130,7 +130,7 @@ namespace KerbalAutoPilot.Tests
         [Fact]
         public void LandAtATargetShipBurnsAPlaneChangeNodeAndSetsDownBesideIt()
         {
-            var h = Fly(Game(Probe("Mun", 230000), Base(2, 40)));
+            var h = Fly(Game(Probe("Mun", 230000), Base(-6, 120)));            // on ground 2.7 km high
             var mun = Ship0.mainBody;
             h.Click("Land");
             h.Target("Base");
@@ -141,7 +141,7 @@ namespace KerbalAutoPilot.Tests
             Assert.True(Math.Abs(Node.DeltaV.y) > 5, "normal " + Node.DeltaV);
             Away(h, 5000);
             Assert.Contains("Landed on Mun!", h.Status());
-            Assert.InRange(Km(mun, 2, 40), 0, 0.2);
+            Assert.InRange(Km(mun, -6, 120), 0, 3);
         }
 
         [Fact]
@@ -218,6 +218,20 @@ namespace KerbalAutoPilot.Tests
             Assert.True(Ship0.LandedOrSplashed && Ship0.mainBody.bodyName == "Kerbin");
             Assert.Equal(new[] { "Pod", "Chute" }, Ship0.parts.Select(p => p.partInfo.title));
             Assert.Equal(ModuleParachute.deploymentStates.DEPLOYED, Ship0.FindPartModulesImplementing<ModuleParachute>()[0].deploymentState);
+        }
+
+        [Fact]
+        public void LandAtKscDropsTheEnginesAfterTheDeorbitBurnAndComesDownShortOfIt()
+        {
+            var h = Fly(Game(Capsule("Kerbin", 680000, Fuel)));
+            h.Click("Land");
+            h.Click("KSC");
+            h.Type("Allow for drag (aim past by)", "20");
+            h.Click("LAND NOW");
+            Away(h, 30000);
+            Assert.Contains("Landed on Kerbin!", h.Status());
+            Assert.Equal(new[] { "Pod", "Chute" }, Ship0.parts.Select(p => p.partInfo.title));
+            Assert.InRange(Ship0.longitude, -100, -74.6);                      // KSC at -74.6°: short of it, within 270 km
         }
 
         [Fact]

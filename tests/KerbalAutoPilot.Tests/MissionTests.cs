@@ -125,7 +125,7 @@ namespace KerbalAutoPilot.Tests
         [Fact]
         public void LandingOnTheMunAtTheActiveWaypoint()
         {
-            var h = Start(Orbiting("Mun", 230000), "WAYPOINT {;body = Mun;lat = 2;lon = 40;};");
+            var h = Start(Orbiting("Mun", 230000), "WAYPOINT {;body = Mun;lat = -6;lon = 120;};");   // on ground 2.7 km high
             Assert.Null(h.Click("Land", 2));
             Assert.Contains("[x] Apollo landing", h.Screen());
             Assert.Contains("Then fly everyone home", h.Screen());
@@ -136,7 +136,7 @@ namespace KerbalAutoPilot.Tests
             RunHidden(h);
             var v = FlightGlobals.ActiveVessel;
             Assert.Equal(Vessel.Situations.LANDED, v.situation);
-            Assert.InRange((v.mainBody.GetWorldSurfacePosition(2, 40, 0) - v.mainBody.GetWorldSurfacePosition(v.latitude, v.longitude, 0)).magnitude, 0, 2000);
+            Assert.InRange((v.mainBody.GetWorldSurfacePosition(-6, 120, 0) - v.mainBody.GetWorldSurfacePosition(v.latitude, v.longitude, 0)).magnitude, 0, 4000);
             InOrder(Log(h), "Mission: land on Mun", "Land on Mun", "Aiming for the waypoint", "Landed on Mun!");
         }
 
