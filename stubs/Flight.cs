@@ -3,7 +3,7 @@
  * each vessel is one rigid body under its main body's gravity, engine thrust (fuel drawn through
  * the crossfeed tree, flame-out when dry), RCS, drag in air (more with open chutes), torque from
  * wheels, RCS, gimbals and control surfaces, stock SAS, the ground (landed ships ride the
- * turning body), sphere-of-influence changes, power and docking. Units: m, s, t, kN.
+ * turning body; a ship that meets it too fast breaks up), sphere-of-influence changes, power and docking. Units: m, s, t, kN.
  *
  * The host calls Tick(dt) once per physics step and Rails(ut) once per frame of on-rails warp,
  * both after setting Planetarium.UT (and the bodies) to the end of the step.
@@ -108,10 +108,27 @@ public static class FlightModel
         double surf = v.mainBody.ocean ? Math.Max(v.terrainAltitude, 0) : v.terrainAltitude;
         if (v.verticalSpeed < 0 && v.altitude - surf - Bottom(v) <= 0)
         {
+            if (v.srfSpeed > CrashTolerance && !CheatOptions.NoCrashDamage) { Crash(v); return; }
             SetDown(v, false);
             v.situation = v.mainBody.ocean && v.terrainAltitude < 0 ? Vessel.Situations.SPLASHED : Vessel.Situations.LANDED;
             Refresh(v);
         }
+    }
+
+    // Meeting the ground faster than this (m/s, the same for every part) breaks a ship up.
+    const double CrashTolerance = 20;
+
+    // The ship breaks up on the ground, as in the game: it is gone, and the log and the screen say so.
+    static void Crash(Vessel v)
+    {
+        string msg = v.vesselName + " crashed on " + v.mainBody.bodyName + " at " + v.srfSpeed.ToString("0") + " m/s";
+        Debug.Log("[Flight] " + msg);
+        ScreenMessages.PostScreenMessage(msg, 5);
+        v.parts = new List<Part>();
+        v.state = Vessel.State.DEAD;
+        FlightGlobals.Vessels.Remove(v); FlightGlobals.VesselsLoaded.Remove(v);
+        if (FlightGlobals.ActiveVessel == v) FlightGlobals.ForceSetActiveVessel(null);
+        UnityEngine.Object.Destroy(v);
     }
 
     static Vector3d Gravity(Vessel v) { return v.pos * (-v.mainBody.gravParameter / Math.Pow(v.pos.sqrMagnitude, 1.5)); }

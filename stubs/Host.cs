@@ -452,7 +452,7 @@ public partial class Host
         sb.AppendLine("UT " + Planetarium.UT.ToString("0.00", Inv) + "   warp " + TimeWarp.CurrentRate + "x " + (TimeWarp.CurrentRateIndex == 0 ? "" : TimeWarp.WarpMode == TimeWarp.Modes.HIGH ? "on rails" : "physics"));
         if (v == null) return sb.AppendLine("no vessel").ToString();
         var o = v.orbit;
-        sb.AppendLine("vessel " + v.vesselName + "   " + v.situation + " at " + (v.mainBody != null ? v.mainBody.bodyName : "?"));
+        sb.AppendLine("vessel " + v.vesselName + "   " + v.situation + " at " + (v.mainBody != null ? v.mainBody.bodyName : "?") + "   crew " + v.GetCrewCount());
         sb.AppendLine("altitude " + Dist(v.altitude) + "   apoapsis " + Dist(o.ApA) + "   periapsis " + Dist(o.PeA) + "   inclination " + o.inclination.ToString("0.00", Inv) + "°");
         sb.AppendLine("speed " + v.obt_velocity.magnitude.ToString("0.0", Inv) + " m/s (surface " + v.srfSpeed.ToString("0.0", Inv) + ")   throttle "
             + (FlightInputHandler.state.mainThrottle * 100).ToString("0", Inv) + "%   stage " + StageManager.CurrentStage);

@@ -478,7 +478,9 @@ public partial class Vessel : MonoBehaviour, ITargetable
 
     static Propellant Prop(string name, float ratio)
     {
-        return new Propellant { name = name, id = name.GetHashCode(), ratio = ratio, flowMode = name == "SolidFuel" ? ResourceFlowMode.NO_FLOW : ResourceFlowMode.STACK_PRIORITY_SEARCH };
+        // Solid fuel stays in its part, monopropellant reaches the whole ship (past decouplers), the rest flows through the stack.
+        return new Propellant { name = name, id = name.GetHashCode(), ratio = ratio, flowMode = name == "SolidFuel" ? ResourceFlowMode.NO_FLOW
+            : name == "MonoPropellant" ? ResourceFlowMode.ALL_VESSEL : ResourceFlowMode.STACK_PRIORITY_SEARCH };
     }
 
     static ModuleResource ModRes(ConfigNode n) { string s = n.GetValue("name"); return new ModuleResource { name = s, id = s.GetHashCode(), rate = D(n.GetValue("rate")) }; }

@@ -38,7 +38,7 @@ namespace KerbalAutoPilot.Tests
         {
             var h = Fly(TestGame.Pad());
             var rows = Budget.Stages(FlightGlobals.ActiveVessel);
-            Assert.Equal(new[] { 2, 1 }, rows.Select(r => r.stage));
+            Assert.Equal(new[] { 3, 2 }, rows.Select(r => r.stage));
             Assert.InRange(rows[0].vac, 1900, 2300);                        // Isp 320 s, 16.9 t -> 8.9 t
             Assert.InRange(rows[1].vac, 3200, 3700);
             Assert.True(rows[0].asl < rows[0].vac);
@@ -49,9 +49,8 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(Vessel.Situations.ORBITING, v.situation);
             Assert.InRange(v.orbit.PeA, 70000, 82000);
             Assert.InRange(v.orbit.ApA, 76000, 86000);
-            Assert.Equal(1, StageManager.CurrentStage);
+            Assert.Equal(2, StageManager.CurrentStage);
             Assert.DoesNotContain(v.parts, p => p.partInfo.title == "Lower Engine");
-            Assert.Contains(FlightGlobals.Vessels, o => o != v && o.parts.Exists(p => p.partInfo.title == "Lower Engine"));
             Assert.InRange(Budget.Stages(v)[0].vac, 1500, 2600);             // the upper stage has some left
         }
 

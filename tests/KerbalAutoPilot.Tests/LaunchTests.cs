@@ -94,7 +94,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Click("Right away"));                               // stays picked, hidden once auto is off
             Assert.Null(h.Click("Circularize automatically"));
             Assert.Null(h.Click("LAUNCH"));
-            Assert.Contains("» AutoPilot: stiffened 11 parts (autostrut) to stop wobble", h.Screen());
+            Assert.Contains("» AutoPilot: stiffened 12 parts (autostrut) to stop wobble", h.Screen());
             h.Toolbar();
             Assert.True(h.Idle(400));
             Assert.Contains("Apoapsis set — circularize when ready", h.Status());

@@ -60,7 +60,7 @@ namespace KerbalAutoPilot.Tests
             Assert.False(KerbalAutoPilot.MissionStore.Has(FlightGlobals.ActiveVessel.persistentId));
             Assert.InRange(o.PeA, 72000, 88000);
             Assert.InRange(o.ApA, 72000, 88000);
-            InOrder(Log(h), "T+0:00:00  Mission: orbit Mun\n", "Route: Kerbin → Mun", "Launch to 80.0 km orbit", "     Staged - stage 1", "In orbit: ",
+            InOrder(Log(h), "T+0:00:00  Mission: orbit Mun\n", "Route: Kerbin → Mun", "Launch to 80.0 km orbit", "     Staged - stage 2", "In orbit: ",
                 "Plan transfer to Mun", "Encounter: Pe 80.0 km at Mun", "Transfer burn", "Coast to Mun", "Entered Mun SOI", "Arrive at Mun",
                 "Capture burn at Mun", "In orbit of Mun, tilt 0.0°", "Arrived: Mun orbit");
             string s = h.Screen();
@@ -76,7 +76,9 @@ namespace KerbalAutoPilot.Tests
         [Fact]
         public void ReturnToKerbinFromMunOrbitGoesStraightIntoTheAirAndLands()
         {
-            var h = Start(Orbiting("Mun", 280000));
+            // Built like the sample ship: the pod and chute on a decoupler above the tank and engine.
+            var h = Start(Ship("Kerbal", "Mun", 280000, 0, 0, Pod("crew = Val;") + P("Chute", 0, 0.1, 0.6, M("ModuleParachute"))
+                + P("Decoupler", 0, 0.05, -0.7, M("ModuleDecouple"), 1) + P("Tank", 2, 0.5, -1.5, Fuel + Fuel) + P("Engine", 3, 0.5, -2.6, Lit), 1));
             Assert.Null(h.Click("RETURN TO KERBIN AND LAND"));
             RunHidden(h);
             var v = FlightGlobals.ActiveVessel;
@@ -211,14 +213,14 @@ namespace KerbalAutoPilot.Tests
             Assert.Contains("Transfer window Kerbin → Duna: in 215d", s);
             Assert.Contains("Tight: only about", s);
             Assert.Null(h.Click(">  Breakdown"));
-            InOrder(h.Screen(), "Mission needs  ≈ ", "Ship has  ≈ 5,242 m/s", "Launch from Kerbin  3,404 m/s", "Transfer Kerbin → Duna", "Capture at Duna");
+            InOrder(h.Screen(), "Mission needs  ≈ ", "Ship has  ≈ 5,187 m/s", "Launch from Kerbin  3,404 m/s", "Transfer Kerbin → Duna", "Capture at Duna");
             h.Click("Mun");
             h.Type("Orbit / fly-by altitude", "4");
             Assert.Contains("That's below the mountains of Mun: it will use 8 km instead.", h.Screen());
 
             // A heavy rocket on the pad gets the thrust warning.
             h = TestGame.Load(TestGame.Pad().Replace("maxThrust = 300", "maxThrust = 200"));
-            Assert.Contains("First stage thrust-to-weight is only 0.95: it will struggle to leave the pad.", h.Screen());
+            Assert.Contains("First stage thrust-to-weight is only 0.94: it will struggle to leave the pad.", h.Screen());
         }
 
         [Fact]

@@ -177,9 +177,9 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal("!Unknown warp", Cmd("a=warp"));
             Assert.Equal("Launching", Cmd("a=launch"));
             h.Run(3);
-            Assert.Equal(2, StageManager.CurrentStage);
+            Assert.Equal(3, StageManager.CurrentStage);
             Assert.Equal("Staged", Cmd("a=stage"));
-            Assert.Equal(1, StageManager.CurrentStage);
+            Assert.Equal(2, StageManager.CurrentStage);
             Assert.Equal("ABORT", Cmd("a=abort"));
             Assert.True(FlightGlobals.ActiveVessel.ActionGroups[KSPActionGroup.Abort]);
         }

@@ -121,12 +121,12 @@ namespace KerbalAutoPilot.Tests
         {
             var h = WindowTests.Start();
             h.Click("Settings");
-            h.Type("Don't auto-stage past stage", "3.9");
-            Assert.Contains("Don't auto-stage past stage (0 = off)  [-]  {3}", h.Screen());
+            h.Type("Don't auto-stage past stage", "4.9");
+            Assert.Contains("Don't auto-stage past stage (0 = off)  [-]  {4}", h.Screen());
             h.Click("Launch");
             h.Click("LAUNCH");
             h.Run(5);
-            Assert.Equal(3, StageManager.CurrentStage);
+            Assert.Equal(4, StageManager.CurrentStage);
             Assert.Contains("Awaiting liftoff", h.Status());
         }
 

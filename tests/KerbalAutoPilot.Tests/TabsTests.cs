@@ -147,7 +147,7 @@ namespace KerbalAutoPilot.Tests
             h.Click("Cut");
             Assert.Equal(0, FlightInputHandler.state.mainThrottle);
             h.Click("STAGE");
-            Assert.Equal(2, StageManager.CurrentStage);
+            Assert.Equal(3, StageManager.CurrentStage);
             Assert.True(v.parts.Find(p => p.partInfo.title == "Lower Engine").FindModuleImplementing<ModuleEngines>().EngineIgnited);
         }
 
@@ -182,7 +182,7 @@ namespace KerbalAutoPilot.Tests
             var parts = FlightGlobals.ActiveVessel.parts;
             h.Click("Warp");
             h.Click("Stiffen ship (autostrut)");
-            Assert.Contains("Autostrutted 11 parts", h.Screen());
+            Assert.Contains("Autostrutted 12 parts", h.Screen());
             Assert.Equal(Part.AutoStrutMode.Off, parts[0].autoStrutMode);
             Assert.Equal(Part.AutoStrutMode.Off, parts.Find(p => p.partInfo.title == "Launch Clamp").autoStrutMode);
             Assert.Equal(Part.AutoStrutMode.Grandparent, parts.Find(p => p.partInfo.title == "Lower Engine").autoStrutMode);
@@ -197,8 +197,8 @@ namespace KerbalAutoPilot.Tests
             h.Run(3.1);
             h.Click("Info");
             string s = h.Screen();
-            Assert.Contains("2  2,026  1,583  1.42  1m 23s", s);
-            Assert.Contains("Total (vacuum)  5,463 m/s", s);
+            Assert.Contains("3  2,017  1,576  1.42  1m 23s", s);
+            Assert.Contains("Total (vacuum)  5,408 m/s", s);
             Assert.Contains("150 / 150 EC. Using about 0.11 EC/s, panels 0.35 EC/s now", s);
             Assert.Contains("batteries last 22m 43s without sun: NOT ENOUGH.", s);
 
