@@ -124,11 +124,7 @@ public static class FlightModel
         string msg = v.vesselName + " crashed on " + v.mainBody.bodyName + " at " + v.srfSpeed.ToString("0") + " m/s";
         Debug.Log("[Flight] " + msg);
         ScreenMessages.PostScreenMessage(msg, 5);
-        v.parts = new List<Part>();
-        v.state = Vessel.State.DEAD;
-        FlightGlobals.Vessels.Remove(v); FlightGlobals.VesselsLoaded.Remove(v);
-        if (FlightGlobals.ActiveVessel == v) FlightGlobals.ForceSetActiveVessel(null);
-        UnityEngine.Object.Destroy(v);
+        v.Remove(null);
     }
 
     static Vector3d Gravity(Vessel v) { return v.pos * (-v.mainBody.gravParameter / Math.Pow(v.pos.sqrMagnitude, 1.5)); }

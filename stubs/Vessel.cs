@@ -322,13 +322,19 @@ public partial class Vessel : MonoBehaviour, ITargetable
         // a target now on this ship (or the ship gone) is dropped
         Vessel tv = targetObject != null ? targetObject.GetVessel() : null;
         if (tv == this || tv == b) targetObject = null;
-        b.parts = new List<Part>();
-        b.state = State.DEAD;
-        FlightGlobals.Vessels.Remove(b); FlightGlobals.VesselsLoaded.Remove(b);
-        if (FlightGlobals.ActiveVessel == b) FlightGlobals.ForceSetActiveVessel(this);
-        Destroy(b);
+        b.Remove(this);
         Rebuild();
         FlightModel.Refresh(this);
+    }
+
+    // The ship leaves the game (docked into another, or broken up); the player flies heir (or none) if this was theirs.
+    internal void Remove(Vessel heir)
+    {
+        parts = new List<Part>();
+        state = State.DEAD;
+        FlightGlobals.Vessels.Remove(this); FlightGlobals.VesselsLoaded.Remove(this);
+        if (FlightGlobals.ActiveVessel == this) FlightGlobals.ForceSetActiveVessel(heir);
+        Destroy(this);
     }
 
     internal Vector3d WorldPos(Part p) { return mainBody.position + pos + rot * (p.localPos - com); }
