@@ -16,7 +16,7 @@ namespace KerbalAutoPilot.Tests
             return Ship("Probe", body, sma, ecc, 0, Pod("crew = Val;") + P("Tank", 0, 0.25, -1.2, Fuel) + P("Engine", 1, 0.5, -2.3, Lit));
         }
         // A pod and chute on a decoupler above the service module (tank, engine).
-        static string Capsule(string body, double sma, string fuel)
+        internal static string Capsule(string body, double sma, string fuel)
         {
             return Ship("Capsule", body, sma, 0, 0, Pod("crew = Val;") + P("Chute", 0, 0.1, 0.6, M("ModuleParachute"))
                 + P("Decoupler", 0, 0.05, -0.7, M("ModuleDecouple"), 1) + P("Tank", 2, 0.25, -1.5, fuel) + P("Engine", 3, 0.5, -2.6, Lit), 1);

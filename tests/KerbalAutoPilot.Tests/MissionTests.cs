@@ -76,9 +76,7 @@ namespace KerbalAutoPilot.Tests
         [Fact]
         public void ReturnToKerbinFromMunOrbitGoesStraightIntoTheAirAndLands()
         {
-            // Built like the sample ship: the pod and chute on a decoupler above the tank and engine.
-            var h = Start(Ship("Kerbal", "Mun", 280000, 0, 0, Pod("crew = Val;") + P("Chute", 0, 0.1, 0.6, M("ModuleParachute"))
-                + P("Decoupler", 0, 0.05, -0.7, M("ModuleDecouple"), 1) + P("Tank", 2, 0.5, -1.5, Fuel + Fuel) + P("Engine", 3, 0.5, -2.6, Lit), 1));
+            var h = Start(ManeuverTests.Capsule("Mun", 280000, Fuel + Fuel));   // built like the sample ship
             Assert.Null(h.Click("RETURN TO KERBIN AND LAND"));
             RunHidden(h);
             var v = FlightGlobals.ActiveVessel;
