@@ -74,12 +74,19 @@ public partial class TimeWarp : MonoBehaviour
     public float[] warpRates = { 1, 5, 10, 50, 100, 1000, 10000, 100000 };
     public float[] physicsWarpRates = { 1, 2, 3, 4 };
     internal double warpToUT = -1, minTimeToRate = 2.5;
+    static bool autoPhysics;
     /// <summary>The mode changes only at 1x, as in the game.</summary>
     public Modes Mode { get { return WarpMode; } set { if (CurrentRateIndex == 0) WarpMode = value; } }
 
     public static void SetRate(int index, bool instant, bool postScreenMessage = true)
     {
         if (fetch == null) return;
+        // Raised from 1x in the air, where rails warp isn't allowed, the warp goes to physics
+        // warp by itself, and back to rails mode when it drops to 1x again.
+        var air = FlightGlobals.ActiveVessel;
+        if (CurrentRateIndex == 0 && index > 0 && WarpMode == Modes.HIGH && fetch.warpToUT < 0 && air != null && !air.LandedOrSplashed
+            && air.mainBody != null && air.mainBody.atmosphere && air.altitude < air.mainBody.atmosphereDepth) { WarpMode = Modes.LOW; autoPhysics = true; }
+        if (index <= 0 && autoPhysics) { WarpMode = Modes.HIGH; autoPhysics = false; }
         float[] rates = WarpMode == Modes.HIGH ? fetch.warpRates : fetch.physicsWarpRates;
         int want = Math.Max(0, Math.Min(index, rates.Length - 1));
         index = WarpMode == Modes.HIGH ? Math.Min(want, fetch.MaxRailsIndex()) : want;

@@ -164,8 +164,8 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal("GEAR on", Cmd("a=ag&v=gear"));
             Assert.Equal("3 on", Cmd("a=ag&v=3"));
             Assert.Equal("!Unknown group", Cmd("a=ag&v=11"));
-            Assert.Equal("Throttle 50%", Cmd("a=throttle&v=0.5"));
-            Assert.Equal(0.5f, FlightInputHandler.state.mainThrottle);
+            Assert.Equal("Throttle 100%", Cmd("a=throttle&v=1.7"));
+            Assert.Equal(1f, FlightInputHandler.state.mainThrottle);
             Assert.Equal("!Bad throttle", Cmd("a=throttle&v=half"));
             Assert.Equal("Saved", Cmd("a=set&k=equatorial&v=0"));
             Assert.False(Core.Instance.cfg.arriveEquatorial);
@@ -180,6 +180,10 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(3, StageManager.CurrentStage);
             Assert.Equal("Staged", Cmd("a=stage"));
             Assert.Equal(2, StageManager.CurrentStage);
+            // In the air "faster" goes to physics warp, as the game does by itself.
+            Assert.Equal("Faster", Cmd("a=warp&v=faster"));
+            Assert.Equal(2f, TimeWarp.CurrentRate);
+            Assert.Equal(TimeWarp.Modes.LOW, TimeWarp.WarpMode);
             Assert.Equal("ABORT", Cmd("a=abort"));
             Assert.True(FlightGlobals.ActiveVessel.ActionGroups[KSPActionGroup.Abort]);
         }
