@@ -143,17 +143,16 @@ namespace KerbalAutoPilot
 
         /// <summary>
         /// Velocity change that puts us on an intercept arriving at T from now.
-        /// Solved numerically: start from the straight-line guess and refine with
+        /// Solved numerically: start from the gap left without a burn and refine with
         /// Newton steps until the point of arrival actually lands.
         /// </summary>
         public static Vector3d InterceptDv(Orbit a, double ut, Orbit b, double T)
         {
             // The aim point is where the target will be at arrival, not where it is now.
             Vector3d target = Pos(b, ut + T);
-            Vector3d start = Pos(a, ut);
-            // The first guess is the average velocity of a straight line to the aim point, minus
-            // current velocity. Example: 30 km in 3000 s gives a 10 m/s straight-line velocity.
-            Vector3d dv = (target - start) / T - Vel(a, ut);
+            // The first guess closes the gap between where we would be at T without a burn and
+            // the aim point, spread over T. Example: 30 km in 3000 s gives 10 m/s.
+            Vector3d dv = (target - Pos(a, ut + T)) / T;
             for (int iter = 0; iter < 12; iter++)
             {
                 // miss is the burned orbit's arrival position minus the aim point. The loop stops

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace KerbalAutoPilot.Tests
 {
-    /// <summary>Maneuver-tab planning through Planner on ships built in the stand-in's Kepler orbits.</summary>
+    /// <summary>Maneuver-tab planning through Planner, and the rendezvous intercept, on ships built in the stand-in's Kepler orbits.</summary>
     public class OrbitTests
     {
         static CelestialBody Body(string name) { return FlightGlobals.Bodies.Find(b => b.bodyName == name); }
@@ -85,6 +85,17 @@ namespace KerbalAutoPilot.Tests
             Assert.StartsWith("Encounter", msg);
             Assert.Equal(Orbit.PatchTransitionType.ESCAPE, n.nextPatch.patchEndTransition);
             Assert.Same(Body("Sun"), n.nextPatch.nextPatch.referenceBody);
+        }
+
+        [Fact]
+        public void ALongCourseCorrectionIsASmallBurnThatMeetsTheTarget()
+        {
+            // Rendezvous corrections aim most of an orbit ahead: 1800 s of a 2050 s orbit here.
+            Vessel v = Ship("Kerbin", 119000, 121000);
+            var station = new Orbit(0, 0, 720000, 0, 0, 0.02, U.Now, v.mainBody);
+            Vector3d dv = OrbitMath.InterceptDv(v.orbit, U.Now, station, 1800);
+            Assert.True(dv.magnitude < 20, "dv " + dv.magnitude);
+            Assert.True((OrbitMath.Pos(OrbitMath.After(v.orbit, U.Now, dv), U.Now + 1800) - OrbitMath.Pos(station, U.Now + 1800)).magnitude < 1);
         }
 
         [Fact]
