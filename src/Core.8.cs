@@ -278,7 +278,7 @@ namespace KerbalAutoPilot
                     if (!double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out th))
                         return "!Bad throttle";
                     FlightInputHandler.state.mainThrottle = (float)U.Clamp(th, 0, 1);
-                    return "Throttle " + (U.Clamp(th, 0, 1) * 100).ToString("0") + "%";
+                    return "Throttle " + (FlightInputHandler.state.mainThrottle * 100).ToString("0") + "%";
                 case "quicksave":
                     // Saving is refused during warp or when the ship cannot be controlled.
                     if (U.Warping() || !v.IsControllable)

@@ -83,9 +83,9 @@ public partial class TimeWarp : MonoBehaviour
         if (fetch == null) return;
         // Raised from 1x in the air, where rails warp isn't allowed, the warp goes to physics
         // warp by itself, and back to rails mode when it drops to 1x again.
-        var air = FlightGlobals.ActiveVessel;
-        if (CurrentRateIndex == 0 && index > 0 && WarpMode == Modes.HIGH && fetch.warpToUT < 0 && air != null && !air.LandedOrSplashed
-            && air.mainBody != null && air.mainBody.atmosphere && air.altitude < air.mainBody.atmosphereDepth) { WarpMode = Modes.LOW; autoPhysics = true; }
+        var v = FlightGlobals.ActiveVessel;
+        if (CurrentRateIndex == 0 && index > 0 && WarpMode == Modes.HIGH && fetch.warpToUT < 0 && v != null && v.situation == Vessel.Situations.FLYING)
+        { WarpMode = Modes.LOW; autoPhysics = true; }
         if (index <= 0 && autoPhysics) { WarpMode = Modes.HIGH; autoPhysics = false; }
         float[] rates = WarpMode == Modes.HIGH ? fetch.warpRates : fetch.physicsWarpRates;
         int want = Math.Max(0, Math.Min(index, rates.Length - 1));
@@ -94,7 +94,6 @@ public partial class TimeWarp : MonoBehaviour
         CurrentRate = rates[index];
         fixedDeltaTime = 0.02f * (WarpMode == Modes.LOW ? CurrentRate : 1);
         if (!postScreenMessage) return;
-        var v = FlightGlobals.ActiveVessel;
         if (index < want && v != null)
             ScreenMessages.PostScreenMessage("Cannot warp faster than " + CurrentRate + "x while below " + (fetch.GetAltitudeLimit(index + 1, v.mainBody) / 1000).ToString("0") + " km", 2);
         else ScreenMessages.PostScreenMessage("Warp " + CurrentRate + "x", 1);
