@@ -192,7 +192,7 @@ namespace KerbalAutoPilot
                             + (w - U.Now < 3600 ? "now" : "in " + U.Time(w - U.Now));
                 }
             }
-            if (winInfo.Length > 0) GUILayout.Label(winInfo, th.value);
+            if (route != null && winInfo.Length > 0) GUILayout.Label(winInfo, th.value);
             EndCard();
 
             Card("GOAL");

@@ -35,12 +35,13 @@ namespace KerbalAutoPilot
             // other kind of target tgtVessel stays null.
             Vessel tgtVessel = tgtPort != null ? tgtPort.vessel : tgt as Vessel;
 
-            GUILayout.Label(tgt == null
+            // A target that is neither a port nor a ship (a body) counts as no target here.
+            GUILayout.Label(tgtVessel == null
                 ? "No target. Pick a ship below, or right-click a docking port > Set as target."
                 : tgtPort != null
                     ? "Port: " + Docker.Describe(tgtPort)
                     : "Ship: " + tgtVessel.vesselName + " (I'll pick its best free port)",
-                tgt == null ? th.muted : th.label);
+                tgtVessel == null ? th.muted : th.label);
 
             GUILayout.Label("Nearby ships", th.muted);
             dockScroll = GUILayout.BeginScrollView(dockScroll, GUILayout.Height(90));

@@ -193,6 +193,11 @@ namespace KerbalAutoPilot
                                 // inside the atmosphere only physics warp is allowed
                                 if (v.mainBody.atmosphere && v.altitude < v.mainBody.atmosphereDepth)
                                     return "!In the air: only physics warp (use Faster)";
+                                // Each rate has a minimum altitude per body; the error quotes both
+                                // the multiplier and that altitude.
+                                if (v.altitude < TimeWarp.fetch.GetAltitudeLimit(rate, v.mainBody))
+                                    return "!Too low for " + TimeWarp.fetch.warpRates[rate].ToString("0")
+                                           + "x here (needs " + U.Dist(TimeWarp.fetch.GetAltitudeLimit(rate, v.mainBody)) + ")";
                                 // Before switching to high warp the rate is reset to index 0 when
                                 // it is not already there, and only then is the mode changed.
                                 if (TimeWarp.WarpMode != TimeWarp.Modes.HIGH)
@@ -201,11 +206,6 @@ namespace KerbalAutoPilot
                                         TimeWarp.SetRate(0, true, false);
                                     TimeWarp.fetch.Mode = TimeWarp.Modes.HIGH;
                                 }
-                                // Each rate has a minimum altitude per body; the error quotes both
-                                // the multiplier and that altitude.
-                                if (v.altitude < TimeWarp.fetch.GetAltitudeLimit(rate, v.mainBody))
-                                    return "!Too low for " + TimeWarp.fetch.warpRates[rate].ToString("0")
-                                           + "x here (needs " + U.Dist(TimeWarp.fetch.GetAltitudeLimit(rate, v.mainBody)) + ")";
                                 TimeWarp.SetRate(rate, false, true);
                                 return "Warp " + TimeWarp.fetch.warpRates[rate].ToString("0") + "x";
                             }

@@ -254,8 +254,8 @@ namespace KerbalAutoPilot
                 // at landing is the present one minus spin × time until landing.
                 lon = lon - rot * (landUT - now);
                 // Wraps into [−180, 180): 190° becomes (730 % 360) − 180 = −170°, and −200°
-                // becomes 160°.
-                lon = (lon + 540d) % 360d - 180d;
+                // becomes 160°; the added 360 keeps a remainder from far below −540° positive.
+                lon = ((lon + 540d) % 360d + 360d) % 360d - 180d;
                 double sm = SunMarginDeg * Math.PI / 180d;
                 // The worst of three directions counts: the touchdown and points SunMarginDeg
                 // before and after it along the track, so a spot with night just beside it is

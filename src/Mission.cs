@@ -199,7 +199,7 @@ namespace KerbalAutoPilot
             if (V.LandedOrSplashed || V.orbit.PeA < InOrbitPe(V.mainBody))
             {
                 // Already landed on the very body we want means there is nothing left to do
-                if (legs.Count == 0 && goal == Goal.Land) { Finish("You're already on " + dest.bodyName); return; }
+                if (legs.Count == 0 && goal == Goal.Land && V.LandedOrSplashed) { Finish("You're already on " + dest.bodyName); return; }
                 StartAscent();
             }
             else
@@ -789,7 +789,7 @@ namespace KerbalAutoPilot
             // Steps that follow on immediately are never paused before, since stopping them would
             // strand a half-finished manoeuvre.
             if (pauseBetween && s != St.ExecTransfer && s != St.ExecCorrection && s != St.ExecFix &&
-                s != St.ExecCapture && s != St.Cruise && s != St.ExecAeroPe)
+                s != St.ExecCapture && s != St.ExecAeroCapture && s != St.Cruise && s != St.ExecAeroPe)
             {
                 waiting = true;
                 waitingFor = label;
@@ -1273,13 +1273,14 @@ namespace KerbalAutoPilot
 
                 case St.ExecOrbitTrim:
                 {
-                    // A burn is started only while exec is idle. Step 0 sets the apoapsis to
-                    // orbitAlt at periapsis, step 1 circularizes at the new apoapsis, and step 2
-                    // finishes. exec.Tick still runs every tick to fly the burn in progress.
+                    // A burn is started only while exec is idle. Step 0 sets the far side to
+                    // orbitAlt at periapsis, step 1 circularizes at the apsis that is now at
+                    // orbitAlt (the periapsis when the orbit was higher), and step 2 finishes.
+                    // exec.Tick still runs every tick to fly the burn in progress.
                     if (!c.exec.running)
                     {
                         if (trimStep == 0) { Planner.ClearNodes(V); Planner.ChangeApAtPe(V, orbitAlt); c.exec.Start(); trimStep = 1; }
-                        else if (trimStep == 1 && c.exec.done) { Planner.ClearNodes(V); Planner.CircularizeAtAp(V); c.exec.Start(); trimStep = 2; }
+                        else if (trimStep == 1 && c.exec.done) { Planner.ClearNodes(V); if (Math.Abs(V.orbit.PeA - orbitAlt) < Math.Abs(V.orbit.ApA - orbitAlt)) Planner.CircularizeAtPe(V); else Planner.CircularizeAtAp(V); c.exec.Start(); trimStep = 2; }
                         else if (trimStep == 2 && c.exec.done) { Finish("Arrived: " + dest.bodyName + " orbit " + U.Dist(V.orbit.PeA) + " x " + U.Dist(V.orbit.ApA)); break; }
                         else if (c.exec.failed) { Fail(c.exec.status); break; }
                     }

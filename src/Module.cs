@@ -185,8 +185,8 @@ namespace KerbalAutoPilot
             if (!running) return;
             var nodes = V.patchedConicSolver != null ? V.patchedConicSolver.maneuverNodes : null;
             // Running out of nodes counts as success, so a node that vanishes before or during the
-            // burn ends the module as done.
-            if (nodes == null || nodes.Count == 0) { Finish("Node done"); return; }
+            // burn ends the module as done, with the engine cut and any burn warp ended.
+            if (nodes == null || nodes.Count == 0) { c.Throttle(0); c.EndBurnWarp(); Finish("Node done"); return; }
             ManeuverNode nd = nodes[0];
             Vector3d rem = nd.GetBurnVector(V.orbit);
             double mag = rem.magnitude;

@@ -215,7 +215,9 @@ namespace KerbalAutoPilot
             ManeuverNode n = s.AddManeuverNode(ut);
             // Probe each axis to learn how the game maps node axes to world vectors,
             // then project the wanted vector onto each of them.
-            Vector3d vel = Vel(v.orbit, ut);
+            // The velocity before this burn: with no delta-v set yet, the node's next patch carries
+            // on the orbit it sits on, the burns of any earlier nodes included.
+            Vector3d vel = Vel(n.nextPatch ?? v.orbit, ut);
             Vector3d[] cols = new Vector3d[3];
             for (int i = 0; i < 3; i++)
             {

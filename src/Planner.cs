@@ -735,9 +735,9 @@ namespace KerbalAutoPilot
         /// </summary>
         public static double NextWindow(CelestialBody from, CelestialBody to)
         {
-            // NaN for null bodies, a body that is its own reference, bodies with different
+            // NaN for null bodies, either one being its own reference, bodies with different
             // parents, or the same body twice.
-            if (from == null || to == null || from.referenceBody == from || to.referenceBody != from.referenceBody || from == to)
+            if (from == null || to == null || from.referenceBody == from || to.referenceBody == to || to.referenceBody != from.referenceBody || from == to)
                 return double.NaN;
             double mu = from.referenceBody.gravParameter;
             double aA = from.orbit.semiMajorAxis;

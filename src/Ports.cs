@@ -325,7 +325,7 @@ namespace KerbalAutoPilot
 
                 case St.ToStart:
                     // back out on the axis to the safe distance while closing in on the axis
-                    s = zSep < safeDist ? -s : 0;
+                    s = zSep < safeDist ? -MaxSpeed(safeDist - zSep) : 0;
                     status = "Lining up on the docking axis (" + latSep.ToString("0.0") + " m off)";
                     if (latSep < corridor && zSep >= targetSize) st = St.Dock;
                     break;

@@ -98,6 +98,8 @@ namespace KerbalAutoPilot
             /// Signalled by Update or StopServer only after result has been set.
             /// </summary>
             public ManualResetEvent done = new ManualResetEvent(false);
+            /// <summary>Set when the phone was told it failed while it still waited in the queue.</summary>
+            public bool dropped;
         }
 
         // ----- lifecycle -----
@@ -529,6 +531,7 @@ namespace KerbalAutoPilot
         /// NowReal seconds until which /pair refuses all codes.
         /// </summary>
         private double lockedUntil;
+        private readonly object pairLock = new object();
 
         /// <summary>Seconds since 2020-01-01, in real time.</summary>
         private static double NowReal() { return (DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds; }
@@ -547,32 +550,37 @@ namespace KerbalAutoPilot
 
             if (path == "/pair")
             {
-                // During the lockout even the correct code gets 429.
-                if (NowReal() < lockedUntil)
+                // Pool threads serve requests side by side, so the lockout check and the count
+                // of wrong codes are taken together under one lock.
+                lock (pairLock)
                 {
-                    code = 429;
-                    return Err("Too many wrong codes. Try again in a minute.");
+                    // During the lockout even the correct code gets 429.
+                    if (NowReal() < lockedUntil)
+                    {
+                        code = 429;
+                        return Err("Too many wrong codes. Try again in a minute.");
+                    }
+                    string g;
+                    a.TryGetValue("code", out g);
+                    // Surrounding spaces are tolerated; a missing code counts as wrong.
+                    if (g != null && g.Trim() == pairCode)
+                    {
+                        badCodes = 0;
+                        string dev;
+                        a.TryGetValue("device", out dev);
+                        Debug.Log("[KAP] phone paired: " + (dev ?? who));
+                        return new Json().B("ok", true).S("token", token).S("name", pcName).ToString();
+                    }
+                    // The fifth wrong code sets a 60 s lockout and resets the count, so five more
+                    // tries are allowed once it ends.
+                    if (++badCodes >= 5)
+                    {
+                        lockedUntil = NowReal() + 60;
+                        badCodes = 0;
+                    }
+                    code = 403;
+                    return Err("Wrong pairing code. It's on the Settings tab of the autopilot window in the game.");
                 }
-                string g;
-                a.TryGetValue("code", out g);
-                // Surrounding spaces are tolerated; a missing code counts as wrong.
-                if (g != null && g.Trim() == pairCode)
-                {
-                    badCodes = 0;
-                    string dev;
-                    a.TryGetValue("device", out dev);
-                    Debug.Log("[KAP] phone paired: " + (dev ?? who));
-                    return new Json().B("ok", true).S("token", token).S("name", pcName).ToString();
-                }
-                // The fifth wrong code sets a 60 s lockout and resets the count, so five more
-                // tries are allowed once it ends.
-                if (++badCodes >= 5)
-                {
-                    lockedUntil = NowReal() + 60;
-                    badCodes = 0;
-                }
-                code = 403;
-                return Err("Wrong pairing code. It's on the Settings tab of the autopilot window in the game.");
             }
 
             // everything past /pair needs the token the phone got when it paired
@@ -606,9 +614,19 @@ namespace KerbalAutoPilot
             Cmd c = new Cmd { args = a };
             lock (cmds)
                 cmds.Enqueue(c);
-            // Waits at most 4 s for Update or StopServer to signal.
+            // Waits at most 4 s for Update or StopServer to signal. A command still queued then is
+            // dropped, so it never runs after the phone was told it failed; one that Update has
+            // already taken is running, and its answer follows.
             if (!c.done.WaitOne(4000))
-                return Err("The game didn't answer (paused or loading?)");
+            {
+                lock (cmds)
+                    if (cmds.Contains(c))
+                    {
+                        c.dropped = true;
+                        return Err("The game didn't answer (paused or loading?)");
+                    }
+                c.done.WaitOne();
+            }
             return c.result ?? Err("No answer");
         }
 
@@ -628,6 +646,8 @@ namespace KerbalAutoPilot
                         c = cmds.Dequeue();
                 if (c == null)
                     break;
+                if (c.dropped)
+                    continue;
                 try
                 {
                     c.result = Execute(c.args);

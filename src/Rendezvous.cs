@@ -114,7 +114,9 @@ namespace KerbalAutoPilot
                     status = "Matching speed with RCS (" + relSpeed.ToString("0.00") + " m/s)";
                     return;
                 }
+                // The executor starts at once, or the next tick would clear this node as stale.
                 MatchVelocityAt(now + Lead(relSpeed));
+                c.exec.Start();
                 status = "Matching speed with " + target.vesselName;
                 return;
             }

@@ -163,14 +163,14 @@ namespace KerbalAutoPilot
                     if (c.docker.done)
                     {
                         until = U.Now + 5.0;   // let the dock settle
+                        holdDir = (Vector3d)V.ReferenceTransform.up;   // lock in the docked attitude
                         st = St.Docked;
                     }
                     break;
 
                 case St.Docked:
-                    // holdDir keeps its earlier value for the first 0.1 s. After that it is
-                    // re-read from the current attitude on every Tick until the wait ends.
-                    if (U.Now > until - 4.9) holdDir = (Vector3d)V.ReferenceTransform.up;   // lock it in
+                    // holdDir was read once as the dock completed, so the stack holds that
+                    // attitude until the wait ends.
                     c.Steer(holdDir, 0);
                     status = step = "Hard dock, letting things settle";
                     if (U.Now > until) st = St.Extract;

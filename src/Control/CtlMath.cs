@@ -73,7 +73,7 @@ namespace KerbalAutoPilot.Control
             if (xy > 0.499999999 * sumSquares)      // singularity at north pole
                 return new Vector3d(90, Rad2Deg(Clamp2Pi(2 * Math.Atan2(q.y, q.w))), 0);
             if (xy < -0.499999999 * sumSquares)     // singularity at south pole
-                return new Vector3d(270, Rad2Deg(Clamp2Pi(-2 * Math.Atan2(q.y, q.w))), 0);
+                return new Vector3d(270, Rad2Deg(Clamp2Pi(2 * Math.Atan2(q.y, q.w))), 0);
 
             double pitch = Math.Asin(2 * xy / sumSquares);
             double yaw = Math.Atan2(2 * (q.x * q.z + q.w * q.y), ww - xx - yy + zz);

@@ -151,8 +151,10 @@ namespace KerbalAutoPilot.Tests
             // A heavy ship: the first dip takes off too little, so the next goes deeper.
             var h = Fly(Game(Ship("Probe", "Mun", 250000, 0, 0, Pod("crew = Val;", 4) + P("Tank", 0, 0.25, -1.2, Fuel) + P("Tank", 1, 0.25, -2.4, Fuel)
                 + P("Engine", 2, 0.5, -3.5, Lit))));
-            Go(h, "Kerbin", "Aerobrake", "Orbit / fly-by altitude=4000", "GO TO KERBIN");
-            Assert.True(h.Idle(400000));
+            // Paused between steps, every step is let go at once, but the capture never waits.
+            Go(h, "Kerbin", "Aerobrake", "Orbit / fly-by altitude=4000", "Pause before each step", "GO TO KERBIN");
+            for (double end = h.FrameTime + 400000; Mission.running && h.FrameTime < end; h.Frame())
+                if (Mission.waiting) { Assert.DoesNotContain("Capture", Mission.waitingFor); Mission.Continue(); }
             Assert.StartsWith("Arrived: Kerbin orbit 4.00 Mm x 4.00 Mm", Mission.status);
             string[] steps = { "Capture into a long orbit (Ap 6.00 Mm), then aerobrake", "Captured: ", "Lower periapsis into the air (52.5 km)",
                 "Pass 1: Ap 6.00 Mm → 5.8", "Next dip deeper: periapsis 49.7 km", "Pass 2: ", "Raise periapsis out of the air at apoapsis", "Aerobraking done: " };

@@ -89,6 +89,16 @@ namespace KerbalAutoPilot.Tests
             Assert.Matches(@"Rendezvous: 3\d\d m from Station, 0\.[0-2]\d m/s", h.Status());
             Assert.InRange((FlightGlobals.ActiveVessel.CoMD - Named("Station").CoMD).magnitude, 280, 320);
             Assert.Contains("[x] Station   3", h.Screen());
+
+            // Inside the stop distance with no RCS, the speed is matched with a burn.
+            h = Fly(Game(Ship("Chaser", "Kerbin", 701000, 0, 0, Pod("crew = Val;") + P("Tank", 0, 0.25, -1.2, Fuel) + P("Engine", 1, 0.5, -2.3, M("ModuleEngines", "maxThrust = 60;isp = 345;EngineIgnited = True;"))),
+                Ship("Station", "Kerbin", 700000, 0, 300 / 700000.0, Pod("") + P("Port", 0, 0.05, 0.9, Port))));
+            Assert.Null(h.Target("Station"));
+            Assert.Null(h.Click("Docking"));
+            Assert.Null(h.Type("Stop this far away", "2000"));
+            Assert.Null(h.Click("RENDEZVOUS WITH STATION"));
+            Assert.True(h.Idle(600));
+            Assert.Matches(@"Rendezvous: 1\d\d\d m from Station, 0\.[0-2]\d m/s", h.Status());
         }
 
         [Fact]
@@ -140,6 +150,10 @@ namespace KerbalAutoPilot.Tests
             Assert.Null(h.Target("Big"));
             Assert.Null(h.Click("DOCK"));
             Assert.Contains("No free docking port on this ship that fits Big Port.", h.Status());
+            Assert.Null(h.Target("Mun"));                                       // a body is no docking target
+            Assert.Contains("No target. Pick a ship below", h.Screen());
+            Assert.Null(h.Click("DOCK"));
+            Assert.Contains("Target a docking port or a ship first", h.Status());
             Assert.Null(h.Target("Munar"));
             Assert.Contains("Around Mun. Get there first.", h.Screen());
             Assert.Null(h.Click("RENDEZVOUS WITH MUNAR"));

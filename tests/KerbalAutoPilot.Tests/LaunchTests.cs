@@ -366,6 +366,15 @@ namespace KerbalAutoPilot.Tests
         }
 
         [Fact]
+        public void PitchedStraightDownTheHeadingReadsAsItDoesJustShortOfIt()
+        {
+            Vector3d near = CtlMath.EulerAngles(CtlMath.Euler(-89.99, 30, 0)), pole = CtlMath.EulerAngles(CtlMath.Euler(-90, 30, 0));
+            Assert.Equal(30, near.y, 3);
+            Assert.Equal(270, pole.x, 3);
+            Assert.Equal(30, pole.y, 3);
+        }
+
+        [Fact]
         public void WobbleDamperEasesASeeSawingAxisAndRecoversWhenCalm()
         {
             TimeWarp.fixedDeltaTime = 0.02f;

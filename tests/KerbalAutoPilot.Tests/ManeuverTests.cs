@@ -101,6 +101,17 @@ namespace KerbalAutoPilot.Tests
             Away(h, 600);
             Assert.Contains("Burn complete", h.Status());
             Assert.InRange(Ship0.orbit.PeA, 170000, 192000);                   // stopped up to 5 m/s short
+            // A node deleted while the burn runs under warp cuts the engine and ends that warp.
+            h.Type("New apoapsis", "3000");
+            h.Click("Set");
+            h.Click("EXECUTE NODE");
+            for (int i = 0; i < 20000 && !Core.Instance.exec.status.Contains("warp)"); i++) h.Frame();
+            Assert.Contains("x warp)", Core.Instance.exec.status);
+            h.Click("Delete all");
+            h.Frame();
+            Assert.Equal("Node done", Core.Instance.exec.status);
+            Assert.Equal(0, TimeWarp.CurrentRateIndex);
+            Assert.Equal(0, FlightInputHandler.state.mainThrottle);
         }
 
         [Fact]

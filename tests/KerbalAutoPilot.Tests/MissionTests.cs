@@ -120,6 +120,14 @@ namespace KerbalAutoPilot.Tests
             Assert.InRange(o.ApA, 145000, 155000);
             InOrder(Log(h), "Mission: orbit Kerbin", "Flatten the orbit onto the equator (10.0° off, 397 m/s)", "Orbit tilt now 0.0°",
                 "Adjust orbit to 150.0 km", "Arrived: Kerbin orbit 1");
+
+            // From a higher orbit the far side comes down to the asked height, and the orbit is rounded there.
+            h = Start(Orbiting("Kerbin", 800000));
+            h.Type("Orbit / fly-by altitude", "150");
+            Assert.Null(h.Click("GO TO KERBIN"));
+            RunHidden(h);
+            Assert.InRange(FlightGlobals.ActiveVessel.orbit.PeA, 145000, 155000);
+            Assert.InRange(FlightGlobals.ActiveVessel.orbit.ApA, 145000, 155000);
         }
 
         [Fact]
@@ -258,6 +266,13 @@ namespace KerbalAutoPilot.Tests
             h.Click("GO TO KERBIN");
             h.Run(1);
             InOrder(Log(h), "Orbit is tilted 10.0°. Flattening it would cost 397 m/s (limit 150 m/s in Settings), so it's left as it is", "Arrived: Kerbin orbit");
+
+            // Flying with the periapsis in the air is not being on the ground: it climbs to orbit first.
+            h = Start(Orbiting("Kerbin", 660000));
+            h.Click("Land", 2);
+            h.Click("GO TO KERBIN");
+            h.Run(1);
+            InOrder(Log(h), "Mission: land on Kerbin", "Launch to 80.0 km orbit");
 
             h = WindowTests.Start();
             h.Click("Land", 2);

@@ -41,6 +41,13 @@ namespace KerbalAutoPilot.Tests
             n = Planner.ChangeApAtPe(v, 500000);
             Assert.Equal(100000, n.nextPatch.PeA, 100.0);
             Assert.Equal(500000, n.nextPatch.ApA, 100.0);
+            // A second, later node builds on the orbit the first one leaves.
+            double tAp = n.UT + n.nextPatch.period / 2;
+            Vector3d r = OrbitMath.Pos(n.nextPatch, tAp), vAp = OrbitMath.Vel(n.nextPatch, tAp);
+            Vector3d circ = Vector3d.Exclude(r.normalized, vAp).normalized * Math.Sqrt(v.mainBody.gravParameter / r.magnitude);
+            ManeuverNode n2 = OrbitMath.NodeFromVector(v, tAp, circ - vAp);
+            Assert.Equal(500000, n2.nextPatch.PeA, 500.0);
+            Assert.Equal(500000, n2.nextPatch.ApA, 500.0);
 
             // Between the apsides the ship climbs, so the radial axis must be refined too.
             Planner.ClearNodes(v);
@@ -85,6 +92,7 @@ namespace KerbalAutoPilot.Tests
             Assert.StartsWith("Encounter", msg);
             Assert.Equal(Orbit.PatchTransitionType.ESCAPE, n.nextPatch.patchEndTransition);
             Assert.Same(Body("Sun"), n.nextPatch.nextPatch.referenceBody);
+            Assert.True(double.IsNaN(Planner.NextWindow(Body("Kerbin"), Body("Sun"))));   // the star has no orbit to wait for
         }
 
         [Fact]

@@ -150,7 +150,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal("!No mission running", Cmd("a=continue"));
             Assert.Equal("Returning to Kerbin", Cmd("a=home"));
             h.Run(1);
-            Assert.Contains("already on Kerbin", Field(Get("/status", token).body, "missionStatus"));
+            Assert.Equal("True", Field(Get("/status", token).body, "missionRunning"));   // just off the pad, not on Kerbin: back up to orbit first
         }
 
         [Fact]
@@ -167,6 +167,12 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal("Throttle 100%", Cmd("a=throttle&v=1.7"));
             Assert.Equal(1f, FlightInputHandler.state.mainThrottle);
             Assert.Equal("!Bad throttle", Cmd("a=throttle&v=half"));
+            // The game busy past the 4 s wait: the phone hears so, and the command never runs later.
+            var q = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/cmd?a=throttle&v=0.5");
+            q.Headers.Add("X-KAP-Token", token);
+            Assert.Equal("The game didn't answer (paused or loading?)", Field(http.SendAsync(q).Result.Content.ReadAsStringAsync().Result, "msg"));
+            h.Run(1);
+            Assert.Equal(1f, FlightInputHandler.state.mainThrottle);
             Assert.Equal("Saved", Cmd("a=set&k=equatorial&v=0"));
             Assert.False(Core.Instance.cfg.arriveEquatorial);
             Assert.Equal("!Unknown setting", Cmd("a=set&k=maxQ&v=1"));
