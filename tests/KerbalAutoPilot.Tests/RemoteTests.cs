@@ -36,14 +36,15 @@ namespace KerbalAutoPilot.Tests
 
         public void Dispose() { if (h != null) h.Quit(); }
 
-        // A request; the game runs frames until the answer comes.
-        (int code, string body) Get(string path, string tok = null, string form = null)
+        // A request; until the answer comes the game runs 50 frames a second, as it does in play,
+        // or none while it is busy.
+        (int code, string body) Get(string path, string tok = null, string form = null, bool busy = false)
         {
             var q = new HttpRequestMessage(form != null ? HttpMethod.Post : HttpMethod.Get, "http://127.0.0.1:" + port + path);
             if (form != null) q.Content = new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded");
             if (tok != null) q.Headers.Add("X-KAP-Token", tok);
             var t = http.SendAsync(q);
-            while (!t.IsCompleted) h.Frame();
+            while (!t.IsCompleted) { if (!busy) h.Frame(); System.Threading.Thread.Sleep(20); }
             return ((int)t.Result.StatusCode, t.Result.Content.ReadAsStringAsync().Result);
         }
 
@@ -168,9 +169,7 @@ namespace KerbalAutoPilot.Tests
             Assert.Equal(1f, FlightInputHandler.state.mainThrottle);
             Assert.Equal("!Bad throttle", Cmd("a=throttle&v=half"));
             // The game busy past the 4 s wait: the phone hears so, and the command never runs later.
-            var q = new HttpRequestMessage(HttpMethod.Get, "http://127.0.0.1:" + port + "/cmd?a=throttle&v=0.5");
-            q.Headers.Add("X-KAP-Token", token);
-            Assert.Equal("The game didn't answer (paused or loading?)", Field(http.SendAsync(q).Result.Content.ReadAsStringAsync().Result, "msg"));
+            Assert.Equal("The game didn't answer (paused or loading?)", Field(Get("/cmd?a=throttle&v=0.5", token, busy: true).body, "msg"));
             h.Run(1);
             Assert.Equal(1f, FlightInputHandler.state.mainThrottle);
             Assert.Equal("Saved", Cmd("a=set&k=equatorial&v=0"));
