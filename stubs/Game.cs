@@ -381,6 +381,6 @@ public delegate void Callback();
 
 namespace FinePrint
 {
-    // KSP's contract add-on namespace, imported by Core.9.cs; src/ uses none of its types.
+    // KSP's contract add-on namespace, imported by Core.TabsAndGroups.cs; src/ uses none of its types.
     public partial class Waypoint { }
 }
