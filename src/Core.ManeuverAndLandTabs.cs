@@ -126,7 +126,7 @@ namespace KerbalAutoPilot {
             // A transfer target must exist before the picker and the button label read pickBody,
             // so it defaults to the current body.
             if (pickBody == null) pickBody = vessel.mainBody;
-            BodyPicker(ref bodyScroll2, 110);
+            BodyPicker(ref xferBodyScroll, 110);
             Num("Arrive with periapsis", ref xferPeKm, 5, -100, 1000000.0, "0", "km");
             GUILayout.BeginHorizontal();
             if (GUILayout.Button("Plan transfer to " + pickBody.bodyName, th.button)) {

@@ -177,7 +177,7 @@ namespace KerbalAutoPilot
         Mission.Goal pickGoal;
         Vector2 bodyScroll;
         Vector2 logScroll;
-        Vector2 bodyScroll2;
+        Vector2 xferBodyScroll;
         readonly Vector2[] tabScroll = new Vector2[11];
         string planMsg = "";
         bool foldLimits;
