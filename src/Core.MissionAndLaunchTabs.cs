@@ -44,17 +44,17 @@ namespace KerbalAutoPilot
             {
                 Mission.LogLine l = lines[i];
                 GUIStyle st;
-                string sym = l.text;
-                if (l.kind == Mission.LogKind.Step) { st = th.logStep; sym = "▶ " + sym; }
-                else if (l.kind == Mission.LogKind.Ok) { st = th.logOk; sym = "✓ " + sym; }
-                else if (l.kind == Mission.LogKind.Bad) { st = th.logBad; sym = "✗ " + sym; }
-                else if (l.kind == Mission.LogKind.Done) { st = th.logOk; sym = "★ " + sym; }
+                string shown = l.text;
+                if (l.kind == Mission.LogKind.Step) { st = th.logStep; shown = "▶ " + shown; }
+                else if (l.kind == Mission.LogKind.Ok) { st = th.logOk; shown = "✓ " + shown; }
+                else if (l.kind == Mission.LogKind.Bad) { st = th.logBad; shown = "✗ " + shown; }
+                else if (l.kind == Mission.LogKind.Done) { st = th.logOk; shown = "★ " + shown; }
                 else if (l.kind == Mission.LogKind.Note) st = th.logNote;
                 else st = th.logInfo;
                 GUILayout.BeginHorizontal();
                 // Fixed widths of 72 for the time and 266 for the text keep every row aligned.
                 GUILayout.Label(Mission.Met(l.met), th.logTime, GUILayout.Width(72));
-                GUILayout.Label(sym, st, GUILayout.Width(266));
+                GUILayout.Label(shown, st, GUILayout.Width(266));
                 GUILayout.EndHorizontal();
             }
             // Drawn inside the scroll view, so this line counts toward the measured content height
@@ -263,16 +263,16 @@ namespace KerbalAutoPilot
                 bool wp_ok = wp != null && wp.IsActive && wp.Body == pickBody;
                 // The spot counts as the waypoint only if it is on this body and carries the name
                 // "the waypoint" that SetLandSpot is given below.
-                bool tap = landSpot && landBody == pickBody && landName == "the waypoint";
+                bool atWaypoint = landSpot && landBody == pickBody && landName == "the waypoint";
                 if (wp_ok)
                 {
-                    bool on = GUILayout.Toggle(tap,
+                    bool on = GUILayout.Toggle(atWaypoint,
                         "Land at the active waypoint on " + pickBody.bodyName, th.check);
                     // Checking copies the waypoint's latitude and longitude into the landing spot,
                     // while unchecking only clears landSpot and leaves the old coordinates in
                     // place.
-                    if (on && !tap) SetLandSpot(pickBody, wp.Latitude, wp.Longitude, "the waypoint");
-                    else if (!on && tap) landSpot = false;
+                    if (on && !atWaypoint) SetLandSpot(pickBody, wp.Latitude, wp.Longitude, "the waypoint");
+                    else if (!on && atWaypoint) landSpot = false;
                 }
                 else if (landSpot && landBody == pickBody)
                 {
