@@ -42,12 +42,12 @@ namespace KerbalAutoPilot {
                     for (int y = 0; y < 110; y += 3) if (top < 360) px[y * 360 + top] = new Color(0.3f, 0.5f, 0.8f);
                 }
                 // planned: bright accent line through every sample
-                double t0 = ascent.TurnBegan >= 0 ? ascent.TurnBegan : ascent.TurnStartAlt(b);
+                double turnStart = ascent.TurnBegan >= 0 ? ascent.TurnBegan : ascent.TurnStartAlt(b);
                 int prev = -1;
                 for (int x = 0; x < 360; x++) {
                     // Column x stands for altitude topAlt·x/359, so column 359 is exactly the
                     // right-hand label's altitude.
-                    double a = topAlt * x / 359.0, p = ascent.ProfilePitch(b, a, t0);
+                    double a = topAlt * x / 359.0, p = ascent.ProfilePitch(b, a, turnStart);
                     // Pitch 0–90° spans rows 2–108, e.g. 45° lands on row 55; SetPixels fills from
                     // the bottom row, so level flight is low and vertical is high.
                     int y = (int)U.Clamp(p / 90.0 * 106.0 + 2.0, 0, 109);
