@@ -300,9 +300,8 @@ namespace KerbalAutoPilot
             GUILayout.Label(
                 "With the lander docked to the orbiter in orbit: crew into the lander, undock, land, lift off on the ascent stage when the orbiter is in the right place, rendezvous, dock, crew back, cast the lander off.",
                 th.muted);
-            bool lmBusy = lm.running;
             // Same pattern as TD&E: the lander's step text while busy, the start button otherwise.
-            if (lmBusy) GUILayout.Label(lm.step, th.status);
+            if (lm.running) GUILayout.Label(lm.step, th.status);
             else if (GUILayout.Button("RUN LUNAR MODULE NOW", th.button, GUILayout.Height(28)))
                 Run(lm);
             Num("Time on the surface", ref cfg.surfaceStay, 10, 0, 3600, "0", "s");

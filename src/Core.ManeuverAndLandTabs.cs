@@ -230,10 +230,9 @@ namespace KerbalAutoPilot {
                     // at zero altitude.
                     spotSun = LandingSite.SunElevation(b, (b.GetWorldSurfacePosition(landLat, landLon, 0) - b.position).normalized);
                 }
-                double slope = spotSlope, sun = spotSun;
                 Row("Aiming for", landName + "  (" + landLat.ToString("0.000") + "°, " + landLon.ToString("0.000") + "°)");
                 // Positive sun elevation means above the horizon; zero or below is shown as dark.
-                Row("There now", "slope " + slope.ToString("0") + "°, sun " + (sun > 0 ? sun.ToString("0") + "° up" : "down (dark)"));
+                Row("There now", "slope " + spotSlope.ToString("0") + "°, sun " + (spotSun > 0 ? spotSun.ToString("0") + "° up" : "down (dark)"));
                 Num("Biggest plane change allowed", ref cfg.landMaxPlane, 1, 1, 60, "0", "°");
                 if (b.atmosphere) {
                     Num("Allow for drag (aim past by)", ref cfg.landAirLead, 0.5, -10, 20, "0.0", "°");
