@@ -21,9 +21,9 @@ public partial class Core : MonoBehaviour {
         double now = U.Now;
         // True when the warp mode is HIGH; the label below shows that mode as on rails, and only
         // the rails row marks its buttons as selected when this is true.
-        bool physWarp = TimeWarp.WarpMode == TimeWarp.Modes.HIGH;
+        bool railsWarp = TimeWarp.WarpMode == TimeWarp.Modes.HIGH;
         Card("TIME WARP");
-        Row("Now", TimeWarp.CurrentRate.ToString("0.#") + "x  " + (TimeWarp.CurrentRateIndex == 0 ? "(normal)" : physWarp ? "(on rails)" : "(physics)"));
+        Row("Now", TimeWarp.CurrentRate.ToString("0.#") + "x  " + (TimeWarp.CurrentRateIndex == 0 ? "(normal)" : railsWarp ? "(on rails)" : "(physics)"));
         GUILayout.BeginHorizontal();
         // The index is guarded at 0, so stepping down never goes below normal speed.
         if (GUILayout.Button("<<", th.button) && TimeWarp.CurrentRateIndex > 0) TimeWarp.SetRate(TimeWarp.CurrentRateIndex - 1, false, true);
@@ -33,7 +33,7 @@ public partial class Core : MonoBehaviour {
         if (GUILayout.Button(">>", th.button)) {
             // The table that bounds the step up follows the current mode; with eight rates the
             // index stops at 7.
-            float[] w = physWarp ? TimeWarp.fetch.warpRates : TimeWarp.fetch.physicsWarpRates;
+            float[] w = railsWarp ? TimeWarp.fetch.warpRates : TimeWarp.fetch.physicsWarpRates;
             if (TimeWarp.CurrentRateIndex < w.Length - 1) TimeWarp.SetRate(TimeWarp.CurrentRateIndex + 1, false, true);
         }
         GUILayout.EndHorizontal();
@@ -46,14 +46,14 @@ public partial class Core : MonoBehaviour {
         for (int j = 1; j < rates.Length; j += 4) {
             GUILayout.BeginHorizontal();
             for (int i = j; i < j + 4 && i < rates.Length; i++) {
-                bool sel = physWarp && TimeWarp.CurrentRateIndex == i;
+                bool sel = railsWarp && TimeWarp.CurrentRateIndex == i;
                 // A toggle keeps returning true while it is selected, so the !sel test makes only
                 // a click on an unselected rate change anything.
                 if (GUILayout.Toggle(sel, RateLabel(rates[i]), th.toggleButton) && !sel) {
                     // When switching from the other mode, the rate first drops instantly to index
                     // 0 without a screen message and the mode is changed at 1x; only then is the
                     // chosen index set, with a message.
-                    if (!physWarp) { TimeWarp.SetRate(0, true, false); TimeWarp.fetch.Mode = TimeWarp.Modes.HIGH; }
+                    if (!railsWarp) { TimeWarp.SetRate(0, true, false); TimeWarp.fetch.Mode = TimeWarp.Modes.HIGH; }
                     TimeWarp.SetRate(i, false, true);
                 }
             }
@@ -65,9 +65,9 @@ public partial class Core : MonoBehaviour {
         // Physics rates go in a single row and stop at index 7, so there are at most seven buttons
         // however long the table is.
         for (int i = 1; i < prates.Length && i < 8; i++) {
-            bool sel = !physWarp && TimeWarp.CurrentRateIndex == i;
+            bool sel = !railsWarp && TimeWarp.CurrentRateIndex == i;
             if (GUILayout.Toggle(sel, RateLabel(prates[i]), th.toggleButton) && !sel) {
-                if (physWarp) { TimeWarp.SetRate(0, true, false); TimeWarp.fetch.Mode = TimeWarp.Modes.LOW; }
+                if (railsWarp) { TimeWarp.SetRate(0, true, false); TimeWarp.fetch.Mode = TimeWarp.Modes.LOW; }
                 TimeWarp.SetRate(i, false, true);
             }
         }
@@ -81,12 +81,12 @@ public partial class Core : MonoBehaviour {
         Num("Arrive this early", ref cfg.warpToLead, 5, 0, 3600, "0", "s");
         // Only a closed orbit (eccentricity below 1) has an apoapsis, so the button and its
         // countdown depend on this.
-        bool ecc = o.eccentricity < 1;
+        bool closed = o.eccentricity < 1;
         GUILayout.BeginHorizontal();
         // GUI.enabled greys out every control drawn after it until it is set back to true;
         // apoapsis is unavailable on escape paths and while landed or splashed.
-        GUI.enabled = ecc && !vessel.LandedOrSplashed;
-        if (GUILayout.Button("Apoapsis" + (ecc ? "  " + U.Time(o.timeToAp) : string.Empty), th.button)) WarpTo(now + o.timeToAp, "apoapsis");
+        GUI.enabled = closed && !vessel.LandedOrSplashed;
+        if (GUILayout.Button("Apoapsis" + (closed ? "  " + U.Time(o.timeToAp) : string.Empty), th.button)) WarpTo(now + o.timeToAp, "apoapsis");
         GUI.enabled = !vessel.LandedOrSplashed && o.timeToPe > 0;
         // The countdown is clamped at 0 because the periapsis may already be behind the ship; the
         // button is disabled in that case anyway.
