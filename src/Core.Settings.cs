@@ -168,12 +168,12 @@ namespace KerbalAutoPilot
             return open;
         }
         private void EndFold() { GUILayout.EndVertical(); }
-        private void Row(string a, string b)
+        private void Row(string label, string value)
         {
             GUILayout.BeginHorizontal();
             // Labels sit in a fixed 120-pixel column so the values in consecutive rows line up.
-            GUILayout.Label(a, th.muted, GUILayout.Width(120));
-            GUILayout.Label(b, th.label);
+            GUILayout.Label(label, th.muted, GUILayout.Width(120));
+            GUILayout.Label(value, th.label);
             GUILayout.EndHorizontal();
         }
         private void Toggle(string label, ref bool v)
@@ -419,10 +419,10 @@ namespace KerbalAutoPilot
                 // the normal flight settings go into cfg for the write, and the rocket's values
                 // are restored afterwards; look settings in cfg are saved as they stand.
                 Profiles.Store(profileKey, cfg);
-                Settings disk = new Settings(); Profiles.CopyFlight(cfg, disk);   // the rocket's own flight settings
+                Settings rocketFlight = new Settings(); Profiles.CopyFlight(cfg, rocketFlight);   // the rocket's own flight settings
                 if (globalFlight != null) Profiles.CopyFlight(globalFlight, cfg);
                 cfg.Save();
-                Profiles.CopyFlight(disk, cfg);                                   // back to what's on screen
+                Profiles.CopyFlight(rocketFlight, cfg);                           // back to what's on screen
             }
             else cfg.Save();
         }
