@@ -135,11 +135,11 @@ namespace KerbalAutoPilot
                         // with the vertical speed that must be cancelled; for example a circular
                         // speed of 2200, a horizontal speed of 2000 and a vertical speed of 150
                         // give sqrt(200² + 150²) = 250 m/s.
-                        double vspd = Math.Sqrt(Math.Pow(Math.Sqrt(bd.gravParameter / v.orbit.radius) - hs, 2)
-                                                + v.verticalSpeed * v.verticalSpeed);
-                        Planner.CircularizeNow(v, stats.BurnTime(vspd));
+                        double dv = Math.Sqrt(Math.Pow(Math.Sqrt(bd.gravParameter / v.orbit.radius) - hs, 2)
+                                              + v.verticalSpeed * v.verticalSpeed);
+                        Planner.CircularizeNow(v, stats.BurnTime(dv));
                         Run(exec);
-                        return "Circularizing now (" + vspd.ToString("0") + " m/s)";
+                        return "Circularizing now (" + dv.ToString("0") + " m/s)";
                     }
                 case "circap":
                     Orbit o = v.orbit;
@@ -258,11 +258,11 @@ namespace KerbalAutoPilot
                         case "lights": ag = KSPActionGroup.Light; break;
                         case "brakes": ag = KSPActionGroup.Brakes; break;
                         default:
-                            int num;
+                            int group;
                             // Custom groups 1 to 10 map to customGroups indices 0 to 9; anything
                             // else is rejected.
-                            if (int.TryParse(val, out num) && num >= 1 && num <= 10)
-                                ag = customGroups[num - 1];
+                            if (int.TryParse(val, out group) && group >= 1 && group <= 10)
+                                ag = customGroups[group - 1];
                             else
                                 return "!Unknown group";
                             break;
@@ -274,10 +274,10 @@ namespace KerbalAutoPilot
                 case "throttle":
                     // The throttle is a fraction: 0.5 sets half throttle and replies "Throttle
                     // 50%".
-                    double th;
-                    if (!double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out th))
+                    double throttle;
+                    if (!double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out throttle))
                         return "!Bad throttle";
-                    FlightInputHandler.state.mainThrottle = (float)U.Clamp(th, 0, 1);
+                    FlightInputHandler.state.mainThrottle = (float)U.Clamp(throttle, 0, 1);
                     return "Throttle " + (FlightInputHandler.state.mainThrottle * 100).ToString("0") + "%";
                 case "quicksave":
                     // Saving is refused during warp or when the ship cannot be controlled.
@@ -649,10 +649,10 @@ namespace KerbalAutoPilot
             // Walks up the parent chain toward the root; the guard ends the walk after 500 steps.
             for (int guard = 0; p != null && guard < 500; p = p.parent, guard++)
             {
-                Part port;
+                Part decoupled;
                 // Read as (separator that departs with itself) or (launch clamp): either one, in
                 // that stage, cuts everything under it loose.
-                if (UnfiredDecoupler(p, out port) && p == port
+                if (UnfiredDecoupler(p, out decoupled) && p == decoupled
                     || p.FindModuleImplementing<LaunchClamp>() != null)
                 {
                     if (p.inverseStage == stage)
@@ -663,7 +663,7 @@ namespace KerbalAutoPilot
                     return false;
                 // A parent separator whose departing part is this child also cuts it, when the
                 // parent's stage matches.
-                if (UnfiredDecoupler(p.parent, out port) && p == port && p.parent.inverseStage == stage)
+                if (UnfiredDecoupler(p.parent, out decoupled) && p == decoupled && p.parent.inverseStage == stage)
                     return true;
             }
             return false;
@@ -854,12 +854,12 @@ namespace KerbalAutoPilot
             bool late = cur <= launchStage - 2;
             // A body without an atmosphere never counts as high here, so there only the late rule
             // applies.
-            bool inSpace = body.atmosphere && vessel.altitude > body.atmosphereDepth * 0.5;
-            if (!late && !inSpace)
+            bool high = body.atmosphere && vessel.altitude > body.atmosphereDepth * 0.5;
+            if (!late && !high)
                 return false;
             // A late stage in the air also needs an engine running; above half the atmosphere no
             // engine is needed.
-            return stats.anyActiveEngine || inSpace;
+            return stats.anyActiveEngine || high;
         }
 
         // The next stage only casts off parts - fairings, a tower adapter - so it can be fired early.
