@@ -432,7 +432,7 @@ namespace KerbalAutoPilot
 
             // This is read only to refuse the Tde and Lm steps. Every other saved step is ignored
             // and re-derived.
-            string target = n.GetValue("step") ?? string.Empty;
+            string savedStep = n.GetValue("step") ?? string.Empty;
 
             log.Clear();
             var ln = n.GetNode("LOG");
@@ -462,7 +462,7 @@ namespace KerbalAutoPilot
             if (dest == null) { Fail("Can't find " + name + " to carry on the mission"); return; }
 
             // The docking and lunar module steps cannot be resumed part-way
-            if (target == "Tde" || target == "Lm")
+            if (savedStep == "Tde" || savedStep == "Lm")
             {
                 Fail("Can't pick up the Apollo docking or lunar module steps part-way. Finish that bit by hand, then start the mission again");
                 return;
@@ -509,7 +509,7 @@ namespace KerbalAutoPilot
                                  o.patchEndTransition == Orbit.PatchTransitionType.ESCAPE;
             // True for a bound orbit whose periapsis is below the in-orbit line, so the ship is
             // coming down or still in the air rather than parked.
-            bool capturedDest = o.eccentricity < 1 && o.PeA < InOrbitPe(cur);
+            bool lowOrbit = o.eccentricity < 1 && o.PeA < InOrbitPe(cur);
 
             // Still aerobraking: pick the passes up where they stand
             if (cur == dest && UseAerobrake(cur) && o.eccentricity < 1 && o.PeA < cur.atmosphereDepth &&
@@ -532,8 +532,8 @@ namespace KerbalAutoPilot
                 // goal, or goes through Arrive to a capture otherwise. A parked orbit goes to
                 // NextAfterOrbit, which lands, trims or finishes.
                 if (o.eccentricity >= 1) { fixes = 0; Go(St.Arrive, "Arrive at " + dest.bodyName); }
-                else if (capturedDest && goal == Goal.Land) { c.lander.Start(); Go(St.Landing, "Land on " + dest.bodyName); }
-                else if (capturedDest) { fixes = 0; Go(St.Arrive, "Arrive at " + dest.bodyName); }
+                else if (lowOrbit && goal == Goal.Land) { c.lander.Start(); Go(St.Landing, "Land on " + dest.bodyName); }
+                else if (lowOrbit) { fixes = 0; Go(St.Arrive, "Arrive at " + dest.bodyName); }
                 else NextAfterOrbit();
             }
             else if (transitioning && legs.Count > 0)
@@ -543,7 +543,7 @@ namespace KerbalAutoPilot
                 lastCorrectionUT = U.Now;
                 Go(St.Cruise, "Coast to " + LegTarget.bodyName);
             }
-            else if (capturedDest)
+            else if (lowOrbit)
             {
                 // A low orbit around a body other than dest, with no transfer under way, climbs
                 // back to a parking orbit first.
@@ -969,30 +969,30 @@ namespace KerbalAutoPilot
 
                 case St.Cruise:
                 {
-                    var dest1 = LegTarget;
+                    var target = LegTarget;
                     // Arrival is detected by the main body becoming the leg target, not by the
                     // predicted encounter.
-                    if (V.mainBody == dest1)
+                    if (V.mainBody == target)
                     {
-                        Log("✓ Entered " + dest1.bodyName + " SOI");
+                        Log("✓ Entered " + target.bodyName + " SOI");
                         fixes = 0;
-                        Go(St.Arrive, "Arrive at " + dest1.bodyName);
+                        Go(St.Arrive, "Arrive at " + target.bodyName);
                         break;
                     }
                     // While on rails nothing is predicted or planned; only the status is
                     // refreshed.
-                    if (U.OnRails()) { status = "Coasting to " + dest1.bodyName + "…"; break; }
+                    if (U.OnRails()) { status = "Coasting to " + target.bodyName + "…"; break; }
 
                     // Every check below works from the predicted encounter rather than the current orbit.
-                    Planner.Eval ev = Planner.Walk(V.orbit, dest1);
+                    Planner.Eval ev = Planner.Walk(V.orbit, target);
                     double wantPe = LegPe();
                     // Off course means no encounter, a predicted periapsis that misses LegPe by
                     // more than 30% or 10 km, or one under half the safe minimum on a goal other
                     // than Land. Example: aiming for 30 km accepts 20 to 40 km.
                     bool bad = !ev.hit ||
                                Math.Abs(ev.pe - wantPe) > Math.Max(wantPe * 0.30, 10000) ||
-                               (ev.pe < MinSafe(dest1) * 0.5 && goal != Goal.Land);
-                    if (dest1 == V.mainBody.referenceBody)
+                               (ev.pe < MinSafe(target) * 0.5 && goal != Goal.Land);
+                    if (target == V.mainBody.referenceBody)
                     {
                         // Dropping back to the parent body uses a tighter tolerance
                         bad = !ev.hit || Math.Abs(ev.pe - wantPe) > Math.Max(wantPe * 0.25, 8000);
@@ -1003,10 +1003,10 @@ namespace KerbalAutoPilot
                     if (c.cfg.arriveEquatorial && ev.hit)
                     {
                         double arriveInc = Planner.ArrivalInc(ev);
-                        bool mustBeEq = LastLeg && goal == Goal.Land && DirectEntry(dest1);
+                        bool directEntry = LastLeg && goal == Goal.Land && DirectEntry(target);
                         // More than 3° of arrival inclination is off course, except for a
                         // direct-entry landing on the last leg.
-                        if (arriveInc > 3 && !mustBeEq) bad = true;
+                        if (arriveInc > 3 && !directEntry) bad = true;
                     }
 
                     // Corrections are kept well away from the change of sphere of influence itself.
@@ -1021,21 +1021,21 @@ namespace KerbalAutoPilot
                     }
                     // Once three corrections are used, a missing encounter ends the mission. An
                     // encounter that is merely off is flown as it is.
-                    if (!ev.hit && corrections >= 3) { Fail("Lost the encounter with " + dest1.bodyName); break; }
+                    if (!ev.hit && corrections >= 3) { Fail("Lost the encounter with " + target.bodyName); break; }
 
                     bool anyTransition = V.orbit.patchEndTransition == Orbit.PatchTransitionType.ENCOUNTER ||
                                          V.orbit.patchEndTransition == Orbit.PatchTransitionType.ESCAPE;
                     // An alarm shortly before a change of sphere of influence that is still far ahead
                     if (anyTransition && toEncounter > 3600 && !AlarmSet)
-                        SetAlarm(V.vesselName + ": " + (V.orbit.patchEndTransition == Orbit.PatchTransitionType.ESCAPE ? "leaving " + V.mainBody.bodyName : "arriving at " + dest1.bodyName),
-                            "change of sphere of influence on the way to " + dest1.bodyName + ".",
+                        SetAlarm(V.vesselName + ": " + (V.orbit.patchEndTransition == Orbit.PatchTransitionType.ESCAPE ? "leaving " + V.mainBody.bodyName : "arriving at " + target.bodyName),
+                            "change of sphere of influence on the way to " + target.bodyName + ".",
                             V.orbit.EndUT - 120);
                     // Warp stops 5 s short of the change, and waits while a correction is due. On a
                     // patch that ends in neither an encounter nor an escape, the ship holds prograde instead.
                     if (anyTransition && c.autoWarp && !due && !U.Warping() && toEncounter > 30)
                         U.WarpTo(V.orbit.EndUT - 5);
                     if (!anyTransition) c.Steer(V.obt_velocity.normalized);
-                    status = "Coasting to " + dest1.bodyName + (ev.hit ? " (Pe " + U.Dist(ev.pe) + ")" : string.Empty) + ", SOI change in " + U.Time(toEncounter);
+                    status = "Coasting to " + target.bodyName + (ev.hit ? " (Pe " + U.Dist(ev.pe) + ")" : string.Empty) + ", SOI change in " + U.Time(toEncounter);
                     break;
                 }
 
