@@ -428,7 +428,7 @@ namespace KerbalAutoPilot
 
             bool.TryParse(n.GetValue("tdeDone"), out tdeDone);
             // An unreadable alarm id parses to 0, which ClearAlarm treats as no alarm.
-            uint aid; uint.TryParse(n.GetValue("alarm"), out aid); alarmId = aid;
+            uint.TryParse(n.GetValue("alarm"), out alarmId);
 
             // This is read only to refuse the Tde and Lm steps. Every other saved step is ignored
             // and re-derived.
