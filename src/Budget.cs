@@ -52,19 +52,19 @@ namespace KerbalAutoPilot
 		// The vessel's staged delta-v, top stage first — exactly the rows in the KSP editor.
 		public static List<StageRow> Stages(Vessel v)
 		{
-			var out_ = new List<StageRow>();
+			var rows = new List<StageRow>();
 			// When not ready the list is empty, so Total comes out as 0.
-			if (!Ready(v)) return out_;
+			if (!Ready(v)) return rows;
 			foreach (DeltaVStageInfo d in v.VesselDeltaV.OperatingStageInfo)
 			{
 				if (d == null || d.deltaVinVac < 0.5f) continue;   // empty/decoupler stages: noise
-				out_.Add(new StageRow { stage = d.stage, vac = d.deltaVinVac, asl = d.deltaVatASL,
+				rows.Add(new StageRow { stage = d.stage, vac = d.deltaVinVac, asl = d.deltaVatASL,
 					twrVac = d.TWRVac, twrAsl = d.TWRASL, burn = d.stageBurnTime });
 			}
 			// Sorts descending, so stages 1, 3, 2 become 3, 2, 1 and rows[0] is the stage Total
 			// averages.
-			out_.Sort((a, b) => b.stage.CompareTo(a.stage));       // highest stage is the first burn
-			return out_;
+			rows.Sort((a, b) => b.stage.CompareTo(a.stage));       // highest stage is the first burn
+			return rows;
 		}
 
 		// What the player really has in his hands as he goes to push the big red button. When
@@ -139,10 +139,10 @@ namespace KerbalAutoPilot
 				double rTo = to.orbit.semiMajorAxis;
 				// First Hohmann burn, treating the moon's semi-major axis as a circular radius.
 				eject = Math.Sqrt(mu / rFrom) * (Math.Sqrt(2 * rTo / (rFrom + rTo)) - 1);
-				double aHoh = Math.Sqrt(mu * 2 * rFrom / (rTo * (rFrom + rTo)));
+				double vHoh = Math.Sqrt(mu * 2 * rFrom / (rTo * (rFrom + rTo)));
 				// Arrival excess is the gap between the moon's circular speed and the transfer's
 				// apoapsis speed.
-				vInfArrive = Math.Abs(Math.Sqrt(mu / rTo) - aHoh);
+				vInfArrive = Math.Abs(Math.Sqrt(mu / rTo) - vHoh);
 			}
 			else if (to == from.referenceBody)
 			{
@@ -151,8 +151,8 @@ namespace KerbalAutoPilot
 				double muP = to.gravParameter;
 				// Vis-viva speed at the moon's orbit on an ellipse whose periapsis sits at rArr,
 				// with a = (r1 + r2) / 2.
-				double aHoh = Math.Sqrt(muP * (2 / rFromOrbit - 2 / (rFromOrbit + rArr)));
-				double vInfDep = Math.Abs(Math.Sqrt(muP / rFromOrbit) - aHoh);
+				double vHoh = Math.Sqrt(muP * (2 / rFromOrbit - 2 / (rFromOrbit + rArr)));
+				double vInfDep = Math.Abs(Math.Sqrt(muP / rFromOrbit) - vHoh);
 				// Ejection from low orbit onto a hyperbola with that excess, less the circular
 				// speed already held, so the Oberth effect is credited.
 				eject = Math.Sqrt(vInfDep * vInfDep + 2 * mu / rFrom) - Math.Sqrt(mu / rFrom);
@@ -167,9 +167,9 @@ namespace KerbalAutoPilot
 				double muP = parent.gravParameter;
 				double rFromOrbit = from.orbit.semiMajorAxis;
 				double rToOrbit = to.orbit.semiMajorAxis;
-				double aHoh = Math.Sqrt(muP * (2 / rFromOrbit - 2 / (rFromOrbit + rToOrbit)));
+				double vHoh = Math.Sqrt(muP * (2 / rFromOrbit - 2 / (rFromOrbit + rToOrbit)));
 				double vHohTo = Math.Sqrt(muP * (2 / rToOrbit - 2 / (rFromOrbit + rToOrbit)));
-				double vInfDep = Math.Abs(aHoh - Math.Sqrt(muP / rFromOrbit));
+				double vInfDep = Math.Abs(vHoh - Math.Sqrt(muP / rFromOrbit));
 				// The inclination difference is converted from degrees to radians.
 				double incRad = Math.Abs(to.orbit.inclination - from.orbit.inclination) * Math.PI / 180;
 				// Half of the full plane change cost, 2v·sin(i/2), at the arrival transfer speed
