@@ -79,13 +79,13 @@ namespace KerbalAutoPilot
             bool point = topHint.HasValue;
             if (point)
             {
-                up = (Vector3)topHint.Value;
+                up = topHint.Value;
             }
             else
             {
                 // No roll reference: hold the roll we already have.
                 if (!haveUp) { lastUp = -rt.forward; haveUp = true; }
-                up = (Vector3)lastUp;
+                up = lastUp;
             }
 
             Vector3.OrthoNormalize(ref fwd, ref up);
