@@ -55,7 +55,6 @@ namespace KerbalAutoPilot
             // Maneuver nodes left over from before are removed so node placement starts from an
             // empty flight plan.
             Planner.ClearNodes(V);
-            var body = V.mainBody;
             // Every per-run field is reset here so nothing carries over from an earlier run of
             // this instance.
             chutesOut = false; warpedAt = 0; jettisoned = false; capsule = null;
