@@ -136,7 +136,7 @@ namespace KerbalAutoPilot
             }
             // Dir receives the trimmed heading and pitch here, but only its default branch uses
             // them.
-            Vector3d? dir = mode == Mode.Fixed ? (Vector3d?)fixedDir : Dir(V, mode, heading + c.trimHeading, pitch + c.trimPitch);
+            Vector3d? dir = mode == Mode.Fixed ? fixedDir : Dir(V, mode, heading + c.trimHeading, pitch + c.trimPitch);
             if (dir == null) { status = "No " + Label(mode).ToLower() + " to point at"; return; }
             c.Steer(dir.Value, 0);
             status = "Holding " + Label(mode) + "  (" + c.att.errorDeg.ToString("0.0") + "° off)";
