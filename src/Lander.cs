@@ -289,27 +289,27 @@ namespace KerbalAutoPilot
                 }
                 case St.Brake: {
                     // Over a chosen spot, lean the brake toward it.
-                    Vector3d baiml = spd > 5 ? -V.srf_velocity.normalized : up;
-                    string note1 = "";
+                    Vector3d brakeDir = spd > 5 ? -V.srf_velocity.normalized : up;
+                    string spotNote = "";
                     if (Targeted && (!body.atmosphere || U.ThinAir(body)) && spd > 5 && aMax > 0)
                     {
                         // Aim at the spot minus the ground covered while the horizontal speed is braked away.
                         var spot = body.GetWorldSurfacePosition(c.landLat, c.landLon, LandingSite.Terrain(body, c.landLat, c.landLon));
                         Vector3d vh = Vector3d.Exclude(up, V.srf_velocity);
-                        // aeff is the ground covered while the horizontal speed is braked away. At
+                        // brakeDist is the ground covered while the horizontal speed is braked away. At
                         // 100 m/s with aMax 10 it is 10,000 / 16 = 625 m, so the aim point is led
                         // back by that much.
-                        double aeff = vh.sqrMagnitude / (2 * aMax * 0.8);                        // the 0.8: count on ~80% of thrust
-                        Vector3d aim = Vector3d.Exclude(up, spot - V.CoMD) - (vh.magnitude > 0.1 ? vh.normalized * aeff : Vector3d.zero);
-                        // The lean grows with the miss: 1,000 m off with aeff 625 gives 1000 /
+                        double brakeDist = vh.sqrMagnitude / (2 * aMax * 0.8);                        // the 0.8: count on ~80% of thrust
+                        Vector3d aim = Vector3d.Exclude(up, spot - V.CoMD) - (vh.magnitude > 0.1 ? vh.normalized * brakeDist : Vector3d.zero);
+                        // The lean grows with the miss: 1,000 m off with brakeDist 625 gives 1000 /
                         // 3625 ≈ 0.28, under the 0.35 limit.
-                        double gain = U.Clamp(aim.magnitude / (5 * aeff + 500), 0, 0.35);
+                        double gain = U.Clamp(aim.magnitude / (5 * brakeDist + 500), 0, 0.35);
                         // The lean is applied only when more than 1 m off, and the sum is
                         // renormalised so it stays a direction.
-                        if (aim.magnitude > 1) baiml = (baiml + aim.normalized * gain).normalized;
-                        note1 = ", " + U.Dist(aim.magnitude) + " off the spot";
+                        if (aim.magnitude > 1) brakeDir = (brakeDir + aim.normalized * gain).normalized;
+                        spotNote = ", " + U.Dist(aim.magnitude) + " off the spot";
                     }
-                    c.Steer(baiml);
+                    c.Steer(brakeDir);
                     // In thick air this margin-scaled need sets the throttle directly; the branch
                     // below replaces it where air is thin or absent.
                     double th = NeededThrottle(h, vs, spd, aMax, g) * c.cfg.brakeMargin;   // margin so the burn actually stops us
@@ -332,7 +332,7 @@ namespace KerbalAutoPilot
                     if (c.att.errorDeg > 30) th *= 0.2;         // nowhere near the direction yet
                     c.Throttle(th);
                     c.wantThrust = true;
-                    status = "Braking: " + spd.ToString("0") + " m/s, " + U.Dist(h) + " up" + note1;
+                    status = "Braking: " + spd.ToString("0") + " m/s, " + U.Dist(h) + " up" + spotNote;
                     // Final takes over below finalAlt or under 10 m/s. Final returns here only
                     // above 1.7 times finalAlt and over 25 m/s, which keeps the two states from
                     // flipping back and forth.
@@ -346,7 +346,7 @@ namespace KerbalAutoPilot
                     double vv = -U.Clamp(h * 0.12, c.cfg.touchdownSpeed, 10);
                     Vector3d vh = Vector3d.Exclude(up, V.srf_velocity);
                     Vector3d push = Vector3d.zero;
-                    string note3 = "";
+                    string spotNote = "";
                     // Pick the flattest spot nearby once, then steer over it for a while.
                     if ((!body.atmosphere || U.ThinAir(body)) && (c.cfg.landPickSite || Targeted))
                     {
@@ -367,8 +367,8 @@ namespace KerbalAutoPilot
                             }
                             // FlatSpot writes the chosen coordinates into spotLat and spotLon; the
                             // slope it returns is only logged.
-                            double level = LandingSite.FlatSpot(body, lat, lon, radius, out spotLat, out spotLon);
-                            Debug.Log("[KAP] landing: flattest spot nearby has slope " + level.ToString("0.0") + "°");
+                            double slope = LandingSite.FlatSpot(body, lat, lon, radius, out spotLat, out spotLon);
+                            Debug.Log("[KAP] landing: flattest spot nearby has slope " + slope.ToString("0.0") + "°");
                         }
                         var target = body.GetWorldSurfacePosition(spotLat, spotLon, LandingSite.Terrain(body, spotLat, spotLon));
                         Vector3d off = Vector3d.Exclude(up, target - V.CoMD);
@@ -381,7 +381,7 @@ namespace KerbalAutoPilot
                             double gain = System.Math.Min(dist * 0.15, Targeted ? 15 : 6);           // horizontal m/s toward the spot
                             push = off / dist * gain;
                             if (dist > 15) vv = System.Math.Max(vv, h > 30 ? -3 : -0.5);             // sink slower while we're still wide
-                            note3 = ", " + dist.ToString("0") + " m to the flat spot";
+                            spotNote = ", " + dist.ToString("0") + " m to the flat spot";
                         }
                     }
                     // Hold gravity, close in on the target descent rate, cancel horizontal slip toward the push.
@@ -398,12 +398,12 @@ namespace KerbalAutoPilot
                     c.Steer(dir, 20);                                           // let it lean far for the horizontal push
                     // The throttle is the part of want along the chosen direction per unit of
                     // aMax, so a clipped tilt still delivers its vertical share.
-                    double th2 = aMax > 0 ? Vector3d.Dot(want, dir) / aMax : 0;
+                    double th = aMax > 0 ? Vector3d.Dot(want, dir) / aMax : 0;
                     // More than 20° off the wanted direction, only 30% of that throttle is given.
-                    if (c.att.errorDeg > 20) th2 *= 0.3;
-                    c.Throttle(U.Clamp(th2, 0, 1));
+                    if (c.att.errorDeg > 20) th *= 0.3;
+                    c.Throttle(U.Clamp(th, 0, 1));
                     c.wantThrust = true;
-                    status = "Touchdown: " + (-vs).ToString("0.0") + " m/s down, " + U.Dist(h) + note3;
+                    status = "Touchdown: " + (-vs).ToString("0.0") + " m/s down, " + U.Dist(h) + spotNote;
                     if (h > c.cfg.finalAlt * 1.7 && spd > 25) st = St.Brake;   // high and fast again: back to braking
                     break;
                 }
@@ -427,10 +427,10 @@ namespace KerbalAutoPilot
             double pro = vTarget * System.Math.Cos(plane) - v0, nrm = vTarget * System.Math.Sin(plane);
             Planner.ClearNodes(V);
             // Where the site will be at landing time.
-            double vdx = body.rotates && body.rotationPeriod > 0 ? 360.0 / body.rotationPeriod : 0;       // deg/s of spin
+            double spinRate = body.rotates && body.rotationPeriod > 0 ? 360.0 / body.rotationPeriod : 0;       // deg/s of spin
             // The site's longitude is moved ahead by the body's spin until landUT: a 21,600 s day
             // turns 1/60° per second, or 10° over 600 s.
-            Vector3d goalDir = (body.GetWorldSurfacePosition(c.landLat, c.landLon + vdx * (plan.landUT - U.Now), 0) - body.position).normalized;
+            Vector3d goalDir = (body.GetWorldSurfacePosition(c.landLat, c.landLon + spinRate * (plan.landUT - U.Now), 0) - body.position).normalized;
             double bestCross = double.MaxValue; double bestSign = 1;
             // Each sign gets a trial node. The orbit after it is sampled 1 s apart at t + 30, and
             // the cross product of the two positions gives the new plane's normal.
@@ -507,14 +507,14 @@ namespace KerbalAutoPilot
             if (aMax <= 0) return 0;
             double down = -vs;
             if (down <= 0) return 0;                   // not falling
-            // vEff is the deceleration that stops the downward speed over the height above a 20 m
+            // decel is the deceleration that stops the downward speed over the height above a 20 m
             // cushion, plus gravity. The height term is kept at least 1 m.
-            double vEff = down * down / (2 * System.Math.Max(h - 20, 1)) + g;
-            // tMin is the vertical share of the speed, at least 0.15, so a mostly horizontal path
+            double decel = down * down / (2 * System.Math.Max(h - 20, 1)) + g;
+            // vShare is the vertical share of the speed, at least 0.15, so a mostly horizontal path
             // does not divide by almost nothing.
-            double tMin = System.Math.Max(down / System.Math.Max(spd, 0.1), 0.15);
+            double vShare = System.Math.Max(down / System.Math.Max(spd, 0.1), 0.15);
             // The result is not capped at 1.
-            return vEff / (tMin * aMax);
+            return decel / (vShare * aMax);
         }
         // While high up, time-warp in steps that stop before the atmosphere or the brake window.
         void WarpDown()
@@ -578,15 +578,15 @@ namespace KerbalAutoPilot
             // tried again.
             var pod = Stack.MainPod(V);
             if (pod == null) return;
-            List<ModuleEngines> eng, inner; Part feeder;
-            // Needs a feeder part and at least one engine in inner; those engines are shut down
+            List<ModuleEngines> near, far; Part decoupler;
+            // Needs a decoupler part and at least one engine in far; those engines are shut down
             // before the split.
-            Stack.SplitEngines(pod, out eng, out inner, out feeder);
-            if (feeder == null || inner.Count == 0) return;
-            foreach (var e in inner) if (e.EngineIgnited) e.Shutdown();   // engines off before separating
+            Stack.SplitEngines(pod, out near, out far, out decoupler);
+            if (decoupler == null || far.Count == 0) return;
+            foreach (var e in far) if (e.EngineIgnited) e.Shutdown();   // engines off before separating
             // Track the module that keeps the seats.
             capsule = pod; c.trackPart = pod;
-            Stack.Decouple(feeder);
+            Stack.Decouple(decoupler);
             status = "Service module jettisoned";
         }
         /// <summary>
@@ -603,14 +603,14 @@ namespace KerbalAutoPilot
             var pod = Stack.MainPod(V);
             if (pod == null) return all;
             // Chutes on the parts in the set that Stack.Side returns for the pod are left out.
-            var lost = Stack.Side(pod, true); 
+            var podSide = Stack.Side(pod, true); 
             var keep = new List<ModuleParachute>();
-            foreach (var ch in all) if (!lost.Contains(ch.part)) keep.Add(ch);
+            foreach (var ch in all) if (!podSide.Contains(ch.part)) keep.Add(ch);
             if (keep.Count > 0) return keep;
             // With no chute left, the result is an empty list when a mission is running with
             // landReturn set, and every chute otherwise.
-            bool ketch = c.mission.running && c.cfg.landReturn;
-            return ketch ? keep : all;
+            bool saveForReturn = c.mission.running && c.cfg.landReturn;
+            return saveForReturn ? keep : all;
         }
         // Cut deployed chutes.
         void CutChutes()
