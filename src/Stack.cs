@@ -20,7 +20,7 @@ namespace KerbalAutoPilot
             Part best = null;
             // Starts below zero so that a command part with no seats and no crew, which scores 0,
             // can still be chosen. Null is returned only when no part carries a ModuleCommand.
-            int bestSeats = -1;
+            int bestScore = -1;
 
             foreach (Part p in v.parts)
             {
@@ -30,8 +30,8 @@ namespace KerbalAutoPilot
                 // ties. A 3-seat pod with 1 aboard scores 31 and beats a 2-seat pod with 2 aboard,
                 // which scores 22. Because the comparison is strict, the earliest part in the list
                 // wins an exact tie.
-                int seats = p.CrewCapacity * 10 + (p.protoModuleCrew != null ? p.protoModuleCrew.Count : 0);
-                if (seats > bestSeats) { bestSeats = seats; best = p; }
+                int score = p.CrewCapacity * 10 + (p.protoModuleCrew != null ? p.protoModuleCrew.Count : 0);
+                if (score > bestScore) { bestScore = score; best = p; }
             }
 
             return best;
@@ -198,13 +198,13 @@ namespace KerbalAutoPilot
             // docked partner, so it covers only the far vessel's side.
             HashSet<Part> side = Side(port.part, stopAtDecouplers: false);
             Part best = null;
-            int bestSeats = -1;
+            int bestScore = -1;
 
             foreach (Part p in side)
             {
                 if (p.FindModuleImplementing<ModuleCommand>() == null) continue;
-                int seats = p.CrewCapacity * 10 + (p.protoModuleCrew != null ? p.protoModuleCrew.Count : 0);
-                if (seats > bestSeats) { bestSeats = seats; best = p; }
+                int score = p.CrewCapacity * 10 + (p.protoModuleCrew != null ? p.protoModuleCrew.Count : 0);
+                if (score > bestScore) { bestScore = score; best = p; }
             }
             return best;
         }
@@ -278,7 +278,7 @@ namespace KerbalAutoPilot
         {
             // Seeding the visited set with d keeps the walk from returning through the decoupler.
             // d is still left out of the returned stage, which collects only dequeued parts.
-            HashSet<Part> beyond = new HashSet<Part> { d };
+            HashSet<Part> seen = new HashSet<Part> { d };
             Queue<Part> q = new Queue<Part>();
 
             List<Part> start = new List<Part>(d.children);
@@ -288,7 +288,7 @@ namespace KerbalAutoPilot
                 // Neighbours that lie in home are skipped, so only the side away from the pod is
                 // explored. For a decoupler whose parent is in home and whose child is a tank,
                 // only the tank is queued.
-                if (n != null && !home.Contains(n) && beyond.Add(n)) q.Enqueue(n);
+                if (n != null && !home.Contains(n) && seen.Add(n)) q.Enqueue(n);
             }
 
             HashSet<Part> stage = new HashSet<Part>();
@@ -302,7 +302,7 @@ namespace KerbalAutoPilot
                 {
                     // The walk does not stop at further decouplers, so the stage includes
                     // everything hanging beyond d.
-                    if (n != null && !home.Contains(n) && beyond.Add(n)) q.Enqueue(n);
+                    if (n != null && !home.Contains(n) && seen.Add(n)) q.Enqueue(n);
                 }
             }
             return stage;
