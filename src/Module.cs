@@ -803,8 +803,8 @@ namespace KerbalAutoPilot
                         // Circularize now, with the burn sized from the current speed and vertical velocity.
                         c.EndCoastWarp();
                         Planner.ClearNodes(V);
-                        Vector3d p = U.Up(V);
-                        double vH = Vector3d.Exclude(p, V.obt_velocity).magnitude;
+                        Vector3d up = U.Up(V);
+                        double vH = Vector3d.Exclude(up, V.obt_velocity).magnitude;
                         double dvR = Math.Sqrt(Math.Pow(Math.Sqrt(b.gravParameter / V.orbit.radius) - vH, 2)
                                                + V.verticalSpeed * V.verticalSpeed);
                         Planner.CircularizeNow(V, c.stats.BurnTime(dvR));
