@@ -204,9 +204,8 @@ namespace KerbalAutoPilot
             // A near-circular orbit has no clear Pe time, so the burn goes a minute from now
             // instead.
             double ut = o.eccentricity < 0.01 ? U.Now + 60d : PeTime(o);
-            double r = U.RadiusAt(o, ut);
+            double rb = U.RadiusAt(o, ut);
             double mu = o.referenceBody.gravParameter;
-            double rb = r;
             double ra = newApAlt + o.referenceBody.Radius;
             double a = (rb + ra) / 2d;
             // Vis-viva for the ellipse between rb and ra, sqrt(mu(2/rb - 1/a)). Example: rb 700
@@ -226,9 +225,8 @@ namespace KerbalAutoPilot
             // burn goes a minute from now. The vis-viva step below matches ChangeApAtPe, with ra
             // now the wanted periapsis radius.
             double ut = o.eccentricity < 0.01 ? U.Now + 60d : o.eccentricity < 1 ? ApTime(o) : U.Now + 60d;
-            double r = U.RadiusAt(o, ut);
+            double rb = U.RadiusAt(o, ut);
             double mu = o.referenceBody.gravParameter;
-            double rb = r;
             double ra = newPeAlt + o.referenceBody.Radius;
             double a = (rb + ra) / 2d;
             double want = Math.Sqrt(mu * (2d / rb - 1d / a));
