@@ -298,10 +298,10 @@ namespace KerbalAutoPilot
             double period = o.eccentricity < 1d ? o.period : 3600d;
             double rot = b.rotates && b.rotationPeriod > 0d ? 360d / b.rotationPeriod : 0d;
             // Up to six orbits, capped at one day.
-            double days = Math.Min(period * 6d, 86400d);
+            double window = Math.Min(period * 6d, 86400d);
             // About 300 samples per orbit, kept between 400 and 1500; six orbits would ask for
             // 1800 and get 1500.
-            int N = (int)Math.Min(1500d, Math.Max(400d, days / period * 300d));
+            int N = (int)Math.Min(1500d, Math.Max(400d, window / period * 300d));
             Plan best = null;
             double bestScore = double.MaxValue;
             double angle = 0d, fall = 0d, lastR = -1d;
@@ -310,7 +310,7 @@ namespace KerbalAutoPilot
             double siteAlt = Math.Max(Terrain(b, lat, lon), 0d);
             for (int k = 0; k <= N; k++)
             {
-                double ut = now + 60d + days * k / N;
+                double ut = now + 60d + window * k / N;
                 Vector3d pos = o.getPositionAtUT(ut) - b.position;
                 Vector3d vel = o.getPositionAtUT(ut + 1d) - b.position - pos;
                 double r = pos.magnitude;
