@@ -115,9 +115,9 @@ namespace KerbalAutoPilot
             for (int i = 0; i < 40; i++)
             {
                 double m1 = lo + (hi - lo) * 0.382, m2 = lo + (hi - lo) * 0.618;
-                double a1 = Math.Abs(Vector3d.Dot(Pos(a, m1).normalized, line));
-                double a2 = Math.Abs(Vector3d.Dot(Pos(a, m2).normalized, line));
-                if (Math.Acos(U.Clamp(a1, -1, 1)) < Math.Acos(U.Clamp(a2, -1, 1))) hi = m2; else lo = m1;
+                double cos1 = Math.Abs(Vector3d.Dot(Pos(a, m1).normalized, line));
+                double cos2 = Math.Abs(Vector3d.Dot(Pos(a, m2).normalized, line));
+                if (Math.Acos(U.Clamp(cos1, -1, 1)) < Math.Acos(U.Clamp(cos2, -1, 1))) hi = m2; else lo = m1;
             }
             return Math.Max(from, (lo + hi) / 2);
         }
