@@ -121,8 +121,8 @@ namespace KerbalAutoPilot
             ManeuverNode node = AddNode(v, ut, new Vector3d(0, 0, need));
             // Radial speed at the burn. Near Pe or Ap it is close to zero and the prograde burn is
             // enough; above 5 m/s it would leave noticeable eccentricity, so the node is refined.
-            double aligned = Vector3d.Dot(vel, rel.normalized);
-            if (Math.Abs(aligned) > 5d) RefineCircular(v, node, ut);
+            double radialSpeed = Vector3d.Dot(vel, rel.normalized);
+            if (Math.Abs(radialSpeed) > 5d) RefineCircular(v, node, ut);
             return node;
         }
 
@@ -222,13 +222,13 @@ namespace KerbalAutoPilot
         {
             Orbit o = v.orbit;
             // Ap time is used only for closed orbits that are not near-circular; otherwise the
-            // burn goes a minute from now. The vis-viva step below matches ChangeApAtPe, with ra
-            // now the wanted periapsis radius.
+            // burn goes a minute from now. The vis-viva step below matches ChangeApAtPe, with rPe,
+            // the wanted periapsis radius, in place of ra.
             double ut = o.eccentricity < 0.01 ? U.Now + 60d : o.eccentricity < 1 ? ApTime(o) : U.Now + 60d;
             double rb = U.RadiusAt(o, ut);
             double mu = o.referenceBody.gravParameter;
-            double ra = newPeAlt + o.referenceBody.Radius;
-            double a = (rb + ra) / 2d;
+            double rPe = newPeAlt + o.referenceBody.Radius;
+            double a = (rb + rPe) / 2d;
             double want = Math.Sqrt(mu * (2d / rb - 1d / a));
             double cur = U.SpeedAt(o, ut);
             return AddNode(v, ut, new Vector3d(0, 0, want - cur));
@@ -482,12 +482,12 @@ namespace KerbalAutoPilot
                 double vNeeded = Math.Sqrt(parent.gravParameter * (2 / a1 - 2 / (a1 + rTarget)));
                 // Excess speed relative to cur's own speed around the parent, taken at distance
                 // a1.
-                double cb = Math.Abs(cur.orbit.getOrbitalSpeedAtDistance(a1) - vNeeded);
+                double vinf = Math.Abs(cur.orbit.getOrbitalSpeedAtDistance(a1) - vNeeded);
                 double r = o.semiMajorAxis;
                 // Burn from excess speed: sqrt(vinf² + 2mu/r) minus circular speed, with r the
                 // ship's semi-major axis. Example: vinf 300, mu 3.5316e12, r 700 km give 3190.7 -
                 // 2246.1, about 945 m/s.
-                dv = Math.Sqrt(cb * cb + 2 * mu / r) - Math.Sqrt(mu / r);
+                dv = Math.Sqrt(vinf * vinf + 2 * mu / r) - Math.Sqrt(mu / r);
                 burnUt = now + 60;
             }
             else if (target.referenceBody == cur.referenceBody && cur.referenceBody != cur)
@@ -501,14 +501,14 @@ namespace KerbalAutoPilot
                 double a2 = target.orbit.semiMajorAxis;
                 double halfTp = Math.PI * Math.Sqrt(Math.Pow((a1 + a2) / 2, 3) / mu2);
                 double wantAngle = U.WrapPi(Math.PI - halfTp * 2 * Math.PI / target.orbit.period);
-                double burnTime = FindPhaseTime(cur.orbit, target.orbit, wantAngle, now + 60);
+                double windowUt = FindPhaseTime(cur.orbit, target.orbit, wantAngle, now + 60);
                 // Excess speed for a Hohmann transfer between the two bodies around the shared
                 // parent, turned into a burn below the same way as the parent case.
-                double rv = Math.Abs(Math.Sqrt(mu2 * (2 / a1 - 2 / (a1 + a2))) - Math.Sqrt(mu2 / a1));
+                double vinf = Math.Abs(Math.Sqrt(mu2 * (2 / a1 - 2 / (a1 + a2))) - Math.Sqrt(mu2 / a1));
                 double r = o.semiMajorAxis;
-                dv = Math.Sqrt(rv * rv + 2 * mu / r) - Math.Sqrt(mu / r);
+                dv = Math.Sqrt(vinf * vinf + 2 * mu / r) - Math.Sqrt(mu / r);
                 // Half an orbit before the window, never sooner than a minute from now.
-                burnUt = Math.Max(now + 60, burnTime - o.period / 2);
+                burnUt = Math.Max(now + 60, windowUt - o.period / 2);
             }
             else
             {
