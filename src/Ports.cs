@@ -53,7 +53,7 @@ namespace KerbalAutoPilot
             {
                 if (n == exclude || n.nodeTransform == null) continue;
                 Vector3d d = worldPos - (Vector3d)n.nodeTransform.position;
-                double facing = Vector3d.Dot((Vector3d)n.nodeTransform.forward, d.normalized);
+                double facing = Vector3d.Dot(n.nodeTransform.forward, d.normalized);
                 double score = facing * 100.0 - d.magnitude * 0.01;
                 if (score > bestScore) { bestScore = score; best = n; }
             }
@@ -149,7 +149,7 @@ namespace KerbalAutoPilot
                 foreach (ModuleDockingNode n in Ports.Free(V))
                 {
                     if (!Ports.Compatible(n, target)) continue;
-                    double facing = Vector3d.Dot((Vector3d)n.nodeTransform.forward,
+                    double facing = Vector3d.Dot(n.nodeTransform.forward,
                                                  ((Vector3d)target.nodeTransform.position - (Vector3d)n.nodeTransform.position).normalized);
                     if (V.GetReferenceTransformPart() == n.part) facing += 0.5;   // prefer the control point
                     if (facing > bestScore) { bestScore = facing; best = n; }
@@ -211,7 +211,7 @@ namespace KerbalAutoPilot
             lateral = Vector3d.Exclude(zAxis, rel);
             latSep = lateral.magnitude;
             // The relative speed is only shown on the display, and the controller never reads it.
-            relSpeed = (V.obt_velocity - ((PartModule)target).vessel.obt_velocity).magnitude;
+            relSpeed = (V.obt_velocity - target.vessel.obt_velocity).magnitude;
         }
 
         void Init()
@@ -370,7 +370,7 @@ namespace KerbalAutoPilot
             else
             {
                 // backing off: hold the current attitude
-                c.Steer((Vector3d)V.ReferenceTransform.up, 30.0);
+                c.Steer(V.ReferenceTransform.up, 30.0);
             }
 
             // lateralDir points from the axis out towards us, and the check keeps a zero offset

@@ -81,7 +81,7 @@ namespace KerbalAutoPilot
             {
                 case St.Settle:
                     c.Throttle(0);
-                    if (holdDir == Vector3d.zero) holdDir = (Vector3d)V.ReferenceTransform.up;
+                    if (holdDir == Vector3d.zero) holdDir = V.ReferenceTransform.up;
                     c.Steer(holdDir, 0);
                     status = step = "Getting ready to separate (" + Math.Max(0, until - U.Now).ToString("0") + " s)";
                     // Separation only starts once the wait is over and the angular rate has fallen
@@ -117,7 +117,7 @@ namespace KerbalAutoPilot
                         break;
                     }
                     if (Ports.Free(stage).Count == 0) { Fail(stage.vesselName + " has no free docking port to dock with."); return; }
-                    holdDir = (Vector3d)V.ReferenceTransform.up;   // hold the current attitude
+                    holdDir = V.ReferenceTransform.up;   // hold the current attitude
                     st = St.MoveAway;
                     break;
                 }
@@ -163,7 +163,7 @@ namespace KerbalAutoPilot
                     if (c.docker.done)
                     {
                         until = U.Now + 5.0;   // let the dock settle
-                        holdDir = (Vector3d)V.ReferenceTransform.up;   // lock in the docked attitude
+                        holdDir = V.ReferenceTransform.up;   // lock in the docked attitude
                         st = St.Docked;
                     }
                     break;
