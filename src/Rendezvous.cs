@@ -143,9 +143,9 @@ namespace KerbalAutoPilot
                 // node.
                 if (dva.magnitude < 1.5 && c.stats.hasRcs)
                 {
-                    Vector3d toA = (target.CoMD - V.CoMD).normalized;
-                    c.Steer(toA);
-                    c.Translate(relVel - toA * v);      // closing speed sized to the remaining gap
+                    Vector3d toTarget = (target.CoMD - V.CoMD).normalized;
+                    c.Steer(toTarget);
+                    c.Translate(relVel - toTarget * v);      // closing speed sized to the remaining gap
                     status = "Closing with RCS: " + U.Dist(distance) + " at " + relVel.magnitude.ToString("0.0") + " m/s";
                     return;
                 }
@@ -192,8 +192,8 @@ namespace KerbalAutoPilot
                 // Circularizes at the apsis nearer the target's semi-major axis, and hyperbolic
                 // orbits always use periapsis. Example: PeR 680 km, ApR 900 km and target 750 km
                 // give 70 < 150, so periapsis.
-                bool hiIsPe = o.eccentricity > 1 || System.Math.Abs(o.PeR - t.semiMajorAxis) < System.Math.Abs(o.ApR - t.semiMajorAxis);
-                if (hiIsPe) Planner.CircularizeAtPe(V); else Planner.CircularizeAtAp(V);
+                bool atPe = o.eccentricity > 1 || System.Math.Abs(o.PeR - t.semiMajorAxis) < System.Math.Abs(o.ApR - t.semiMajorAxis);
+                if (atPe) Planner.CircularizeAtPe(V); else Planner.CircularizeAtAp(V);
                 status = "Circularizing first";
                 return;
             }
@@ -296,15 +296,15 @@ namespace KerbalAutoPilot
             for (int it = 0; it < 80 && (stepT > 0.5 || stepD > 0.01); it++)
             {
                 bool imp = false;
-                double[] cands = { bestT + stepT, bestT - stepT };
-                foreach (double ut in cands)
+                double[] candT = { bestT + stepT, bestT - stepT };
+                foreach (double ut in candT)
                 {
                     if (ut < now + 30) continue;
                     double s = InterceptCost(o, t, ut, bestDv, tof);
                     if (s < best) { best = s; bestT = ut; imp = true; }
                 }
-                double[] cands2 = { bestDv + stepD, bestDv - stepD };
-                foreach (double dv in cands2)
+                double[] candD = { bestDv + stepD, bestDv - stepD };
+                foreach (double dv in candD)
                 {
                     double s = InterceptCost(o, t, bestT, dv, tof);
                     if (s < best) { best = s; bestDv = dv; imp = true; }
@@ -346,28 +346,28 @@ namespace KerbalAutoPilot
             double inwards = t.semiMajorAxis / ratio, outwards = t.semiMajorAxis * ratio;
             // Drop inward only if that phasing orbit is still above the atmosphere and we are
             // below the target already; otherwise rise.
-            double target = inwards > apsis && o.semiMajorAxis < t.semiMajorAxis ? inwards : outwards;
+            double farR = inwards > apsis && o.semiMajorAxis < t.semiMajorAxis ? inwards : outwards;
 
             double now = U.Now, gm = o.referenceBody.gravParameter;
             double tb = now + Lead(30) + 15;
             double r1 = U.RadiusAt(o, tb);
-            double aNew = (r1 + target) / 2;
+            double aNew = (r1 + farR) / 2;
             // The burn at tb changes only the speed along velocity, to the vis-viva value for
-            // semi-major axis (r1 + target)/2, which puts the far side of the orbit at target.
+            // semi-major axis (r1 + farR)/2, which puts the far side of the orbit at farR.
             double need = Math.Sqrt(gm * (2 / r1 - 1 / aNew));
             Vector3d vb = OrbitMath.Vel(o, tb);
             Vector3d dv = vb.normalized * (need - vb.magnitude);
             OrbitMath.NodeFromVector(V, tb, dv);
 
             // circularize half an orbit later
-            Orbit cand = OrbitMath.After(o, tb, dv);
+            Orbit phasing = OrbitMath.After(o, tb, dv);
             // The second node is half the new orbit's period later, sized to the circular speed at
             // that radius, and is set on the node directly rather than through NodeFromVector.
-            double tc = tb + cand.period / 2;
-            Vector3d vc = OrbitMath.Vel(cand, tc);
-            double circ = Math.Sqrt(gm / U.RadiusAt(cand, tc));
-            ManeuverNode c2 = V.patchedConicSolver.AddManeuverNode(tc);
-            c2.DeltaV = new Vector3d(0, 0, circ - vc.magnitude);
+            double tc = tb + phasing.period / 2;
+            Vector3d vc = OrbitMath.Vel(phasing, tc);
+            double circ = Math.Sqrt(gm / U.RadiusAt(phasing, tc));
+            ManeuverNode circNode = V.patchedConicSolver.AddManeuverNode(tc);
+            circNode.DeltaV = new Vector3d(0, 0, circ - vc.magnitude);
             V.patchedConicSolver.UpdateFlightPlan();
         }
     }
