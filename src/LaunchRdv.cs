@@ -54,8 +54,8 @@ namespace KerbalAutoPilot
         {
             // Spin in degrees per second; shifting the longitude by spin × dt gives the site's
             // future position in the present frame.
-            double ur = b.rotates && b.rotationPeriod > 0d ? 360d / b.rotationPeriod : 0d;
-            return b.GetWorldSurfacePosition(lat, lon + ur * dt, 0d) - b.position;
+            double spin = b.rotates && b.rotationPeriod > 0d ? 360d / b.rotationPeriod : 0d;
+            return b.GetWorldSurfacePosition(lat, lon + spin * dt, 0d) - b.position;
         }
 
         // Scan the coming maxHours for the moments the site crosses the target's orbital plane and
