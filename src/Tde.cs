@@ -379,7 +379,7 @@ namespace KerbalAutoPilot
             }
             if (mainEngine == null) return null;
 
-            List<Part> tree = Stack.TreePath(landerPod, mainEngine);
+            List<Part> path = Stack.TreePath(landerPod, mainEngine);
             HashSet<Part> landerEngines = new HashSet<Part>();
             foreach (Part p in lander)
             {
@@ -400,9 +400,9 @@ namespace KerbalAutoPilot
             // Cutting it leaves LanderSideOf on the pod's side. A joint is dropped if the main
             // engine would stay with the pod. Otherwise the one that keeps the most small engines
             // wins, and on a tie the first one along the path is kept.
-            for (int i = 0; i < tree.Count; i++)
+            for (int i = 0; i < path.Count; i++)
             {
-                Part j = tree[i];
+                Part j = path[i];
                 if (j == landerPod || j == mainEngine || !Stack.IsJoint(j)) continue;
 
                 HashSet<Part> downSide = LanderSideOf(landerPod, j, other.part);
