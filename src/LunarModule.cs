@@ -110,10 +110,10 @@ namespace KerbalAutoPilot
 
                     // Take only what this mission needs, and never the last
                     // kerbal in the orbiter.
-                    int spare = orbiterPod.protoModuleCrew.Count;
+                    int orbiterCrew = orbiterPod.protoModuleCrew.Count;
                     int take = Math.Max(0, want - have);
                     // When the orbiter holds one kerbal or none, cap is 0 and nobody moves.
-                    int cap = Math.Max(0, spare - 1);
+                    int cap = Math.Max(0, orbiterCrew - 1);
 
                     List<string> who;
                     int moved = Stack.MoveCrew(V, orbiterPod, landerPod, Math.Min(take, cap), out who);
@@ -253,28 +253,28 @@ namespace KerbalAutoPilot
 
                 case St.Liftoff:
                     // Drop the descent stack and put us on the ascent ones.
-                    List<ModuleEngines> nearE, farE; Part dec2;
-                    Stack.SplitEngines(landerPod, out nearE, out farE, out dec2);
+                    List<ModuleEngines> nearE, farE; Part decoupler;
+                    Stack.SplitEngines(landerPod, out nearE, out farE, out decoupler);
                     foreach (ModuleEngines e in farE) if (e.EngineIgnited) e.Shutdown();
                     // Descent engines are shut down before the decoupler fires and the ascent
                     // engines are lit after it. With no engine-bearing decoupler, nothing is
                     // dropped.
-                    if (dec2 != null) Stack.Decouple(dec2);
+                    if (decoupler != null) Stack.Decouple(decoupler);
                     foreach (ModuleEngines e in nearE) if (!e.EngineIgnited) e.Activate();
 
                     // Aim the ascent below the orbiter, or above it when there
                     // is no room below.
-                    Vessel oo = Orbiter;
-                    double targetAlt = Math.Max(U.SafeOrbitAlt(V.mainBody), oo.orbit.PeA - c.cfg.lmOrbitBelow);
+                    Vessel orbiter = Orbiter;
+                    double targetAlt = Math.Max(U.SafeOrbitAlt(V.mainBody), orbiter.orbit.PeA - c.cfg.lmOrbitBelow);
                     // Example: orbiter PeA is 50 km and lmOrbitBelow is 15 km. The target is 35 km
                     // unless U.SafeOrbitAlt is higher. If the target lands within 2 km of the PeA,
                     // the lander aims lmOrbitBelow above the ApA instead.
-                    if (targetAlt > oo.orbit.PeA - 2000) targetAlt = oo.orbit.ApA + c.cfg.lmOrbitBelow;
+                    if (targetAlt > orbiter.orbit.PeA - 2000) targetAlt = orbiter.orbit.ApA + c.cfg.lmOrbitBelow;
 
                     c.ascent.overrideAlt = targetAlt;
 
                     // Head into the orbiter's orbit plane.
-                    c.ascent.overrideHdg = HeadingIntoPlane(oo);
+                    c.ascent.overrideHdg = HeadingIntoPlane(orbiter);
 
                     c.ascent.Start();
                     st = St.Ascent;
@@ -394,12 +394,12 @@ namespace KerbalAutoPilot
                     if (lv == V) { Fail("The lander didn't come free."); return; }
 
                     double gap = (V.CoMD - lv.CoMD).magnitude;
-                    Vector3d away2 = (V.CoMD - lv.CoMD).normalized;
+                    Vector3d awayFromLander = (V.CoMD - lv.CoMD).normalized;
 
                     c.Steer(holdDir);
                     // Same form as in Separate but relative to the lander, so here the orbiter is
                     // the one backing away.
-                    c.Translate(V.obt_velocity - lv.obt_velocity - away2 * c.cfg.tdeSepSpeed);
+                    c.Translate(V.obt_velocity - lv.obt_velocity - awayFromLander * c.cfg.tdeSepSpeed);
 
                     step = status = "Backing away from the lander: " + U.Dist(gap);
                     // The threshold is 30 metres between the centres of mass.
@@ -466,13 +466,13 @@ namespace KerbalAutoPilot
 
             // The cross product is horizontal and lies in the orbit plane. The next step flips it
             // to match the orbiter's direction of travel before U.CurrentHeading converts it.
-            Vector3d east  = Vector3d.Cross(mom, up).normalized; // ground track, pointed east
-            Vector3d west  = -east;
+            Vector3d track = Vector3d.Cross(mom, up).normalized; // ground track, pointed east
+            Vector3d back  = -track;
 
             // Of the two directions along the plane, take the one the orbiter moves in.
-            if (Vector3d.Dot(east, o.obt_velocity) < 0) east = west;
+            if (Vector3d.Dot(track, o.obt_velocity) < 0) track = back;
 
-            return U.CurrentHeading(V, east);
+            return U.CurrentHeading(V, track);
         }
     }
 }
