@@ -467,10 +467,9 @@ namespace KerbalAutoPilot
             // The cross product is horizontal and lies in the orbit plane. The next step flips it
             // to match the orbiter's direction of travel before U.CurrentHeading converts it.
             Vector3d track = Vector3d.Cross(mom, up).normalized; // ground track, pointed east
-            Vector3d back  = -track;
 
             // Of the two directions along the plane, take the one the orbiter moves in.
-            if (Vector3d.Dot(track, o.obt_velocity) < 0) track = back;
+            if (Vector3d.Dot(track, o.obt_velocity) < 0) track = -track;
 
             return U.CurrentHeading(V, track);
         }
