@@ -48,7 +48,7 @@ namespace KerbalAutoPilot
         /// Accumulates the positive and negative parts of torque vectors per axis
         /// and reports the larger of the two on each axis.
         /// </summary>
-        private sealed class T6
+        private sealed class TorqueSum
         {
             /// <summary>
             /// p sums the positive components and n the sizes of the negative ones. They are kept
@@ -141,7 +141,7 @@ namespace KerbalAutoPilot
             // delay sums each gimbal's torque magnitude divided by its response speed, and weight
             // sums the magnitudes alone. Their ratio is a magnitude-weighted mean lag.
             double delay = 0, weight = 0;
-            T6 rw = new T6(), rcsT = new T6(), aero = new T6(), gim = new T6(), other = new T6();
+            TorqueSum rw = new TorqueSum(), rcsT = new TorqueSum(), aero = new TorqueSum(), gim = new TorqueSum(), other = new TorqueSum();
             for (int i = 0; i < v.parts.Count; i++)
             {
                 Part p = v.parts[i];
