@@ -109,8 +109,8 @@ namespace KerbalAutoPilot
                     curThrust += me.finalThrust;
                     // Uses the live specific impulse when it is above 1, otherwise the atmosphere
                     // curve at zero. An engine with neither above 1 adds thrust but no fuel flow.
-                    double se = me.realIsp > 1 ? me.realIsp : me.atmosphereCurve.Evaluate(0);
-                    if (se > 1) fuel += t / se;
+                    double engineIsp = me.realIsp > 1 ? me.realIsp : me.atmosphereCurve.Evaluate(0);
+                    if (engineIsp > 1) fuel += t / engineIsp;
                 }
                 else if (me.part.inverseStage >= 0 && me.part.inverseStage < stage)
                     enginesLater = true;
@@ -175,11 +175,11 @@ namespace KerbalAutoPilot
             }
             // Each group's per-axis maximum is summed across the groups.
             torque = rw.Max() + rcsT.Max() + aero.Max() + gim.Max() + other.Max();
-            double ne = torque.magnitude > 0 ? gim.Max().magnitude / torque.magnitude : 0;
+            double gimShare = torque.magnitude > 0 ? gim.Max().magnitude / torque.magnitude : 0;
             // The mean lag is scaled by the gimbals' share of the total torque magnitude. A 0.2 s
             // mean with gimbals giving half the magnitude yields 0.1 s. Zero total torque or no
             // gimbal weight gives zero.
-            actuatorLag = weight > 0 ? delay / weight * ne : 0;
+            actuatorLag = weight > 0 ? delay / weight * gimShare : 0;
 
             Vector3 I = v.MOI;
             // Each principal moment is floored at 0.01 so that divisions by inertia stay finite.
