@@ -200,28 +200,28 @@ namespace KerbalAutoPilot
             {
                 foreach (AttachNode node in p.attachNodes)
                 {
-                    Part kid = node.attachedPart;
+                    Part attached = node.attachedPart;
                     // Nodes pointing outside the given set are skipped, so repairs stay inside one
                     // stage.
-                    if (kid == null || !parts.Contains(kid))
+                    if (attached == null || !parts.Contains(attached))
                         continue;
-                    if (kid.FindAttachNodeByPart(p) != null) continue; // read back: healthy
+                    if (attached.FindAttachNodeByPart(p) != null) continue; // read back: healthy
 
                     // Only a direct parent/child pair.
-                    if (p.parent != kid && kid.parent != p) continue;
-                    // World position of p's node; the candidate nodes on kid are measured against
+                    if (p.parent != attached && attached.parent != p) continue;
+                    // World position of p's node; the candidate nodes on attached are measured against
                     // it in world space.
                     Vector3 seam = p.transform.TransformPoint(node.position);
                     AttachNode mate = null;
                     // Distance alone decides.
                     float best = 0.6f;
-                    foreach (AttachNode m in kid.attachNodes)
+                    foreach (AttachNode m in attached.attachNodes)
                     {
                         // Only free stack nodes can take the link, so an occupied node is never
                         // rewired.
                         if (m.attachedPart != null || m.nodeType != AttachNode.NodeType.Stack)
                             continue;
-                        float d = Vector3.Distance(kid.transform.TransformPoint(m.position), seam);
+                        float d = Vector3.Distance(attached.transform.TransformPoint(m.position), seam);
                         // The comparison is strict, so a node exactly 0.6 away is not taken, and
                         // among equal distances the first one wins.
                         if (d < best) { best = d; mate = m; }
@@ -231,7 +231,7 @@ namespace KerbalAutoPilot
                     // agree.
                     mate.attachedPart = p;
                     mate.attachedPartId = p.flightID;
-                    Debug.Log("[KAP] fuel fix: linked " + kid.partInfo.title + " node '" + mate.id
+                    Debug.Log("[KAP] fuel fix: linked " + attached.partInfo.title + " node '" + mate.id
                         + "' back to " + p.partInfo.title);
                     linked++;
                 }
