@@ -87,12 +87,12 @@ namespace KerbalAutoPilot
                     ModuleAlternator a = m as ModuleAlternator;
                     if (a != null)
                     {
-                        PartModule em = null;
+                        ModuleEngines em = null;
                         // The first ignited engine on the same part above 1% throttle drives the
                         // alternator, scaled by that throttle; with none it adds nothing.
                         foreach (ModuleEngines e in p.FindModulesImplementing<ModuleEngines>())
                             if (e.EngineIgnited && e.currentThrottle > 0.01f) { em = e; break; }
-                        if (em != null) i.other += a.outputRate * ((ModuleEngines)em).currentThrottle;
+                        if (em != null) i.other += a.outputRate * em.currentThrottle;
                     }
                 }
             }
