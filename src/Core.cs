@@ -178,7 +178,7 @@ namespace KerbalAutoPilot
         Vector2 bodyScroll;
         Vector2 logScroll;
         Vector2 xferBodyScroll;
-        readonly Vector2[] tabScroll = new Vector2[11];
+        readonly Vector2[] tabScroll = new Vector2[tabs.Length];
         string planMsg = "";
         bool foldLimits;
         bool foldRoll;

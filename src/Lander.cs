@@ -594,7 +594,7 @@ namespace KerbalAutoPilot
         /// </summary>
         bool WillJettison { get { return V.mainBody.atmosphere && c.cfg.jettisonBeforeEntry && V.mainBody == FlightGlobals.GetHomeBody(); } }
 
-        // Parachutes we may fire: all of them at the home world, elsewhere those not on the far side of the main pod.
+        // Parachutes we may fire: all of them at the home world, elsewhere those not on the main pod's own side.
         List<ModuleParachute> UsableChutes()
         {
             var all = V.FindPartModulesImplementing<ModuleParachute>();
